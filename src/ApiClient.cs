@@ -13,6 +13,30 @@ public sealed class ApiClient(HttpClient http)
     public UserDto? User { get; private set; }
     public Guid? DeviceId { get; private set; }
     public Uri ServiceBaseAddress => http.BaseAddress!;
+    public Guid? UserId => User?.Id;
+
+    private HttpClient? _bearerHttp;
+
+    /// <summary>
+    /// A client over the same connection and base address whose requests carry this session's
+    /// bearer token. It maps no error: its callers check the answers themselves.
+    /// </summary>
+    public HttpClient Http => _bearerHttp is { } client && client.BaseAddress == http.BaseAddress
+        ? client
+        : _bearerHttp = new HttpClient(new BearerForwardingHandler(this, http)) { BaseAddress = http.BaseAddress, Timeout = Timeout.InfiniteTimeSpan };
+
+    /// <summary>Sends each request through the session's client with the current bearer token.</summary>
+    private sealed class BearerForwardingHandler(ApiClient api, HttpClient inner) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            // A message goes through one HttpClient only, so the inner client gets a copy.
+            var copy = new HttpRequestMessage(request.Method, request.RequestUri) { Content = request.Content, Version = request.Version };
+            foreach (var header in request.Headers) copy.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            copy.Headers.Authorization = new AuthenticationHeaderValue("Bearer", api.AccessToken);
+            return inner.SendAsync(copy, cancellationToken);
+        }
+    }
 
     public void ClearSession()
     {
@@ -34,7 +58,7 @@ public sealed class ApiClient(HttpClient http)
         if (response.StatusCode == HttpStatusCode.Unauthorized) return false;
         if (response.StatusCode is HttpStatusCode.Forbidden or HttpStatusCode.PaymentRequired)
         {
-            var error = await response.Content.ReadFromJsonAsync<ApiError>(timeout.Token);
+            var error = response.Content.Headers.ContentLength is 0 ? null : await response.Content.ReadFromJsonAsync<ApiError>(timeout.Token);
             throw new UnauthorizedAccessException(
                 error?.Message
                 ?? (response.StatusCode == HttpStatusCode.PaymentRequired
@@ -123,9 +147,9 @@ public sealed class ApiClient(HttpClient http)
         if (!string.Equals(response.Content.Headers.ContentType?.MediaType, "text/event-stream", StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("L’API n’a pas démarré le flux de réponse attendu.");
 
-        await using var stream = await response.Content.ReadAsStreamAsync(ct);
+        using var stream = await response.Content.ReadAsStreamAsync(ct);
         // leaveOpen is true because the stream has its own await using and is disposed there.
-        using var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: false, leaveOpen: true);
+        using var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: false, bufferSize: 1024, leaveOpen: true);
         var dataLines = new List<string>();
         string? eventName = null;
         ChatResponse? completed = null;
@@ -258,6 +282,26 @@ public sealed class ApiClient(HttpClient http)
         await EnsureSuccessAsync(response, timeout.Token);
     }
 
+    /// <summary>
+    /// Sends a request without a body and returns the response text whatever the status, so the
+    /// caller judges the outcome from the body. A network failure or a timeout gives an empty text.
+    /// </summary>
+    public async Task<ApiTextResponse> SendAsync(HttpMethod method, string path, CancellationToken ct = default)
+    {
+        using var timeout = CreateTimeout(ct, TimeSpan.FromSeconds(30));
+        using var request = new HttpRequestMessage(method, path);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
+        try
+        {
+            using var response = await http.SendAsync(request, timeout.Token);
+            return new ApiTextResponse(await response.Content.ReadAsStringAsync());
+        }
+        catch (Exception exception) when (exception is HttpRequestException || (exception is OperationCanceledException && !ct.IsCancellationRequested))
+        {
+            return new ApiTextResponse("");
+        }
+    }
+
     public async Task<bool> RevokeCurrentSessionAsync(CancellationToken ct = default)
     {
         // Without a token, nothing is sent and the method returns false.
@@ -280,7 +324,7 @@ public sealed class ApiClient(HttpClient http)
         using var timeout = CreateTimeout(ct, TimeSpan.FromMinutes(2));
         // The file stays open until the request completes, because StreamContent reads it while
         // sending. Only the file name, not the full local path, goes to the server.
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         using var content = new MultipartFormDataContent();
         content.Add(new StreamContent(stream), "file", Path.GetFileName(path));
         using var request = new HttpRequestMessage(HttpMethod.Post, "api/files") { Content = content };
@@ -292,7 +336,7 @@ public sealed class ApiClient(HttpClient http)
     public async Task UploadBillingProofAsync(Guid invoiceId, string path, CancellationToken ct = default)
     {
         using var timeout = CreateTimeout(ct, TimeSpan.FromMinutes(2));
-        await using var stream = File.OpenRead(path);
+        using var stream = File.OpenRead(path);
         using var content = new MultipartFormDataContent();
         content.Add(new StreamContent(stream), "file", Path.GetFileName(path));
         using var request = new HttpRequestMessage(HttpMethod.Post, $"api/billing/invoices/{invoiceId:D}/proof") { Content = content };
@@ -308,10 +352,10 @@ public sealed class ApiClient(HttpClient http)
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
         await EnsureSuccessAsync(response, timeout.Token);
-        await using var source = await response.Content.ReadAsStreamAsync(timeout.Token);
+        using var source = await response.Content.ReadAsStreamAsync(timeout.Token);
         // File.Create truncates an existing file. If the copy fails or times out, a partial file
         // is left at the destination.
-        await using var target = File.Create(destination);
+        using var target = File.Create(destination);
         await source.CopyToAsync(target, timeout.Token);
     }
 
@@ -322,8 +366,8 @@ public sealed class ApiClient(HttpClient http)
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
         await EnsureSuccessAsync(response, timeout.Token);
-        await using var source = await response.Content.ReadAsStreamAsync(timeout.Token);
-        await using var target = File.Create(destination);
+        using var source = await response.Content.ReadAsStreamAsync(timeout.Token);
+        using var target = File.Create(destination);
         await source.CopyToAsync(target, timeout.Token);
     }
 
@@ -374,7 +418,7 @@ public sealed class ApiClient(HttpClient http)
             throw new UnauthorizedAccessException(
                 "La licence de cette organisation a expiré. Contactez le SuperAdmin.");
         }
-        response.EnsureSuccessStatusCode();
+        response.EnsureSuccessStatusCodeWithStatus();
     }
 
     /// <summary>
@@ -388,3 +432,6 @@ public sealed class ApiClient(HttpClient http)
         return timeout;
     }
 }
+
+/// <summary>The raw text of a response, read whatever its status (ApiClient.SendAsync).</summary>
+public sealed record ApiTextResponse(string Text);
