@@ -13,6 +13,7 @@ public sealed class ApiClient(HttpClient http)
     public UserDto? User { get; private set; }
     public Guid? DeviceId { get; private set; }
     public Uri ServiceBaseAddress => http.BaseAddress!;
+    public string BaseUrl => ServiceBaseAddress.ToString();
     public Guid? UserId => User?.Id;
 
     private HttpClient? _bearerHttp;
@@ -119,6 +120,11 @@ public sealed class ApiClient(HttpClient http)
         await EnsureSuccessAsync(response, timeout.Token);
         return await response.Content.ReadFromJsonAsync<T>(timeout.Token);
     }
+
+    public Task<LlmHealthDto?> LlmHealthAsync(CancellationToken ct = default) => GetAsync<LlmHealthDto>("api/llm/health", ct);
+
+    /// <summary>Reloads the signed-in user, so rights changed on the server show without a new sign-in.</summary>
+    public async Task<UserDto?> AccessAsync(CancellationToken ct = default) => User = await GetAsync<UserDto>("api/auth/me", ct) ?? User;
 
     public async Task<ChatResponse?> ChatAsync(ChatRequest chat, CancellationToken ct = default)
     {

@@ -15,9 +15,9 @@ private async Task EditProjectAsync(ProjectDto? existing){
  // to ProjectWorkflowDefaults rather than leaving the stage list empty.
  if(existing==null){statusChoices.Add(ProjectStatus.Draft);status.Items.Add("Brouillon");status.SelectedIndex=0;}
  else{var workflow=await _api.GetAsync<ProjectWorkflowDto>("api/projects/workflow",CancellationToken.None)??ProjectWorkflowDefaults.Create();statusChoices.Add(existing.Status);statusChoices.AddRange(workflow.AllowedTransitions.Where(item=>item.From==existing.Status).Select(item=>item.To));statusChoices=statusChoices.Distinct().ToList();foreach(ProjectStatus option in statusChoices)status.Items.Add(option switch{ProjectStatus.Draft=>"Brouillon",ProjectStatus.InProgress=>"En cours",ProjectStatus.NeedsReview=>"À revoir",ProjectStatus.Approved=>"Approuvé",ProjectStatus.Archived=>"Archivé",_=>"Inconnu"});status.SelectedIndex=statusChoices.IndexOf(existing.Status);}
- // A NumericUpDown throws if Value is set outside 0–100, so an existing progress value must stay
- // in that range.
- NumericUpDown progress=new(){Dock=DockStyle.Left,Width=140,Minimum=0,Maximum=100,Value=existing?.ProgressPercent??0};
+ // A NumericUpDown throws if Value is set outside 0–100, so an existing progress value is clamped
+ // to that range.
+ NumericUpDown progress=new(){Dock=DockStyle.Left,Width=140,Minimum=0,Maximum=100,Value=Math.Clamp(existing?.ProgressPercent??0,0,100)};
  grid.Controls.Add(FieldLabel("Nom du projet"),0,0);grid.Controls.Add(name,0,1);grid.Controls.Add(FieldLabel("Description"),0,2);grid.Controls.Add(description,0,3);grid.Controls.Add(FieldLabel("Étape du workflow"),0,4);grid.Controls.Add(status,0,5);grid.Controls.Add(FieldLabel("Progression métier (%)"),0,6);grid.Controls.Add(progress,0,7);
  FlowLayoutPanel actions=new(){Dock=DockStyle.Bottom,Height=54,FlowDirection=FlowDirection.RightToLeft,Padding=new(0,4,14,4),BackColor=Color.White};
  Button save=MakeActionButton(existing==null?"Créer le projet":"Enregistrer");Button cancel=new(){Text="Annuler",Width=100,Height=40,DialogResult=DialogResult.Cancel};actions.Controls.Add(save);actions.Controls.Add(cancel);dialog.Controls.Add(grid);dialog.Controls.Add(actions);dialog.AcceptButton=save;dialog.CancelButton=cancel;

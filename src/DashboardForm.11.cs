@@ -233,17 +233,17 @@ public sealed partial class DashboardForm : Form
         }
     }
 
-    private void StopDictation(bool discard = false)
+    private void StopDictation(bool clearText = false)
     {
         var engine = _dictationEngine;
         if (engine is null)
         {
             return;
         }
-        // With discard set, the fields are cleared first. The completion callback then fails the
+        // With clearText set, the fields are cleared first. The completion callback then fails the
         // identity check and touches none of the old controls. Disposal is left to
         // RecognizeCompleted unless cancelling throws.
-        if (discard)
+        if (clearText)
         {
             _dictationEngine = null;
             _dictationButton = null;
@@ -430,14 +430,14 @@ public sealed partial class DashboardForm : Form
         if (_api.User is not null)
         {
             var diagnostics = _api.User.WorkingDirectories.Select(item => item.Path).ToArray();
-            var sessionCard = WhiteCard("Votre session", $"Connecté en tant que {_api.User.Username}, rôle {_api.User.Role}. Vérification locale : {(_api.User.LocalAccessVerified ? "validée" : "à confirmer")}. Mot de passe : {(_api.User.MustChangePassword ? "action requise" : "à jour")}. Serveur : {_api.BaseUrl}.", new Dictionary<string, string?>{{"Identifiant", _api.User.Username}, {"Rôle", _api.User.Role}, {"Forfait", _api.User.Plan}, {"Accès local", _api.User.LocalAccessVerified ? "Validé" : "À confirmer"}, {"Sécurité", _api.User.MustChangePassword ? "Changement requis" : "À jour"}, {"Agent LLM", _api.User.LlmAgentEnabled ? "Actif" : "Inactif"}, {"Adresse API", _api.BaseUrl}, {"Serveur", _api.User.Server}, {"Environnement", _api.User.DiagnosticEnvironment}, {"Dossiers de travail", $"{_api.User.WorkingDirectories.Length} disponible(s)"}}, ToggleValue(_api.User.LocalAccessVerified), ToggleValue(!_api.User.MustChangePassword), diagnostics);
+            var sessionCard = WhiteCard("Votre session", $"Connecté en tant que {_api.User.Username}, rôle {_api.User.Role}. Vérification locale : {(_api.User.LocalAccessVerified ? "validée" : "à confirmer")}. Mot de passe : {(_api.User.MustChangePassword ? "action requise" : "à jour")}. Serveur : {_api.BaseUrl}.", new Dictionary<string, string?>{{"Identifiant", _api.User.Username}, {"Rôle", _api.User.Role.ToString()}, {"Forfait", _api.User.Plan}, {"Accès local", _api.User.LocalAccessVerified ? "Validé" : "À confirmer"}, {"Sécurité", _api.User.MustChangePassword ? "Changement requis" : "À jour"}, {"Agent LLM", _api.User.LlmAgentEnabled ? "Actif" : "Inactif"}, {"Adresse API", _api.BaseUrl}, {"Serveur", _api.User.Server}, {"Environnement", _api.User.DiagnosticEnvironment}, {"Dossiers de travail", $"{_api.User.WorkingDirectories.Length} disponible(s)"}}, ToggleValue(_api.User.LocalAccessVerified), ToggleValue(!_api.User.MustChangePassword), diagnostics);
             sessionCard.Margin = new Padding(0, 0, 0, 16);
             content.Controls.Add(sessionCard);
             if (_api.User.MustChangePassword)
             {
                 var warning = WhiteCard("Changement obligatoire détecté", "Le serveur considère ce mot de passe comme temporaire. Ouvrez la page Compte pour le remplacer ; les autres actions sont limitées jusqu’à la validation.");
                 var open = MakeActionButton("Ouvrir la page Compte");
-                open.Click += (_, _) => Navigate("Compte");
+                open.Click += (_, _) => NavigateAsync("Compte");
                 warning.Controls.Add(open);
                 content.Controls.Add(warning);
             }
@@ -465,8 +465,8 @@ public sealed partial class DashboardForm : Form
         var updates = WhiteCard("Mise à jour et support", "Les mises à jour sont téléchargées toutes les six heures seulement quand l’accès minimal du forfait serveur est validé et que l’API Premium logiciel renvoie une offre d’essai ou payante à jour. Réseau depuis Paramètres ; licence et mise à jour depuis Compte et licence. En cas d’incident, prenez une capture du message, du statut affiché et du résultat de vérification ; aucun lien de téléchargement n’est affiché et la disponibilité d’une mise à jour ne constitue pas une promesse de disponibilité du service.");
         var actions = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true, Margin = new Padding(0, 10, 0, 0), BackColor = Color.White };
         actions.Controls.Add(MakeActionButton("Vérifier maintenant", (_, _) => _ = CheckForUpdatesFromServerAsync()));
-        actions.Controls.Add(MakeActionButton("Service", (_, _) => Navigate("Service")));
-        actions.Controls.Add(MakeActionButton("Journaux locaux", (_, _) => Navigate("Journaux")));
+        actions.Controls.Add(MakeActionButton("Service", (_, _) => NavigateAsync("Service")));
+        actions.Controls.Add(MakeActionButton("Journaux locaux", (_, _) => NavigateAsync("Journaux")));
         actions.Controls.Add(MakeActionButton("Déconnexion", Button_Logout));
         updates.Controls.Add(actions);
         content.Controls.Add(updates);
@@ -486,13 +486,14 @@ public sealed partial class DashboardForm : Form
         layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
         layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
-        var title = new Label { Text = _api.User?.MustChangePassword == true ? "Change obligatoire du mot de passe temporaire" : "Changer le mot de passe", Dock = DockStyle.Fill, Font = new Font("Segoe UI", 13, FontStyle.Bold), ForeColor = LightInk, TextAlign = ContentAlignment.MiddleLeft };
+        var title = new Label { Text = _api.User?.MustChangePassword == true ? "Changement obligatoire du mot de passe temporaire" : "Changer le mot de passe", Dock = DockStyle.Fill, Font = new Font("Segoe UI", 13, FontStyle.Bold), ForeColor = LightInk, TextAlign = ContentAlignment.MiddleLeft };
         var current = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true, PlaceholderText = "Mot de passe actuel" };
         var next = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true, PlaceholderText = "12 à 128 caractères" };
         var confirmation = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true, PlaceholderText = "Répéter le nouveau mot de passe" };
-        Label(layout, "Mot de passe actuel", current, 1);
-        Label(layout, "Nouveau mot de passe", next, 3);
-        Label(layout, "Confirmation", confirmation, 5);
+        var fields = new dy { layout = layout };
+        fields.AddField("Mot de passe actuel", current, 1);
+        fields.AddField("Nouveau mot de passe", next, 3);
+        fields.AddField("Confirmation", confirmation, 5);
         var feedback = new Label { Dock = DockStyle.Fill, ForeColor = Color.FromArgb(166, 57, 48), TextAlign = ContentAlignment.MiddleLeft };
         var row = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, BackColor = Color.White };
         var save = MakeActionButton("Enregistrer");
@@ -518,7 +519,7 @@ public sealed partial class DashboardForm : Form
                 save.Enabled = false;
                 cancel.Enabled = false;
                 feedback.Text = "Changement du mot de passe…";
-                await _api.ChangePasswordAsync(current.Text, next.Text, confirmation.Text);
+                await _api.ChangePasswordAsync(new FenveTra.Contracts.ChangePasswordRequest(current.Text, next.Text, confirmation.Text));
                 // Only a successful server call sets OK. Every other way of closing counts as not
                 // changed.
                 dialog.DialogResult = DialogResult.OK;
@@ -535,5 +536,40 @@ public sealed partial class DashboardForm : Form
         // ShowDialog blocks until the dialog closes. The Task is already finished when it is
         // returned.
         return Task.FromResult(dialog.ShowDialog(this) == DialogResult.OK);
+    }
+
+    // Members named only by LoadSettingsAsync, the settings page of another generation.
+    private static Task<T?> LoadAsync<T>(Func<Task<T?>> load) => load();
+
+    private static bool ToggleValue(bool value) => value;
+
+    /// <summary>The page of the section on screen, committed empty for its loader to fill; null for any other section.</summary>
+    private FlowLayoutPanel? GetPage(string key)
+    {
+        if (key != _currentPageKey) return null;
+        var page = CreatePageStack();
+        CommitPage(page);
+        return page.IsDisposed ? null : page;
+    }
+
+    private Control FeatureCard(string title, string text, Color colour, string colourName)
+    {
+        var card = WhiteCard(title, text, colour);
+        card.AccessibleDescription = colourName;
+        return card;
+    }
+
+    private async Task CheckForUpdatesFromServerAsync()
+    {
+        try
+        {
+            var update = await _api.GetAsync<System.Text.Json.JsonElement>("api/desktop/updates");
+            MessageBox.Show(this, ReadProperty(update, "message") ?? "Aucune mise à jour n’est proposée pour ce poste.", "Mise à jour", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+        catch (Exception error)
+        {
+            _logger.Error(error, "Vérification des mises à jour impossible");
+            MessageBox.Show(this, "La vérification des mises à jour a échoué. Réessaie plus tard.", "Mise à jour", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
     }
 }

@@ -315,3 +315,21 @@ public sealed partial class DashboardForm : Form
         return card;
     }
 }
+
+/// <summary>
+/// What the knowledge index accepts from a stored file, judged by its extension: PDF up to 2 Mio
+/// (scans are read by OCR on the server) and UTF-8 text files up to 128 Kio.
+/// </summary>
+internal static class ChatAttachmentLimits
+{
+    private static readonly HashSet<string> TextExtensions = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ".txt", ".md", ".markdown", ".csv", ".tsv", ".json", ".xml", ".yaml", ".yml", ".html", ".htm", ".log"
+    };
+
+    public static bool IsSupported(string storedName) => IsPdf(storedName) || TextExtensions.Contains(Path.GetExtension(storedName));
+
+    public static long MaxBytesFor(string storedName) => IsPdf(storedName) ? 2L * 1024 * 1024 : 128L * 1024;
+
+    private static bool IsPdf(string storedName) => string.Equals(Path.GetExtension(storedName), ".pdf", StringComparison.OrdinalIgnoreCase);
+}

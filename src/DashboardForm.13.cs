@@ -235,7 +235,7 @@ public sealed partial class DashboardForm : Form
                     _selectedChatAttachmentIds.Count > 0 ? [.. _selectedChatAttachmentIds] : null,
                     _useKnowledgeBaseCheck?.Checked == true,
                     chatModelId),
-                (agentId, name, chunk) =>
+                (chunk, agentId, name) =>
                 {
                     // A group prompt may wake several profiles. Their partial
                     // answers must stay beside the matching profile name rather

@@ -371,7 +371,7 @@ public sealed partial class DashboardForm : Form
         return bar;
     }
 
-    private static void PaintLoadingCard(Panel panel, ThemePalette palette) => ApplyCardChrome(panel, palette, true);
+    private static void PaintLoadingCard(Panel panel, ThemePalette palette) => AttachRoundedPanelChrome(panel, palette, true);
 
     private void ResizeLoadingPage()
     {

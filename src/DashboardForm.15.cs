@@ -19,15 +19,15 @@ public sealed partial class DashboardForm : Form
             control.Margin = new Padding(3, 10, 3, 8);
             layout.Controls.Add(control, 1, row);
         }
-        var phone = InputBox();
-        var unlimited = new CheckBox { Text = "Compte illimité", Dock = DockStyle.Fill, ForeColor = Ink, Checked = true };
-        // The limit starts disabled because the unlimited box starts checked; the CheckedChanged
+        var phone = InputBox(); phone.Text = user.PhoneNumber ?? "";
+        var unlimited = new CheckBox { Text = "Compte illimité", Dock = DockStyle.Fill, ForeColor = Ink, Checked = !user.MonthlyTokenLimit.HasValue };
+        // The limit starts disabled when the unlimited box starts checked; the CheckedChanged
         // handler keeps the two in opposite states.
-        var tokenLimit = new NumericUpDown { Dock = DockStyle.Left, Width = 180, Minimum = 1, Maximum = 10_000_000_000, Value = 100_000, Enabled = false };
+        var tokenLimit = new NumericUpDown { Dock = DockStyle.Left, Width = 180, Minimum = 1, Maximum = 10_000_000_000, Value = Math.Clamp(user.MonthlyTokenLimit ?? 100_000, 1, 10_000_000_000), Enabled = !unlimited.Checked };
         unlimited.CheckedChanged += (_, _) => tokenLimit.Enabled = !unlimited.Checked;
-        var cron = new CheckBox { Text = "Session Cron", Dock = DockStyle.Fill, ForeColor = Ink };
-        var mcp = new CheckBox { Text = "MCP", Dock = DockStyle.Fill, ForeColor = Ink };
-        var plugins = new CheckBox { Text = "Plugins", Dock = DockStyle.Fill, ForeColor = Ink };
+        var cron = new CheckBox { Text = "Session Cron", Dock = DockStyle.Fill, ForeColor = Ink, Checked = user.CanManageAutomations };
+        var mcp = new CheckBox { Text = "MCP", Dock = DockStyle.Fill, ForeColor = Ink, Checked = user.CanManageMcp };
+        var plugins = new CheckBox { Text = "Plugins", Dock = DockStyle.Fill, ForeColor = Ink, Checked = user.CanManagePlugins };
         Row("Téléphone", phone, 1); Row("Jetons illimités", unlimited, 2); Row("Limite de jetons", tokenLimit, 3, 56);
         Row("Cron", cron, 4); Row("MCP", mcp, 5); Row("Plugins", plugins, 6);
         var save = new Button { Text = "Enregistrer", Width = 140, Height = 42, BackColor = Ink, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Anchor = AnchorStyles.Right };

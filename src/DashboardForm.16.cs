@@ -30,7 +30,7 @@ public sealed partial class DashboardForm : Form
                 $"api/admin/users/{user.Id:D}/invitation")
                 ?? throw new InvalidOperationException("L’API n’a pas confirmé la mise en file de l’invitation.");
             MessageBox.Show(this, result.Message, "Invitation", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            await LoadAdminUsersAsync();
+            await NavigateAsync("Utilisateurs");
         }
         catch (Exception error)
         {
@@ -52,7 +52,7 @@ public sealed partial class DashboardForm : Form
             await _api.PatchJsonAsync<SetUserSuspensionRequest, UserDto>(
                 $"api/admin/users/{user.Id}/suspension",
                 new SetUserSuspensionRequest(!user.IsSuspended));
-            await LoadAdminUsersAsync();
+            await NavigateAsync("Utilisateurs");
         }
         catch (Exception error)
         {

@@ -196,7 +196,7 @@ public sealed partial class DashboardForm : Form
             // The full task is re-sent with only the status changed, so every other field is
             // written back with the values this client last loaded.
             await _api.PatchJsonAsync<UpdateKanbanTaskRequest, KanbanTaskDto>($"api/kanban/tasks/{Uri.EscapeDataString(task.Id)}",
-                new UpdateKanbanTaskRequest(task.Title, task.Description, value, task.Priority, task.ProjectId, task.AssignedToUserId),
+                new UpdateKanbanTaskRequest(task.Title, task.Description, value, task.Priority, task.ProjectId, task.AssigneeId),
                 CancellationToken.None);
             // On success the combo box stays disabled because navigating rebuilds the Kanban page.
             await NavigateAsync("Kanban");

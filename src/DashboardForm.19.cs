@@ -73,7 +73,7 @@ public sealed partial class DashboardForm : Form
         dialog.Close();
     }
 
-    private void AttachCatalogInstall(Button install, string entryName, IReadOnlyCollection<string>? requiredEnvironment)
+    private void AttachCatalogInstall(Button install, string entryName, IReadOnlyList<HermesCatalogEnvironmentVariable> requiredEnvironment)
     {
         // These two locals are captured by the click handler, so each install button keeps its own
         // tracking state across clicks.
@@ -261,7 +261,7 @@ public sealed partial class DashboardForm : Form
         // the filters and the table.
         tableCard.Width = Math.Max(720, _pageHost.ClientSize.Width - 70);
         UseAdaptiveCard(tableCard, 420);
-        _pageHost.SizeChanged += (_, _) =>
+        _pageHost.SizeChanged += _auditLayoutResizeHandler = (_, _) =>
         {
             int width = Math.Max(720, _pageHost.ClientSize.Width - 70);
             filters.Width = width;

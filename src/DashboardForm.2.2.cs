@@ -18,7 +18,7 @@ public sealed partial class DashboardForm : Form
             // Casting the decimal quotas to int drops any fractional part.
             await _api.PutJsonAsync<UpdateLicenseRequest, LicenseStatusDto>("api/admin/license",
                 new UpdateLicenseRequest(plan.Text.Trim(), (int)maxUsers.Value, (int)maxDevices.Value, new DateTimeOffset(day.AddDays(1), TimeSpan.Zero).AddTicks(-1)));
-            await LoadLicenseSettingsAsync();
+            await NavigateAsync("Licence");
         }
         catch (Exception ex) { _logger.Error(ex, "Mise à jour de la licence impossible"); MessageBox.Show(this, "La licence n’a pas été modifiée. Vérifiez les quotas en cours et la date d’expiration.", "Enregistrement refusé", MessageBoxButtons.OK, MessageBoxIcon.Error); save.Enabled = true; }
     }

@@ -85,8 +85,8 @@ public sealed partial class DashboardForm : Form
         var status = project.Status switch
         {
             ProjectStatus.Draft => "Brouillon",
-            ProjectStatus.Active => "En cours",
-            ProjectStatus.Review => "À vérifier",
+            ProjectStatus.InProgress => "En cours",
+            ProjectStatus.NeedsReview => "À vérifier",
             ProjectStatus.Approved => "Approuvé",
             ProjectStatus.Archived => "Archivé",
             _ => "—"

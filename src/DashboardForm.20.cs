@@ -379,4 +379,43 @@ public sealed partial class DashboardForm : Form
             UpdateSidebarLayout();
         }
     }
+    private sealed partial class dv
+    {
+        public du aok;
+        public DeviceDto device;
+    }
+
+    /// <summary>
+    /// The password change dialog built on dy: true only once the server has accepted the new
+    /// password (the session is then replaced by the one it returns).
+    /// </summary>
+    private bool ShowPasswordChangeDialog()
+    {
+        var form = new dy { owner = this };
+        using var dialog = form.dialog = new Form { Text = "Changer le mot de passe", StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, ClientSize = new Size(470, 370), BackColor = Color.White, Font = new Font("Segoe UI", 9.5f) };
+        form.layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(22), ColumnCount = 1, RowCount = 9, BackColor = Color.White };
+        foreach (var height in new[] { 32f, 24f, 42f, 24f, 42f, 24f, 42f }) form.layout.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
+        form.layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        form.layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 42));
+        form.layout.Controls.Add(new Label { Text = "Changer le mot de passe", Dock = DockStyle.Fill, Font = new Font("Segoe UI", 13, FontStyle.Bold), ForeColor = LightInk, TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
+        form.current = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true, PlaceholderText = "Mot de passe actuel" };
+        form.next = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true, PlaceholderText = "12 à 128 caractères" };
+        form.confirmation = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true, PlaceholderText = "Répéter le nouveau mot de passe" };
+        form.AddField("Mot de passe actuel", form.current, 1);
+        form.AddField("Nouveau mot de passe", form.next, 3);
+        form.AddField("Confirmation", form.confirmation, 5);
+        form.feedback = new Label { Dock = DockStyle.Fill, ForeColor = Color.FromArgb(166, 57, 48), TextAlign = ContentAlignment.MiddleLeft };
+        var row = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, BackColor = Color.White };
+        form.save = MakeActionButton("Enregistrer", form.Save_Clicked);
+        form.save.BackColor = LightGreen;
+        form.cancel = new Button { Text = "Annuler", Width = 100, Height = 40, DialogResult = DialogResult.Cancel };
+        row.Controls.Add(form.save);
+        row.Controls.Add(form.cancel);
+        form.layout.Controls.Add(form.feedback, 0, 7);
+        form.layout.Controls.Add(row, 0, 8);
+        dialog.Controls.Add(form.layout);
+        dialog.AcceptButton = form.save;
+        dialog.CancelButton = form.cancel;
+        return dialog.ShowDialog(this) == DialogResult.OK;
+    }
 }

@@ -206,4 +206,45 @@ public sealed partial class DashboardForm : Form
 
         ApplySupportStateToRegistryViews();
     }
+
+    // State of the registry loaders above (the grids stay null until a view binds them).
+    private readonly List<AgentDto> _agents = [];
+    private readonly List<AgentGroupDto> _agentGroups = [];
+    private readonly List<UploadedFileDto> _uploadedFiles = [];
+    private readonly List<KnowledgeDocumentDto> _knowledgeDocuments = [];
+    private string _agentError = "", _fileError = "", _knowledgeDocumentError = "";
+    private DataGridView? agentsDataGrid, uploadedFilesDataGrid, knowledgeDocumentsDataGrid;
+    private Label? agentsEmptyLabel, uploadedFilesEmptyLabel, knowledgeDocumentsEmptyLabel;
+    private ComboBox? agentBossPicker;
+
+    private sealed record TypedResult<T>(bool Success, T? Data, string Error);
+
+    /// <summary>A GET whose failure is handed back as an error text instead of thrown.</summary>
+    private async Task<TypedResult<T>> TryGetTypedResultAsync<T>(string path)
+    {
+        try { return new TypedResult<T>(true, await _api.GetAsync<T>(path), ""); }
+        catch (Exception exception) { _logger.Error(exception, "Chargement impossible : " + path); return new TypedResult<T>(false, default, PublicErrorMessage(exception, "Chargement impossible.")); }
+    }
+
+    private void BindAgentGrid() { if (agentsDataGrid is not null) agentsDataGrid.DataSource = _agents.ToList(); }
+    private void BindAgentBossOptions() { if (agentBossPicker is not null) { agentBossPicker.DataSource = _agents.ToList(); agentBossPicker.DisplayMember = nameof(AgentDto.Name); } }
+    private void BindUploadedFilesGrid() { if (uploadedFilesDataGrid is not null) uploadedFilesDataGrid.DataSource = _uploadedFiles.ToList(); }
+    private void BindKnowledgeDocumentsGrid() { if (knowledgeDocumentsDataGrid is not null) knowledgeDocumentsDataGrid.DataSource = _knowledgeDocuments.ToList(); }
+
+    private Guid GetSelectedAgentId()
+        => agentsDataGrid?.CurrentRow?.DataBoundItem is AgentDto agent && Guid.TryParse(agent.Id, out var id) ? id : Guid.Empty;
+
+    private void SelectAgentById(Guid agentId)
+    {
+        if (agentsDataGrid is null) return;
+        foreach (DataGridViewRow row in agentsDataGrid.Rows)
+            if (row.DataBoundItem is AgentDto agent && Guid.TryParse(agent.Id, out var id) && id == agentId) { agentsDataGrid!.CurrentCell = row.Cells[0]; return; }
+    }
+
+    /// <summary>A failed catalogue load shows its error text in place of the empty label.</summary>
+    private void ApplySupportStateToRegistryViews()
+    {
+        foreach (var (label, error) in new[] { (uploadedFilesEmptyLabel, _fileError), (knowledgeDocumentsEmptyLabel, _knowledgeDocumentError) })
+            if (label is not null && !string.IsNullOrWhiteSpace(error)) { label.Text = error; label.Visible = true; }
+    }
 }

@@ -24,7 +24,7 @@ public sealed partial class DashboardForm : Form
     /// followed by a check against the load context captured here, so a navigation started
     /// meanwhile wins and this build stops without touching fields or focus.
     /// </summary>
-    private async Task BuildNavigationCoreAsync()
+    private async Task BuildChatPageAsync()
     {
         // Captured before any await; comparing it later with _navigationLoads.IsCurrent tells
         // whether another navigation has replaced this one.
@@ -86,6 +86,8 @@ public sealed partial class DashboardForm : Form
         };
         // Kept in a field, presumably so FitChatPanels can resize the split later.
         _chatSplit = layout;
+        // The handlers of this page live on its closure object, which holds the form and the controls.
+        var chat = new ef { owner = this, layout = layout };
         layout.Panel1.BackColor = ChatSurface;
         layout.Panel1.Padding = new Padding(0, 0, 10, 0);
         layout.Panel2.BackColor = ChatCanvas;
@@ -171,12 +173,11 @@ public sealed partial class DashboardForm : Form
         historyHeader.Controls.Add(_conversationPicker, 1, 0);
         historyHeader.Controls.Add(_newConversationButton, 2, 0);
         // Filled before the handler is attached, so populating the picker does not trigger
-        // SelectHistoryConversation.
+        // a conversation switch.
         RefreshConversationPicker();
-        // SelectedValue is cast with "as", so a non-string value reaches SelectHistoryConversation
-        // as null.
-        _conversationPicker.SelectedValueChanged += (_, _) => SelectHistoryConversation(_conversationPicker.SelectedValue as string);
-        _newConversationButton.Click += (_, _) => StartNewConversationSafely();
+        // A non-string SelectedValue is ignored, like the active conversation.
+        _conversationPicker.SelectedValueChanged += chat.ConversationPicker_SelectionChanged;
+        _newConversationButton.Click += async (_, _) => await StartNewConversationAsync();
 
         TableLayoutPanel conversationSidebar = new()
         {
@@ -226,10 +227,9 @@ public sealed partial class DashboardForm : Form
         conversationSidebar.Controls.Add(_conversationList, 0, 2);
         layout.Panel1.Controls.Add(conversationSidebar);
         _conversationSearch.TextChanged += (_, _) => RefreshConversationList();
-        _conversationList.DrawItem += ConversationList_DrawItem;
-        // Items are read as strings; an item of another type passes null to
-        // SelectHistoryConversation.
-        _conversationList.SelectedIndexChanged += (_, _) => SelectHistoryConversation(_conversationList.SelectedItem as string);
+        _conversationList.DrawItem += chat.ConversationList_DrawItem;
+        // Items are ConversationHistoryEntry objects, read by SwitchToSelectedConversationAsync.
+        _conversationList.SelectedIndexChanged += async (_, _) => await SwitchToSelectedConversationAsync();
 
         // --- Picker d'agent cible ----------------------------------------------------
         var targetChoices = new List<ChatTarget> { new("FENVETRA · Assistant", []) };
@@ -323,8 +323,7 @@ public sealed partial class DashboardForm : Form
         mentionButton.Height = 34;
         mentionButton.Margin = new Padding(0, 1, 0, 5);
         mentionButton.Font = new Font("Segoe UI", 8.5f, FontStyle.Bold);
-        // This menu is filled with agents but never attached to the button here; the click opens
-        // the inline suggestion list instead.
+        // This menu is filled with agents and opens under the button when it is clicked.
         ContextMenuStrip mentionMenu = new ContextMenuStrip();
         ListBox mentionSuggestions = new ListBox
         {
@@ -346,15 +345,14 @@ public sealed partial class DashboardForm : Form
             var item = new ToolStripMenuItem($"{agent.Icon}  {agent.Name}");
             // Each lambda captures its own loop variable, since foreach gives a fresh variable per
             // iteration.
-            item.Click += (_, _) => InsertMention(agent);
+            item.Click += (_, _) => chat.InsertMention(agent);
             mentionMenu.Items.Add(item);
         }
         mentionButton.Click += (_, _) =>
         {
-            // Treats the caret position as the spot where "@" would be typed, so the suggestions
-            // open as if the user had typed it.
+            // Remembers the caret, where the picked mention is inserted, then opens the agent menu.
             _mentionTriggerIndex = _messageInput.SelectionStart;
-            UpdateChatMentionSuggestions();
+            chat.MentionButton_Click(mentionButton, EventArgs.Empty);
         };
         toolbar.Controls.Add(mentionButton);
 
@@ -381,7 +379,7 @@ public sealed partial class DashboardForm : Form
         _chatAttachmentButton.FlatAppearance.BorderColor = ChatBorder;
         _chatAttachmentButton.FlatAppearance.BorderSize = 1;
         _chatAttachmentButton.FlatAppearance.MouseOverBackColor = Color.FromArgb(255, 246, 241);
-        _chatAttachmentButton.Click += (_, _) => AttachChatDocuments();
+        _chatAttachmentButton.Click += (_, _) => ChooseChatAttachments();
         attachmentBar.Controls.Add(_chatAttachmentButton);
         // The label shows the document count, and the box is disabled when the count is zero.
         _useKnowledgeBaseCheck = new CheckBox
@@ -398,10 +396,10 @@ public sealed partial class DashboardForm : Form
         attachmentBar.Controls.Add(_useKnowledgeBaseCheck);
 
         // Bouton Créer agent / Attribuer
-        Button uploadBtn = MakeChatActionButton(_api.User?.Role == UserRole.Admin ? "＋ Créer mon agent" : "＋ Attribuer à un utilisateur");
+        Button uploadBtn = MakeChatActionButton(_api.User?.Role == UserRole.User ? "＋ Créer mon agent" : "＋ Attribuer à un utilisateur");
         uploadBtn.AutoSize = true;
         uploadBtn.Height = 30;
-        uploadBtn.AccessibleDescription = _api.User?.Role == UserRole.Admin
+        uploadBtn.AccessibleDescription = _api.User?.Role == UserRole.User
             ? "Ouvre le formulaire pour enregistrer un profil dans votre compte. Une réponse du chat ne crée pas un agent."
             : "Ouvre la liste des utilisateurs pour choisir le compte auquel attribuer le profil.";
         // A new menu is built on every click, so the import entries reflect the state at that
@@ -423,13 +421,14 @@ public sealed partial class DashboardForm : Form
             PlaceholderText = "Écris ta question… (tu peux mentionner @Nom)",
             ScrollBars = ScrollBars.Vertical
         };
-        mentionSuggestions.DrawItem += ChatMentionSuggestions_DrawItem;
-        mentionSuggestions.MouseUp += ChatMentionSuggestions_MouseUp;
+        chat.mentionSuggestions = mentionSuggestions; chat.mentionMenu = mentionMenu; chat.mentionButton = mentionButton; chat.composer = composer; chat.toolbar = toolbar; chat.attachmentBar = attachmentBar;
+        mentionSuggestions.DrawItem += chat.MentionSuggestions_DrawItem;
+        mentionSuggestions.MouseUp += chat.MentionSuggestions_MouseClick;
         // Attached after _messageInput exists; the mention button handler above also reads it,
         // which works because the click can only happen after this method has finished.
-        _messageInput.TextChanged += MessageInput_TextChanged;
-        _messageInput.MouseUp += (_, _) => UpdateChatMentionSuggestions();
-        _messageInput.KeyDown += MessageInput_KeyDown;
+        _messageInput.TextChanged += chat.MessageInput_Changed;
+        _messageInput.MouseUp += (_, _) => chat.RefreshMentionSuggestions();
+        _messageInput.KeyDown += chat.MessageInput_KeyDown;
 
         // --- Bandeau envoi à droite (comme calqué sur le web) ---
         FlowLayoutPanel sendColumn = new FlowLayoutPanel
@@ -446,7 +445,7 @@ public sealed partial class DashboardForm : Form
         _sendButton.Width = 104;
         // A right-to-left flow places the first control added at the far right, so Send ends up
         // rightmost, then Stop, then Dictate.
-        _sendButton.Click += SendDesktopChatMessageAsync;
+        _sendButton.Click += chat.SendButton_Click;
 
         _dictationButton = MakeChatActionButton("🎙 Dicter");
         _dictationButton.Width = 100;
@@ -454,16 +453,16 @@ public sealed partial class DashboardForm : Form
         _dictationButton.Click += (_, _) =>
         {
             // A null recognizer means dictation is off, so the same button toggles it on and off.
-            if (_speechRecognizer is null) StartSpeechRecognizer();
+            if (_dictationEngine is null) StartSpeechRecognizer();
             else StopSpeechRecognizer();
         };
 
-        // Stop starts disabled and only cancels when a chat cancellation source exists; the ?.
-        // makes a click with no request running do nothing.
+        // Stop starts disabled; a click asks the server to stop the run, then cancels the reply
+        // locally (StopChatAsync).
         _stopButton = MakeChatActionButton("Arrêter", primary: false, subtle: true);
         _stopButton.Width = 78;
         _stopButton.Enabled = false;
-        _stopButton.Click += (_, _) => _chatCancellation?.Cancel();
+        _stopButton.Click += chat.StopButton_Click;
 
         sendColumn.Controls.Add(_sendButton);
         sendColumn.Controls.Add(_stopButton);
@@ -530,8 +529,8 @@ public sealed partial class DashboardForm : Form
 
         // Attached before the first manual call, so later resizes keep the panels fitted and the
         // current size is applied at once.
-        layout.SizeChanged += (_, _) => FitChatPanels();
-        FitChatPanels();
+        layout.SizeChanged += (_, _) => chat.UpdateSidebarLayout();
+        chat.UpdateSidebarLayout();
 
         // Tags the page with the navigation context that built it.
         layout.Tag = _navigationContext.Value;

@@ -85,7 +85,7 @@ public sealed partial class DashboardForm : Form
         dialog.Controls.Add(buttons);
         dialog.AcceptButton = save;
         dialog.CancelButton = cancel;
-        save!.Click += (_, _) =>
+        save!.Click += async (_, _) =>
         {
             string phoneText = phone!.Text.Trim();
             // The trimmed text must be 10 to 15 characters, all digits. An empty value, spaces
@@ -94,10 +94,29 @@ public sealed partial class DashboardForm : Form
             {
                 MessageBox.Show(dialog, "Le numéro de téléphone doit contenir entre 10 et 15 chiffres sans lettres ni espaces.",
                     "Contrôle du formulaire", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            // Sends what the access dialog sends: null as the limit when the ceiling is off, and
+            // the MCP and plugin rights as shown, unchanged when their boxes are read-only. The
+            // button stays disabled while the PUT runs and comes back only on failure.
+            save.Enabled = false;
+            try
+            {
+                await _api.PutJsonAsync<ConfigureUserAccessRequest, UserDto>($"api/admin/users/{user.Id:D}/access",
+                    new ConfigureUserAccessRequest(phoneText, unlimited.Checked ? null : decimal.ToInt64(tokenLimit.Value), cron.Checked, mcp.Checked, plugins.Checked));
+                dialog.DialogResult = DialogResult.OK;
+                dialog.Close();
+            }
+            catch (Exception exception)
+            {
+                _logger.Error(exception, "Configuration des droits utilisateur impossible");
+                MessageBox.Show(dialog, "Les droits n’ont pas été modifiés. Vérifiez votre rôle et les limites saisies.",
+                    "Droits inchangés", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                save.Enabled = true;
             }
         };
         // The user list is reloaded only when the dialog closes with OK, not on Cancel or Escape.
         if (dialog.ShowDialog(this) == DialogResult.OK)
-            await LoadAdminUsersAsync();
+            await NavigateAsync("Utilisateurs");
     }
 }

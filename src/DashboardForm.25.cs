@@ -10,7 +10,7 @@ namespace FenveTra.Desktop;
 
 public sealed partial class DashboardForm : Form
 {
-    private async Task ShowPaymentsAsync()
+    private async Task LoadAdminBillingAsync()
     {
         // Any other role, or no signed-in user, sees only a notice, and no billing endpoint is
         // called.
@@ -36,7 +36,7 @@ public sealed partial class DashboardForm : Form
         page.Controls.Add(WhiteCard("Émetteur et paiement", $"{billingSettings.IssuerName}\r\n{billingSettings.LegalAddress}\r\nIdentifiant fiscal : {billingSettings.TaxNumber}\r\nInstructions de virement : {billingSettings.TransferInstructions}\r\nCes avis/reçus restent non fiscaux sans validation comptable et juridique."));
         var settingsButton = MakeActionButton("Configurer l’émetteur et le virement");
         settingsButton.Width = 290;
-        settingsButton.Click += (_, _) => _ = ShowBillingSettingsAsync(billingSettings);
+        settingsButton.Click += (_, _) => _ = ConfigureBillingSettingsAsync(billingSettings);
         page.Controls.Add(settingsButton);
         page.Controls.Add(WhiteCard("Comptes clients et contrats", "Sélectionnez un compte pour configurer son plan, ses dates et son tarif. L’émission crée un document PDF visible dans Facturation côté utilisateur. Le projet de contrat est consultable ici ; il doit être vérifié et signé séparément."));
         var accountSearch = new TextBox { Dock = DockStyle.Top, Height = 38, PlaceholderText = "Rechercher un client par nom, e-mail, organisation ou téléphone…", Font = new Font("Segoe UI", 9.5f), BackColor = Color.White, ForeColor = Ink, AccessibleName = "Rechercher un compte de facturation" };
@@ -62,14 +62,14 @@ public sealed partial class DashboardForm : Form
             // platform admin may configure any remaining role.
             configure.Enabled = user.Id != _api.User?.Id && user.Role != UserRole.PlatformAdmin && (_api.User?.Role == UserRole.PlatformAdmin || user.Role == UserRole.User);
             configure.AccessibleDescription = !configure.Enabled ? "Ce compte ne peut pas être configuré depuis la session administrateur actuelle." : $"Configurer le plan et émettre un document PDF pour {user.FirstName} {user.LastName}.";
-            configure.Click += (_, _) => ShowAccountBillingDialog(user);
+            configure.Click += (_, _) => _ = ConfigureUserBillingAsync(user, true);
             row.Controls.Add(configure);
             var contract = MakeActionButton("Ouvrir le contrat PDF");
             contract.Width = 190;
             // The contract PDF can only be opened once billing is enabled for the account.
             contract.Enabled = user.BillingEnabled;
             contract.AccessibleDescription = user.BillingEnabled ? "Télécharger le projet de contrat PDF de ce compte." : "Configurez d’abord le plan et les dates de ce compte.";
-            contract.Click += (_, _) => _ = OpenInvoicePdfAsync(user.Id);
+            contract.Click += (_, _) => _ = DownloadContractAsync(user);
             row.Controls.Add(contract);
             page.Controls.Add(row);
         }
@@ -121,13 +121,13 @@ public sealed partial class DashboardForm : Form
             var actions = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true, BackColor = Paper, Margin = new Padding(0, 0, 0, 12) };
             var pdf = MakeActionButton("Ouvrir le PDF");
             pdf.Width = 175;
-            pdf.Click += (_, _) => _ = OpenInvoicePdfAsync(invoice.UserId, invoice.Id);
+            pdf.Click += (_, _) => _ = DownloadInvoiceAsync(invoice);
             actions.Controls.Add(pdf);
             if (invoice.HasPaymentProof)
             {
                 var proof = MakeActionButton("Ouvrir le justificatif");
                 proof.Width = 195;
-                proof.Click += (_, _) => _ = OpenPaymentProofAsync(invoice.UserId, invoice.Id, invoice.ProofFileName);
+                proof.Click += (_, _) => _ = DownloadProofAsync(invoice);
                 actions.Controls.Add(proof);
             }
             // Only invoices waiting on a submitted proof get decision buttons. Every other status
@@ -136,12 +136,10 @@ public sealed partial class DashboardForm : Form
             {
                 var approve = MakeActionButton("Approuver · +1 mois");
                 approve.Width = 185;
-                // Approval passes on whether a proof file exists. Rejection below always passes
-                // true.
-                approve.Click += (_, _) => _ = ReviewInvoiceAsync(invoice.UserId, invoice.Id, true, invoice.HasPaymentProof);
+                approve.Click += (_, _) => _ = ValidatePaymentAsync(invoice, name, approve);
                 var reject = MakeActionButton("Refuser");
                 reject.Width = 125;
-                reject.Click += (_, _) => _ = ReviewInvoiceAsync(invoice.UserId, invoice.Id, false, true);
+                reject.Click += (_, _) => _ = RejectPaymentAsync(invoice, reject);
                 actions.Controls.Add(approve);
                 actions.Controls.Add(reject);
             }

@@ -11,9 +11,9 @@ namespace FenveTra.Desktop;
 
 public sealed partial class DashboardForm : Form
 {
-    private async Task LoadAsync()
+    private async Task LoadAdminUsersAsync()
     {
-        var users = await _api.GetAsync<List<AdminUserStatsDto>>("api/admin/users") ?? [];
+        var users = _adminUsers = await _api.GetAsync<List<AdminUserStatsDto>>("api/admin/users") ?? [];
         var agents = await _api.GetAsync<List<AgentDto>>("api/agents") ?? [];
         var canSendInvitations = false;
         try
@@ -30,7 +30,7 @@ public sealed partial class DashboardForm : Form
         {
             _logger.Error(exception, "État de configuration SMTP indisponible ; invitations désactivées par sécurité");
         }
-        var page = CreatePageStack();
+        var page = _userPage = CreatePageStack();
         // Runs that returned no usage are not counted in any token total, so the sum is a lower
         // bound. When at least one user has such a run in the last 30 days, the tile shows "≥" and
         // the subtitle says it is a known minimum.
@@ -45,7 +45,7 @@ public sealed partial class DashboardForm : Form
         page.Controls.Add(metricRow);
         page.Controls.Add(WhiteCard("Administration des accès", "Création, rôles, suspension et usage par utilisateur. Les tokens sont lus depuis Hermes ; les runs sans usage retourné sont marqués non mesurés.", null));
         page.Controls.Add(WhiteCard("Invitations e-mail", canSendInvitations ? "SMTP est configuré. Les demandes d’invitation sont mises en file ; consultez le journal d’audit pour leur résultat." : "Désactivées : le serveur ne confirme pas une configuration SMTP valide. Configurez le service e-mail côté serveur avant l’envoi.", null));
-        var create = MakeActionButton("＋  Créer un utilisateur"); create.Width = 230; create.Click += async (_, _) => await CreateUserAsync(); page.Controls.Add(create);
+        var create = MakeActionButton("＋  Créer un utilisateur"); create.Width = 230; create.Click += async (_, _) => await AdminCreateUser(); page.Controls.Add(create);
         _userSearch = new TextBox { Dock = DockStyle.Top, Height = 40, PlaceholderText = "Rechercher par nom, e-mail, organisation, téléphone ou rôle…", Font = new Font("Segoe UI", 10F), ForeColor = Ink, BackColor = Color.White, AccessibleName = "Rechercher un utilisateur" };
         _userSearchStatus = new Label { AutoSize = true, Font = new Font("Segoe UI", 8.5F, FontStyle.Bold), ForeColor = Muted, Padding = new Padding(2, 6, 0, 10) };
         page.Controls.Add(_userSearch); page.Controls.Add(_userSearchStatus);
@@ -74,7 +74,7 @@ public sealed partial class DashboardForm : Form
                 ? string.Join("\r\n", item.UsageByModel.Select(usage => $"{usage.ModelId ?? "Modèle non renseigné"} : entrée {(usage.UnmeteredRuns > 0 ? "≥ " : "")}{usage.InputTokens?.ToString("N0") ?? "non mesuré"} / sortie {(usage.UnmeteredRuns > 0 ? "≥ " : "")}{usage.OutputTokens?.ToString("N0") ?? "non mesuré"} / total {(usage.UnmeteredRuns > 0 ? "≥ " : "")}{usage.TotalTokens?.ToString("N0") ?? "non mesuré"} tokens · {usage.MeteredRuns}/{usage.Runs} mesurés · {usage.UnmeteredRuns} sans mesure"))
                 : "Aucune consommation enregistrée par modèle";
             var userAgents = agents
-                .Where(agent => DesktopManagedAgentPolicy.IsManagedByAdministrator(agent, user))
+                .Where(agent => IsUserCustomAgent(user, agent))
                 .OrderBy(agent => agent.Name, StringComparer.OrdinalIgnoreCase)
                 .ToArray();
             var managedAgentsSummary = userAgents.Length == 0
@@ -110,23 +110,23 @@ public sealed partial class DashboardForm : Form
                     createAgent.AccessibleDescription = !user.IsSuspended
                         ? (item.AgentsCreated < user.MaxAgents ? "Crée un profil et l’attribue immédiatement à cet utilisateur." : $"La limite de {user.MaxAgents} profil(s) est atteinte.")
                         : "Réactivez le compte avant de lui créer un profil.";
-                    createAgent.Click += async (_, _) => await CreateManagedAgentForUserAsync(user);
+                    createAgent.Click += async (_, _) => await CreateManagedAgentAsync(user, item.AgentsCreated);
                     AddUserActions(user, createAgent);
                 }
-                var billing = MakeActionButton("Plan & facture"); billing.Width = 160; billing.Click += async (_, _) => await EditBillingAsync(user); AddUserActions(user, billing);
+                var billing = MakeActionButton("Plan & facture"); billing.Width = 160; billing.Click += async (_, _) => await ConfigureUserBillingAsync(user); AddUserActions(user, billing);
                 var limits = MakeActionButton("Droits & limites");
                 limits.Width = 175;
                 limits.AccessibleDescription = $"Configurer le plafond mensuel de tokens et les autorisations Cron, MCP et plugins de {user.FirstName} {user.LastName}.";
-                limits.Click += async (_, _) => await EditUserLimitsAsync(user);
+                limits.Click += async (_, _) => await ShowPermissionsDialogAsync(user);
                 AddUserActions(user, limits);
                 // The models label and description assume a limit of three assignments per user,
                 // the same count shown in the card summary.
                 var models = MakeActionButton($"Modèles IA · {assignments.Count}/3");
                 models.Width = 200;
                 models.AccessibleDescription = $"Configurer jusqu’à {3} modèles Hermes distincts et leur niveau de raisonnement pour {user.FirstName} {user.LastName}.";
-                models.Click += async (_, _) => await EditUserModelAsync(user);
+                models.Click += async (_, _) => await ConfigureUserModelAsync(user);
                 AddUserActions(user, models);
-                var devices = MakeActionButton("Appareils de confiance"); devices.Width = 205; devices.Click += async (_, _) => await ManageTrustedDevicesAsync(user); AddUserActions(user, devices);
+                var devices = MakeActionButton("Appareils de confiance"); devices.Width = 205; devices.Click += async (_, _) => await ShowAdminDevicesDialogAsync(user); AddUserActions(user, devices);
                 var invitation = MakeActionButton("Envoyer invitation e-mail");
                 invitation.Width = 210;
                 // The invitation button needs both an active account and a server that confirmed
@@ -138,15 +138,15 @@ public sealed partial class DashboardForm : Form
                     : canSendInvitations
                         ? "Envoie un lien de changement de mot de passe à usage unique."
                         : "SMTP non configuré ; les invitations sont désactivées.";
-                invitation.Click += async (_, _) => await SendInvitationEmailAsync(user);
+                invitation.Click += async (_, _) => await SendUserInvitationAsync(user, invitation);
                 AddUserActions(user, invitation);
-                var edit = MakeActionButton("Modifier rôle / quota"); edit.Width = 190; edit.Click += async (_, _) => await EditUserAsync(user); AddUserActions(user, edit);
-                var reset = MakeActionButton("Réinitialiser le mot de passe"); reset.Width = 230; reset.Click += async (_, _) => await ResetPasswordAsync(user); AddUserActions(user, reset);
+                var edit = MakeActionButton("Modifier rôle / quota"); edit.Width = 190; edit.Click += async (_, _) => await SaveUserAsync(user); AddUserActions(user, edit);
+                var reset = MakeActionButton("Réinitialiser le mot de passe"); reset.Width = 230; reset.Click += async (_, _) => await ResetManagedUserPasswordAsync(user); AddUserActions(user, reset);
                 var action = MakeActionButton(user.IsSuspended ? "Réactiver l’accès" : "Suspendre l’accès"); action.Width = 190; if (user.IsSuspended) action.BackColor = Color.FromArgb(22, 119, 82);
                 // The target state is read from user.IsSuspended when the button is clicked. The
                 // captured user is the object loaded with this page, so the value only changes if
                 // the called method updates it or the page is rebuilt.
-                action.Click += async (_, _) => await ChangeSuspensionAsync(user, !user.IsSuspended); AddUserActions(user, action);
+                action.Click += async (_, _) => await SetUserSuspensionAsync(user, action); AddUserActions(user, action);
             }
             else AddUserActions(user, WhiteCard("Action réservée", "La modification et la suspension des comptes privilégiés sont réservées au SuperAdmin."));
         }

@@ -11,7 +11,7 @@ public sealed partial class DashboardForm : Form
     /// Builds the license page: status banner, usage metrics, and an editor that saves with PUT and
     /// then reloads.
     /// </summary>
-    private async Task LoadLicenseAsync()
+    private async Task LoadLicenseSettingsAsync()
     {
         // Only SuperAdmin sees this page; other roles get a notice and no request is made.
         if (_api.User?.Role != UserRole.SuperAdmin) { ShowNotReady("La gestion de licence est réservée au SuperAdmin."); return; }
@@ -52,23 +52,7 @@ public sealed partial class DashboardForm : Form
         grid.Controls.Add(FieldLabel("Appareils maximum par compte"), 0, 2); grid.Controls.Add(maxDevices, 1, 2);
         grid.Controls.Add(FieldLabel("Date d’expiration (heure UTC : fin de journée)"), 0, 3); grid.Controls.Add(expiry, 1, 3);
         var save = MakeActionButton("Enregistrer et appliquer"); save.Width = 220;
-        save.Click += async (_, _) =>
-        {
-            try
-            {
-                // The picker holds a date only; the request sends 23:59:59 of that day so the
-                // license stays valid through the whole chosen day, matching the UTC end-of-day
-                // label. The final null is passed as the last request argument unchanged.
-                var updated = await _api.MutateAsync<LicenseStatusDto>(HttpMethod.Put, "api/admin/license", new UpdateLicenseRequest(plan.Text, (int)maxUsers.Value, (int)maxDevices.Value, expiry.Value.Date.AddHours(23).AddMinutes(59).AddSeconds(59), null))
-                    ?? throw new InvalidOperationException("Réponse vide.");
-                MessageBox.Show(this, $"Licence enregistrée : plan {updated.License.Plan}, {updated.UsersInUse}/{updated.License.MaxUsers} comptes et {updated.License.MaxDevices} appareil(s) par compte au maximum.", "Licence", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                // Reloading rebuilds the whole page from the server state rather than patching the
-                // shown values; the task is discarded, so its errors are not caught by this
-                // handler.
-                _ = LoadLicenseAsync();
-            }
-            catch (Exception ex) { ShowError(ex); }
-        };
+        save.Click += async (_, _) => await SaveAsync(plan, expiry, maxUsers, maxDevices, save);
         var actions = new Panel { Dock = DockStyle.Bottom, Height = 48, BackColor = Drawing.Color.White };
         save.Dock = DockStyle.Left; actions.Controls.Add(save);
         // Docked controls are laid out in reverse order of addition: the title and note stack at

@@ -127,7 +127,7 @@ namespace FenveTra.Desktop
                             MessageBox.Show(this, ok ? "Appareil révoqué." : ApiError(result, "Révocation impossible pour le moment."), "Appareil de confiance");
                             // The page is rebuilt after every revoke attempt, failed or not, so
                             // the list shows the server's current state rather than a local guess.
-                            await ShowProfileAsync();
+                            await NavigateAsync("Paramètres");
                         };
                         deviceRow.Controls.Add(revokeDevice);
                     }
@@ -189,7 +189,7 @@ namespace FenveTra.Desktop
                 themeButton.FlatAppearance.BorderColor = themeName == _preferences.Theme ? palette.Accent : palette.Border;
                 // The theme name is captured per iteration. The foreach variable is fresh on each
                 // pass, so each button selects its own theme.
-                themeButton.Click += (_, _) => SelectTheme(themeName);
+                themeButton.Click += (_, _) => SelectTheme(themeName, themeGrid);
                 themeGrid.Controls.Add(themeButton);
             }
             appearance.Controls.Add(themeGrid);
@@ -231,7 +231,7 @@ namespace FenveTra.Desktop
             var ecosystemCard = WhiteCard("Intégrations FenveTra", "Les toolsets, skills, plugins et connecteurs sont regroupés dans Intégrations IA.");
             var ecosystemButton = MakeActionButton("Ouvrir Intégrations IA");
             ecosystemButton.Dock = DockStyle.Top;
-            ecosystemButton.Click += (_, _) => ShowExecutionSettings();
+            ecosystemButton.Click += OnRequestWorkspaceSetup;
             ecosystemCard.Controls.Add(ecosystemButton);
             sections.Controls.Add(ecosystemCard);
 
@@ -239,6 +239,47 @@ namespace FenveTra.Desktop
             // The page is committed only after every card is built, so a partial page is never
             // shown.
             CommitPage(content);
+        }
+
+        /// <summary>
+        /// Opens the password dialog (dy). After a change the page is rebuilt, because the server
+        /// has revoked the sessions of the other devices.
+        /// </summary>
+        async void ChangePassword(object? sender, EventArgs e)
+        {
+            if (ShowPasswordChangeDialog())
+                await NavigateAsync("Paramètres");
+        }
+
+        /// <summary>
+        /// Applies a theme picked on the settings page through the picker's closure (dx): saves
+        /// the preference, repaints the window and moves the accent border to the chosen preview.
+        /// </summary>
+        void SelectTheme(string themeName, FlowLayoutPanel themeGrid) =>
+            new dx { parent = new du { aoe = this, themeGrid = themeGrid }, themeName = themeName }.ThemeButton_Click(null, EventArgs.Empty);
+
+        /// <summary>
+        /// The message of an error body ({"message": …}), or the fallback when the body carries none
+        /// (empty, not JSON, or no message).
+        /// </summary>
+        static string ApiError(ApiTextResponse result, string fallback)
+        {
+            try
+            {
+                var message = JsonSerializer.Deserialize<FenveTra.Contracts.ApiError>(result.Text, new JsonSerializerOptions(JsonSerializerDefaults.Web))?.Message;
+                return string.IsNullOrWhiteSpace(message) ? fallback : message!;
+            }
+            catch (JsonException)
+            {
+                return fallback;
+            }
+        }
+
+        /// <summary>Closure of the settings page's theme picker: the form and the picker grid.</summary>
+        private sealed class du
+        {
+            public DashboardForm aoe;
+            public FlowLayoutPanel themeGrid;
         }
     }
 }

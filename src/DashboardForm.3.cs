@@ -71,9 +71,7 @@ public sealed partial class DashboardForm : Form
             try
             {
                 await _api.PostAsync<BillingInvoiceDto>("api/billing/invoices");
-                // Reload runs inside the same try, so a failure while reloading is reported as a
-                // creation failure even when the invoice was already created on the server.
-                await LoadBillingPageAsync();
+                await NavigateAsync("Facturation");
             }
             catch (Exception exception)
             {
@@ -146,7 +144,7 @@ public sealed partial class DashboardForm : Form
                     try
                     {
                         await _api.UploadBillingProofAsync(invoice.Id, picker.FileName);
-                        await LoadBillingPageAsync();
+                        await NavigateAsync("Facturation");
                     }
                     catch (Exception exception)
                     {

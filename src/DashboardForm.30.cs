@@ -45,7 +45,7 @@ public sealed partial class DashboardForm : Form
         // If the user's current role is not among the offered items, nothing is selected and the
         // save handler rejects the form.
         role.SelectedItem = user.Role;
-        var maxAgents = new NumericUpDown { Minimum = 0, Maximum = 1000, Value = user.MaxAgents };
+        var maxAgents = new NumericUpDown { Minimum = 0, Maximum = 1000, Value = Math.Clamp(user.MaxAgents, 0, 1000) };
         AddEditorField("Rôle (sessions révoquées si modifié)", role, 0);
         AddEditorField("Limite de profils agents", maxAgents, 1);
         var assignedAgents = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true, BorderStyle = BorderStyle.FixedSingle };
@@ -96,7 +96,7 @@ public sealed partial class DashboardForm : Form
             {
                 // The same endpoint both creates and updates; fields not editable here are sent
                 // back unchanged from the loaded user.
-                await _api.PostAsync<UserDto>("api/admin/users", new CreateOrUpdateUserRequest(
+                await _api.PostJsonAsync<CreateOrUpdateUserRequest, UserDto>("api/admin/users", new CreateOrUpdateUserRequest(
                     user.WindowsUsername,
                     user.UserPrincipalName,
                     user.DisplayName,
@@ -113,7 +113,15 @@ public sealed partial class DashboardForm : Form
             }
             catch (Exception exception) { ShowErrorDialog(exception.Message, exception); }
         };
-        if (dialog.ShowDialog(this) == DialogResult.OK) await LoadAdminUsersAsync();
+        if (dialog.ShowDialog(this) == DialogResult.OK) await NavigateAsync("Utilisateurs");
+
+        void AddEditorField(string label, Control control, int row)
+        {
+            fields.RowStyles.Add(new RowStyle(SizeType.Absolute, 44));
+            fields.Controls.Add(new Label { Text = label, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Ink }, 0, row);
+            control.Dock = DockStyle.Fill;
+            fields.Controls.Add(control, 1, row);
+        }
     }
 
     /// <summary>

@@ -102,7 +102,7 @@ public sealed partial class DashboardForm : Form
             // After issuing, the view is refreshed either on the payments page or on the user
             // list, depending on where the dialog was opened from.
             if (returnToBillingPage) await NavigateAsync("Paiements à valider");
-            else await LoadAdminUsersAsync();
+            else await NavigateAsync("Utilisateurs");
             MessageBox.Show(this, $"Facture {invoice.InvoiceNumber} créée pour {user.FirstName} {user.LastName}. Elle est maintenant visible dans sa page Facturation Desktop/web.", "Facture disponible", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
         catch (Exception exception)
@@ -208,7 +208,7 @@ public sealed partial class DashboardForm : Form
                 ?? throw new InvalidOperationException("L’API n’a pas confirmé la création du profil.");
             // The user list is reloaded so the agent count and quota shown reflect the new
             // profile.
-            await LoadAdminUsersAsync();
+            await NavigateAsync("Utilisateurs");
             MessageBox.Show(this, $"Le profil « {created.Name} » a été créé et attribué à {user.FirstName} {user.LastName}.", "Agent créé", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
         catch (Exception exception)

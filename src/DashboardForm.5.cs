@@ -171,7 +171,7 @@ public sealed partial class DashboardForm : Form
                 await _api.PutJsonAsync<ConfigureUserModelsRequest, UserDto>($"api/admin/users/{user.Id:D}/models", new ConfigureUserModelsRequest(normalized));
                 // The user list is reloaded only after a successful PUT. On failure the error is
                 // logged and shown, and nothing is reloaded.
-                await LoadAdminUsersAsync();
+                await NavigateAsync("Utilisateurs");
             }
             catch (Exception exception)
             {
@@ -208,6 +208,13 @@ public sealed partial class DashboardForm : Form
             // closed.
             await LoadManagedDevicesAsync();
             dialog.ShowDialog(this);
+
+            async Task LoadManagedDevicesAsync()
+            {
+                var devices = await _api.GetAsync<List<DeviceDto>>($"api/admin/users/{user.Id:D}/devices") ?? [];
+                foreach (var device in devices)
+                    rows.Controls.Add(new Label { AutoSize = true, ForeColor = Ink, Padding = new Padding(6), Text = $"{device.Name} · {(device.IsActive ? "Actif" : "Révoqué")} · dernière connexion {device.LastLoginAt.ToLocalTime():g}" });
+            }
         }
         finally { dialog.Dispose(); }
     }
@@ -248,7 +255,7 @@ public sealed partial class DashboardForm : Form
                 dialog.FormClosed += (_, _) => passwordBox.Clear();
                 dialog.ShowDialog(this);
                 // The user list reloads only after the admin closes the password dialog.
-                await LoadAdminUsersAsync();
+                await NavigateAsync("Utilisateurs");
             }
         }
         catch (Exception exception)

@@ -223,7 +223,7 @@ public sealed partial class DashboardForm : Form
         var intro = WhiteCard("Kanban de l’organisation", "Tableau partagé et persistant : tâches, statut, priorité, projet et responsable. Le déplacement est journalisé dans l’audit.");
         var create = MakeActionButton("＋  Ajouter une tâche");
         create.Dock = DockStyle.Top;
-        create.Click += async (_, _) => await EditTaskAsync(null, members, projects);
+        create.Click += async (_, _) => await CreateKanbanTaskAsync(members, projects);
         intro.Controls.Add(create);
         stack.Controls.Add(intro);
 
@@ -259,11 +259,11 @@ public sealed partial class DashboardForm : Form
                 state.SelectedIndex = task.Status switch { "in_progress" => 1, "blocked" => 2, "done" => 3, _ => 0 };
                 // The index maps back to a status key, so this array, the combo items and the
                 // switch above must keep the same order.
-                state.SelectedIndexChanged += async (sender, _) => await UpdateTaskStatusAsync(task, new[] { "todo", "in_progress", "blocked", "done" }[((ComboBox)sender!).SelectedIndex], members, projects);
+                state.SelectedIndexChanged += async (sender, _) => await CommitKanbanTaskStateAsync(task, new[] { "todo", "in_progress", "blocked", "done" }[((ComboBox)sender!).SelectedIndex], state);
                 var delete = MakeActionButton("Supprimer");
                 delete.Width = 90;
                 delete.BackColor = Color.FromArgb(160, 56, 56);
-                delete.Click += async (_, _) => await DeleteTaskAsync(task, members, projects);
+                delete.Click += async (_, _) => await DeleteKanbanTaskAsync(task);
                 taskActions.Controls.Add(state);
                 taskActions.Controls.Add(delete);
                 card.Controls.Add(taskActions);

@@ -39,7 +39,7 @@ public sealed partial class DashboardForm : Form
         foreach (var project in projects)
         {
             // Unknown status values fall back to "Inconnu" rather than throwing.
-            var statusText = project.Status switch { ProjectStatus.Draft => "Brouillon", ProjectStatus.Active => "En cours", ProjectStatus.NeedsReview => "À revoir", ProjectStatus.Approved => "Approuvé", ProjectStatus.Archived => "Archivé", _ => "Inconnu" };
+            var statusText = project.Status switch { ProjectStatus.Draft => "Brouillon", ProjectStatus.InProgress => "En cours", ProjectStatus.NeedsReview => "À revoir", ProjectStatus.Approved => "Approuvé", ProjectStatus.Archived => "Archivé", _ => "Inconnu" };
             var scope = project.IsCustom ? "Projet personnalisé" : "Exemple en lecture seule";
             var card = WhiteCard(project.Name, $"{project.Description}\r\n\r\n{statusText} · Progression {project.ProgressPercent}% · {scope} · Mis à jour {project.UpdatedAt.ToLocalTime():d}");
 

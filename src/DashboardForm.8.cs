@@ -168,6 +168,54 @@ public sealed partial class DashboardForm : Form
         AddSearchableIntegrations("Toolsets", toolsetsResult, toolsets);
         AddSearchableIntegrations("Skills", skillsResult, skills);
 
+        // Shows only the listed cards whose text and state match the search box and the state
+        // filter, with the catalogue page's rule (DesktopCatalogFilter).
+        void ApplyIntegrationFilters()
+        {
+            var query = search.Text.Trim();
+            foreach (var (card, text, active) in searchableCards)
+            {
+                // The first newline separates the title part from the description.
+                var newline = text.IndexOf('\n');
+                card.Visible = DesktopCatalogFilter.Matches(
+                    query, stateFilter.SelectedIndex,
+                    newline < 0 ? text : text.Substring(0, newline),
+                    newline < 0 ? "" : text.Substring(newline + 1),
+                    active);
+            }
+        }
+
+        // One heading card per list, then its items as cards in a responsive grid, each entered in
+        // the filterable list with its title, name, description and enabled state.
+        void AddSearchableIntegrations(string title, PageEndpointResult<JsonElement> result, IReadOnlyList<JsonElement> items)
+        {
+            if (!result.Available)
+            {
+                page.Controls.Add(WhiteCard(title, "Ce catalogue est temporairement indisponible. Réessayez dans quelques instants."));
+                return;
+            }
+            page.Controls.Add(WhiteCard(title, items.Count == 0
+                ? "Aucun élément disponible pour le moment."
+                : $"{items.Count} élément(s) disponible(s) dans votre espace."));
+            if (items.Count == 0) return;
+            var rows = new ResponsiveCardGrid(370, 2) { Dock = DockStyle.Top, Margin = new Padding(0, 0, 0, 10) };
+            foreach (var item in items)
+            {
+                var card = JsonItemCard(item);
+                var titleText = HermesCatalogFormatter.GetDisplayTitle(item, "");
+                var name = ReadProperty(item, "name") ?? ReadProperty(item, "id") ?? "";
+                var detail = string.Join(" ", new[] { titleText, name }.Where(value => !string.IsNullOrWhiteSpace(value)).Distinct(StringComparer.OrdinalIgnoreCase));
+                var description = ReadProperty(item, "description") ?? "";
+                var active = item.ValueKind == JsonValueKind.Object && item.TryGetProperty("enabled", out var enabledValue)
+                    && enabledValue.ValueKind is JsonValueKind.True or JsonValueKind.False
+                    ? enabledValue.GetBoolean() : (bool?)null;
+                searchableCards.Add((card, detail + "\n" + description, active));
+                rows.Controls.Add(card);
+            }
+            page.Controls.Add(rows);
+            ApplyIntegrationFilters();
+        }
+
         if (canManagePlugins)
         {
             var plugins = await pluginsTask;
@@ -444,9 +492,8 @@ public sealed partial class DashboardForm : Form
         var mcpForm = WhiteCard("Serveurs MCP Hermes", "Serveurs configurés, tests et catalogue du workspace partagé. Les identifiants de service restent côté API Smart AI.");
         var addButton = MakeActionButton("＋  Ajouter un serveur MCP");
         addButton.Dock = DockStyle.Top;
-        // The add dialog is disposed when the handler returns. The page is refreshed only when the
-        // dialog returns OK, and that refresh is not awaited.
-        addButton.Click += (_, _) => { using var dialog = new McpServerDialog(); if (dialog.ShowDialog(this) == DialogResult.OK) _ = RefreshPageAsync(); };
+        // The add dialog sends the request and reloads the page itself once the server is added.
+        addButton.Click += async (_, _) => await CreateMcpServerAsync();
         mcpForm.Controls.Add(addButton);
         page.Controls.Add(mcpForm);
 
@@ -729,14 +776,14 @@ public sealed partial class DashboardForm : Form
                         IReadOnlyDictionary<string, string>? environmentValues = null;
                         if (requiredEnvironment.Count > 0)
                         {
-                            using var setup = new McpCatalogInstallDialog(entryName, requiredEnvironment);
-                            if (setup.ShowDialog(this) != DialogResult.OK)
+                            var setup = PromptForMcpCatalogEnvironment(entryName, requiredEnvironment);
+                            if (setup is null)
                             {
                                 install.Enabled = true;
                                 Cursor = Cursors.Default;
                                 return;
                             }
-                            environmentValues = setup.EnvironmentValues;
+                            environmentValues = setup;
                         }
                         else if (MessageBox.Show(
                             $"Confirmer l’installation du serveur MCP « {entryName} » dans Hermes ?\n\nCette action modifie le moteur Hermes partagé de FenveTra.",
@@ -780,14 +827,14 @@ public sealed partial class DashboardForm : Form
                                     : "";
                                 if (string.Equals(statusCode, "needs_configuration", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    using var setup = new McpCatalogInstallDialog(entryName, requiredEnvironment);
-                                    if (setup.ShowDialog(this) != DialogResult.OK)
+                                    var setup = PromptForMcpCatalogEnvironment(entryName, requiredEnvironment);
+                                    if (setup is null)
                                     {
                                         install.Enabled = true;
                                         Cursor = Cursors.Default;
                                         return;
                                     }
-                                    environmentValues = setup.EnvironmentValues;
+                                    environmentValues = setup;
                                     var retryResponse = await _api.Http.PostAsJsonAsync(
                                         "api/mcp/catalog/install-request",
                                         new
@@ -833,7 +880,7 @@ public sealed partial class DashboardForm : Form
                             var installResponse = await _api.Http.PostAsJsonAsync(
                                 "api/mcp/catalog/install",
                                 environmentValues is null
-                                    ? new { confirmationToken = confirmationToken }
+                                    ? (object)new { confirmationToken = confirmationToken }
                                     : new
                                     {
                                         name = entryName,

@@ -266,7 +266,7 @@ public sealed partial class DashboardForm : Form
             using var stopTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             try { await _api.StopChatAsync(_conversationId, stopTimeout.Token); }
             catch (Exception exception) { _logger.Error(exception, "Arrêt du chat pendant la déconnexion impossible"); }
-            _chatCancellation.Cancel();
+            try { generation.Cancel(); } catch (ObjectDisposedException) { }
         }
         try
         {
@@ -295,140 +295,6 @@ public sealed partial class DashboardForm : Form
         header.Controls.Add(user);
         header.Controls.Add(titleStack);
         return header;
-    }
-
-    /// <summary>
-    /// Each navigation takes a new generation from the load gate, and loaders receive it. Only the
-    /// load whose generation is still current may replace the page, so a slow earlier load that
-    /// finishes after a quicker click cannot overwrite the newer page.
-    /// </summary>
-    private async Task NavigateAsync(string key)
-    {
-        var generation = _navigationLoads.Begin();
-        // The new token source is created before the previous one is cancelled and disposed, so
-        // the field always holds the source that belongs to the newest navigation.
-        var navigationTokenSource = new CancellationTokenSource();
-        _navigationCancellation?.Cancel();
-        _navigationCancellation?.Dispose();
-        _navigationCancellation = navigationTokenSource;
-        // The ambient navigation context is set to this generation for the duration of the load
-        // and put back in the finally block. Nested or interleaved calls therefore see their own
-        // generation, not the last one written.
-        var callerContext = _navigationContext.Value;
-        _navigationContext.Value = generation;
-        // Navigation is never bounded by the HTTP client timeout: large automation
-        // logs and slow first requests should remain visibly loading until completion.
-        var loadingToken = navigationTokenSource.Token;
-        try
-        {
-            Cursor = Cursors.WaitCursor;
-            _currentPageKey = key;
-            _pageTitle.Text = key;
-            _pageSubtitle.Text = PageDescription(key);
-            // Dictation keeps running only while its own page is shown. Leaving it stops the
-            // engine but keeps the text, unlike closing the form or recovering from an error,
-            // which also clear the text.
-            if (key != "Dictée vocale") StopDictation(clearText: false);
-            HighlightNavigation(key);
-            ShowLoading();
-            switch (key)
-            {
-                case "Tableau de bord":
-                    await ShowDashboardAsync(generation, navigationTokenSource.Token);
-                    break;
-                case "Chat IA":
-                    PrepareChatWorkspace();
-                    await LoadAvailableAgentsAsync(generation);
-                    // The agent list loads asynchronously, so another navigation or the closing of
-                    // the form may happen in between. In that case only this generation's loading
-                    // screen is removed, and the chat page is not built.
-                    if (!_navigationLoads.IsCurrent(generation) || _pageHost.IsDisposed)
-                    {
-                        RemoveLoadingPage(generation);
-                        break;
-                    }
-                    // The pickers and attachment button are created once and reused across visits
-                    // to the chat page, so their selections survive navigation.
-                    _chatTargetPicker ??= new ComboBox { Width = 250, DropDownStyle = ComboBoxStyle.DropDownList };
-                    _chatModelPicker ??= new ComboBox { Width = 190, DropDownStyle = ComboBoxStyle.DropDownList };
-                    _chatAttachmentButton ??= new Button { Text = "＋  Pièces jointes", Width = 160, Height = 36 };
-                    // The handler is detached before it is attached because the button is reused.
-                    // Without this, each visit would add another handler and one click would open
-                    // the attachment dialog several times.
-                    _chatAttachmentButton.Click -= ChooseChatAttachment;
-                    _chatAttachmentButton.Click += ChooseChatAttachment;
-                    var modelPanel = FormField(_chatModelPicker, "Modèle");
-                    modelPanel.Pad(14, 16, 14, 10);
-                    modelPanel.Width = 230;
-                    modelPanel.Dock = DockStyle.Left;
-                    UpdateChatTargetDescription();
-                    await ShowPageAsync(Workspace("Échange avec les agents de l’organisation", "Pose une question. Pour orienter la demande, commence par @ puis choisis l’agent ou le groupe; une liste apparaît pendant la saisie. Aucun AgentKey technique n’est requis; le moteur mémorise les 20 derniers tours et peut chercher dans la base documentaire de ton entreprise.", "Discussions", new Control[] { _conversationPicker!, _newConversationButton!, _chatAttachmentButton! }, Chat(), ChatActions(), modelPanel), generation);
-                    break;
-                case "Organisation":
-                    await ShowOrganizationWorkspaceAsync(generation, loadingToken);
-                    break;
-                case "Utilisateurs":
-                    await ShowUsersAsync(generation, loadingToken);
-                    break;
-                case "Fournisseurs IA":
-                    // The trailing 3 is passed only for providers; what it controls is decided
-                    // inside the generic table loader.
-                    await ShowGenericTableAsync("Fournisseurs de modèles", "/api/v1/ai/providers", new[] { "Nom", "Provider", "Statut", "Modèle", "Clé", "Dernier test", "Confiance", "Code de test" }, new[] { "name", "provider", "status", "defaultModel", "apiKeyMask", "lastTestedAt", "trustLevel", "lastTestCode" }, generation, loadingToken, 3);
-                    break;
-                case "Agents":
-                    await ShowGenericTableAsync("Agents de l’organisation", "/api/v1/agents", new[] { "Nom", "Technique", "Modèle", "Statut", "Créé le", "Likes", "Dislikes" }, new[] { "name", "agentKey", "model", "status", "createdAt", "likeCount", "dislikeCount" }, generation, loadingToken);
-                    break;
-                case "Documents":
-                    await ShowChatDocumentsAsync(generation, loadingToken);
-                    break;
-                case "Automatisations":
-                    await ShowAutomationsAsync(generation, loadingToken);
-                    break;
-                case "Intégrations":
-                    await ShowIntegrationsAsync(generation, loadingToken);
-                    break;
-                case "Paramètres":
-                    await ShowSettingsAsync(generation, loadingToken);
-                    break;
-                case "Dictée vocale":
-                    await ShowDictationAsync(generation, loadingToken);
-                    break;
-                case "Audit":
-                    await ShowAuditAsync(generation, loadingToken);
-                    break;
-                case "Sauvegardes & RGPD":
-                    // This workspace is built synchronously and receives neither a generation nor
-                    // a token.
-                    ShowBackupOperationsWorkspace();
-                    break;
-                case "Qualité IA":
-                    await ShowQualityWorkspaceAsync(generation, loadingToken);
-                    break;
-                case "Conformité & métriques":
-                    await ShowConformanceMetricsWorkspaceAsync(generation, loadingToken);
-                    break;
-            }
-        }
-        catch (Exception error)
-        {
-            // A cancelled load means a newer navigation or the form's closing superseded it, so no
-            // error is shown. Any other failure goes through the current-generation check in
-            // ShowNavigationFailure.
-            if (!loadingToken.IsCancellationRequested) ShowNavigationFailure(generation, key, error.Message, error);
-        }
-        finally
-        {
-            // The field is cleared only if it still points at this navigation's source; a newer
-            // navigation may already have replaced it. The local source is disposed in either
-            // case, since the replacing navigation disposes only what it finds in the field.
-            if (ReferenceEquals(_navigationCancellation, navigationTokenSource))
-            {
-                _navigationCancellation = null;
-            }
-            navigationTokenSource.Dispose();
-            _navigationContext.Value = callerContext;
-            Cursor = Cursors.Default;
-        }
     }
 
     private void ShowNavigationFailure(int generation, string key, string message, Exception? exception)
@@ -464,6 +330,13 @@ public sealed partial class DashboardForm : Form
             // A cancellation not requested by navigation comes from the HTTP client
             // timeout. The page remains on the loading screen so remote latency cannot
             // replace it with an error that masks a later successful response.
+            return PageEndpointResult<T>.TimedOut();
+        }
+        catch (Exception exception) when (exception is HttpRequestException or JsonException)
+        {
+            // A refused or unreadable endpoint hands back "not available" too, so it degrades
+            // only its own card as the pages expect; licence and billing refusals still throw.
+            _logger.Error(exception, "Données indisponibles : " + description);
             return PageEndpointResult<T>.TimedOut();
         }
     }

@@ -7,7 +7,7 @@ public sealed class LoginForm : Form
 {
     private const string DefaultApiUrl = "https://server.example";
     private readonly DesktopLogger _logger;
-    private readonly DesktopPreferences _preferences;
+    private DesktopPreferences _preferences;
     private readonly string _apiUrl;
     private readonly TextBox _email = new() { Dock = DockStyle.Fill, PlaceholderText = "nom@entreprise.com", BorderStyle = BorderStyle.None, Font = new("Segoe UI", 11), Margin = Padding.Empty };
     private readonly TextBox _password = new() { UseSystemPasswordChar = true, Dock = DockStyle.Fill, PlaceholderText = "Votre mot de passe", BorderStyle = BorderStyle.None, Font = new("Segoe UI", 11), Margin = Padding.Empty };
@@ -18,6 +18,8 @@ public sealed class LoginForm : Form
     private readonly Label _connectionStatus = new() { AutoSize = true, Font = new("Segoe UI", 9, FontStyle.Bold), ForeColor = Color.FromArgb(92, 105, 99), Text = "Vérification du serveur…" };
     private readonly Button _loginButton = new();
     private readonly Button _retryButton = new();
+    private bool _serverAvailable;
+    private bool _signingIn;
 
     public LoginForm(DesktopLogger logger)
     {
@@ -409,14 +411,16 @@ public sealed class LoginForm : Form
 
     private async Task LoginAsync(Button button)
     {
-        button.Enabled = false;
+        button.Enabled = false; _signingIn = true;
         _status.ForeColor = Color.FromArgb(92, 105, 99);
         _status.Text = "Connexion en cours…";
 
         try
         {
             // Preferences are saved before the request, so the DeviceId sent with the sign-in is
-            // the one stored on disk even when the sign-in fails.
+            // the one stored on disk even when the sign-in fails. They are read again first, so the
+            // theme and voice the dashboard saved since are not written back with older values.
+            _preferences = DesktopPreferences.Load();
             _preferences.Save();
             // The client is used only for one sign-in call and the dashboard it opens; the
             // infinite timeout means a stalled server keeps the button disabled until the request
@@ -490,8 +494,9 @@ public sealed class LoginForm : Form
         {
             // After a sign-in that ends in Close, the form may already be disposed when this runs,
             // so touching the button then is skipped.
+            _signingIn = false;
             if (!IsDisposed && !Disposing)
-                button.Enabled = true;
+                button.Enabled = _serverAvailable;
         }
     }
 
@@ -520,7 +525,8 @@ public sealed class LoginForm : Form
             var healthy = await new ApiClient(http).CheckHealthAsync(_apiUrl);
             _connectionStatus.ForeColor = healthy ? Color.FromArgb(24, 126, 89) : Color.FromArgb(183, 61, 61);
             _connectionStatus.Text = healthy ? "Serveur disponible" : "Serveur indisponible";
-            _loginButton.Enabled = healthy;
+            _serverAvailable = healthy;
+            _loginButton.Enabled = healthy && !_signingIn;
         }
         catch (Exception ex)
         {
@@ -528,7 +534,7 @@ public sealed class LoginForm : Form
             _connectionStatus.ForeColor = Color.FromArgb(183, 61, 61);
             _connectionStatus.Text = "Serveur indisponible";
             // Any failure of the check also disables sign-in, the same as an unhealthy reply.
-            _loginButton.Enabled = false;
+            _loginButton.Enabled = _serverAvailable = false;
         }
         finally
         {

@@ -34,6 +34,13 @@ public static class NetFrameworkCompat
         }
 
         /// <exception cref="ArgumentException"><paramref name="min"/> is greater than <paramref name="max"/>.</exception>
+        public static long Clamp(long value, long min, long max)
+        {
+            if (min > max) throw MinGreaterThanMax(min, max);
+            return value < min ? min : value > max ? max : value;
+        }
+
+        /// <exception cref="ArgumentException"><paramref name="min"/> is greater than <paramref name="max"/>.</exception>
         public static double Clamp(double value, double min, double max)
         {
             if (min > max) throw MinGreaterThanMax(min, max);
