@@ -71,6 +71,18 @@ public sealed class FormsHarness : IDisposable
         Post(() => button!.PerformClick());
     }
 
+    /// <summary>Opens the dashboard for a signed-in client, as LoginForm does, on its first page.</summary>
+    public DashboardForm OpenDashboard(ApiClient api)
+    {
+        var logger = new DesktopLogger(Path.Combine(Path.GetTempPath(), "fenvetra-tests"));
+        var dashboard = Run(() => { var form = new DashboardForm(api, logger); form.Show(); return form; });
+        FindText<Label>("Approbations en attente");
+        return dashboard;
+    }
+
+    /// <summary>Opens a page from the sidebar, as a user does.</summary>
+    public void Navigate(string label) => Click(Find<NavigationButton>(b => b.Text == label, "sidebar « " + label + " »"));
+
     public IReadOnlyList<T> All<T>() where T : Control => Run(() => OpenForms().SelectMany(Controls).OfType<T>().ToList());
 
     public void Dispose()

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using FenveTra.Contracts;
 
 namespace FenveTra.Desktop.Tests;
 
@@ -36,6 +37,44 @@ public sealed class StandInApiFixture : IDisposable
         var dll = Path.Combine(project, "bin", "Debug", "net10.0", "FenveTra.Api.dll");
         _server = Start(dotnet, $"\"{dll}\" --urls {BaseUrl}", Path.GetDirectoryName(dll)!);
         WaitForHealth(TimeSpan.FromSeconds(60));
+    }
+
+    public const string SuperAdminEmail = "superadmin@fenvetra.test";
+    public const string SuperAdminPassword = "Polaris-Sentinelle-2031";
+
+    public async Task<ApiClient> SignInAsync(string email, string password)
+    {
+        var client = new ApiClient(new HttpClient());
+        Assert.True(await client.LoginAsync(BaseUrl, email, password, Guid.NewGuid()));
+        return client;
+    }
+
+    /// <summary>
+    /// Signs in an account that the seed leaves behind the expired licence and unpaid billing: the
+    /// SuperAdmin renews the licence, the account sends a payment proof for its open notice, and the
+    /// SuperAdmin approves it, as the Licence, Facturation and Paiements à valider pages do.
+    /// </summary>
+    public async Task<ApiClient> SignInPaidAsync(string email, string password)
+    {
+        var admin = await SignInAsync(SuperAdminEmail, SuperAdminPassword);
+        var license = await admin.GetAsync<LicenseStatusDto>("api/admin/license");
+        if (license!.IsExpired)
+            await admin.PutJsonAsync<UpdateLicenseRequest, LicenseStatusDto>("api/admin/license", new UpdateLicenseRequest(
+                license.License.Plan, license.License.MaxUsers, license.License.MaxDevices, DateTimeOffset.UtcNow.AddYears(1)));
+
+        var user = await SignInAsync(email, password);
+        var billing = await user.GetAsync<BillingOverviewDto>("api/billing");
+        if (billing!.Account?.Enabled == true && billing.Account.Status != "active")
+        {
+            var open = billing.Invoices.FirstOrDefault(i => i.Status is "issued" or "rejected")
+                ?? await user.PostAsync<BillingInvoiceDto>("api/billing/invoices");
+            var proof = Path.Combine(Path.GetTempPath(), $"preuve-{Guid.NewGuid():N}.pdf");
+            File.WriteAllText(proof, "%PDF-1.4\n%%EOF\n");
+            await user.UploadBillingProofAsync(open!.Id, proof);
+            await admin.PostJsonAsync<SubmitBillingDecisionRequest, BillingInvoiceDto>(
+                $"api/admin/billing/invoices/{open.Id:D}/decision", new SubmitBillingDecisionRequest(true, null));
+        }
+        return user;
     }
 
     public void Dispose()
