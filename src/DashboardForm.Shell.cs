@@ -204,23 +204,8 @@ public sealed partial class DashboardForm : Form
         return null;
     }
 
-    /// <summary>Same algorithm as RoundedChatBubblePanel's bubble outline; the caller disposes the path.</summary>
-    private static GraphicsPath RoundedRectanglePath(Rectangle bounds, int radius)
-    {
-        var path = new GraphicsPath();
-        var diameter = Math.Min(radius * 2, Math.Min(bounds.Width, bounds.Height));
-        if (diameter < 2) { path.AddRectangle(bounds); return path; }
-        var corner = new Rectangle(bounds.X, bounds.Y, diameter, diameter);
-        path.AddArc(corner, 180, 90);
-        corner.X = bounds.Right - diameter;
-        path.AddArc(corner, 270, 90);
-        corner.Y = bounds.Bottom - diameter;
-        path.AddArc(corner, 0, 90);
-        corner.X = bounds.X;
-        path.AddArc(corner, 90, 90);
-        path.CloseFigure();
-        return path;
-    }
+    /// <summary>The bubble outline of RoundedChatBubblePanel; the caller disposes the path.</summary>
+    private static GraphicsPath RoundedRectanglePath(Rectangle bounds, int radius) => RoundedChatBubblePanel.RoundedPath(bounds, radius);
 
     /// <summary>
     /// A rounded card: bold title, wrapped body text, then whatever the caller adds, stacked top to

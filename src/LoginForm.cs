@@ -296,7 +296,7 @@ public sealed class LoginForm : Form
         _status.Dock = DockStyle.Fill;
         _status.TextAlign = ContentAlignment.MiddleLeft;
         var trustLabel = new Label { Text = "Connexion chiffrée  ·  Accès réservé à votre organisation", Dock = DockStyle.Fill, Font = new("Segoe UI", 8.5f), ForeColor = Color.FromArgb(125, 137, 131), TextAlign = ContentAlignment.BottomLeft };
-        var resetLink = new LinkLabel { Text = "Mot de passe oublié ? Demander un lien de réinitialisation.", Dock = DockStyle.Fill, Font = new("Segoe UI", 8.5f), LinkColor = Color.FromArgb(24, 126, 89), ActiveLinkColor = Color.FromArgb(17, 91, 65), TextAlign = ContentAlignment.BottomLeft };
+        var resetLink = new LinkLabel { Text = "Mot de passe oublié ? Demander un lien de réinitialisation.", Dock = DockStyle.Fill, Font = new("Segoe UI", 8.5f), LinkColor = Color.FromArgb(24, 126, 89), ActiveLinkColor = Color.FromArgb(17, 91, 65), TextAlign = ContentAlignment.TopLeft };
         resetLink.LinkClicked += (_, _) =>
         {
             try

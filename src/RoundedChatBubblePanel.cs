@@ -38,7 +38,7 @@ internal sealed class RoundedChatBubblePanel: Panel
         e.Graphics.DrawPath(border, path);
     }
 
-    private static GraphicsPath RoundedPath(Rectangle bounds, int radius = 12)
+    internal static GraphicsPath RoundedPath(Rectangle bounds, int radius = 12)
     {
         var path = new GraphicsPath();
         // The corner diameter is limited to the smaller side; for a 20-pixel-tall bubble that is

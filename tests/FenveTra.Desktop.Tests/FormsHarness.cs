@@ -6,23 +6,26 @@ namespace FenveTra.Desktop.Tests;
 
 public sealed class FormsHarness : IDisposable
 {
-    private readonly Thread _thread;
-    private Control _marshal = null!;
-
-    public FormsHarness()
+    // One UI thread for the whole test run: Mono's WindowsFormsSynchronizationContext posts to the
+    // first thread that ran a message loop, so a second UI thread would never see its continuations.
+    private static readonly Lazy<Control> UiThread = new(() =>
     {
+        Control? marshal = null;
         using var ready = new ManualResetEventSlim();
-        _thread = new Thread(() =>
+        var thread = new Thread(() =>
         {
-            _marshal = new Control();
-            _ = _marshal.Handle;
+            marshal = new Control();
+            _ = marshal.Handle;
             ready.Set();
             Application.Run();
         }) { IsBackground = true };
-        _thread.SetApartmentState(ApartmentState.STA);
-        _thread.Start();
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
         ready.Wait();
-    }
+        return marshal!;
+    });
+
+    private readonly Control _marshal = UiThread.Value;
 
     public T Run<T>(Func<T> action) => (T)_marshal.Invoke(action);
 
@@ -71,6 +74,19 @@ public sealed class FormsHarness : IDisposable
         Post(() => button!.PerformClick());
     }
 
+    /// <summary>Answers the open or save file dialog (Mono's own form: a name box and Open/Save) with a full path.</summary>
+    public void ChooseFile(string path)
+    {
+        Form? dialog = null;
+        WaitUntil(() => (dialog = OpenForms().FirstOrDefault(f => Controls(f).OfType<ComboBox>().Any()
+            && Controls(f).OfType<Button>().Any(b => b.Text.Replace("&", "") is "Open" or "Save"))) is not null, "file dialog");
+        Post(() =>
+        {
+            Controls(dialog!).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+            Controls(dialog!).OfType<Button>().First(b => b.Text.Replace("&", "") is "Open" or "Save").PerformClick();
+        });
+    }
+
     /// <summary>Opens the dashboard for a signed-in client, as LoginForm does, on its first page.</summary>
     public DashboardForm OpenDashboard(ApiClient api)
     {
@@ -85,19 +101,10 @@ public sealed class FormsHarness : IDisposable
 
     public IReadOnlyList<T> All<T>() where T : Control => Run(() => OpenForms().SelectMany(Controls).OfType<T>().ToList());
 
-    public void Dispose()
+    public void Dispose() => Run(() =>
     {
-        try
-        {
-            Run(() =>
-            {
-                foreach (var form in OpenForms().ToList()) form.Dispose();
-                Application.ExitThread();
-            });
-        }
-        catch (ObjectDisposedException) { }
-        _thread.Join(5000);
-    }
+        foreach (var form in OpenForms().ToList()) form.Dispose();
+    });
 
     private static IEnumerable<Form> OpenForms() => Application.OpenForms.Cast<Form>().ToList();
 

@@ -31,4 +31,34 @@ public sealed class StartTests(StandInApiFixture api)
         ui.FindText<Label>("Déconnexion réussie. La session de ce poste est révoquée côté serveur.");
         Assert.False(ui.Run(() => Application.OpenForms.OfType<DashboardForm>().Any()));
     }
+
+    [Fact]
+    public void Eye_button_shows_and_masks_the_password()
+    {
+        Environment.SetEnvironmentVariable("SMARTAI_API_BASE_URL", api.BaseUrl);
+        using var ui = new FormsHarness();
+        ui.Run(() => new LoginForm(new DesktopLogger(Path.Combine(Path.GetTempPath(), "fenvetra-tests"))).Show());
+        var password = ui.Find<TextBox>(t => t.UseSystemPasswordChar, "password box");
+        var eye = ui.Find<Button>(b => b.AccessibleName == "Afficher le mot de passe", "eye button");
+
+        ui.Click(eye);
+        ui.WaitUntil(() => !password.UseSystemPasswordChar && eye.AccessibleName == "Masquer le mot de passe", "password shown");
+        ui.Click(eye);
+        ui.WaitUntil(() => password.UseSystemPasswordChar, "password masked");
+    }
+
+    [Fact]
+    public void Refresh_with_the_server_down_keeps_sign_in_disabled()
+    {
+        var own = new StandInApiFixture();
+        Environment.SetEnvironmentVariable("SMARTAI_API_BASE_URL", own.BaseUrl);
+        using var ui = new FormsHarness();
+        ui.Run(() => new LoginForm(new DesktopLogger(Path.Combine(Path.GetTempPath(), "fenvetra-tests"))).Show());
+        ui.FindText<Label>("Serveur disponible");
+        own.Dispose();
+
+        ui.Click(ui.FindText<Button>("Actualiser"));
+        ui.FindText<Label>("Serveur indisponible");
+        Assert.False(ui.Run(() => ui.All<Button>().First(b => b.Text.Contains("SE CONNECTER")).Enabled));
+    }
 }
