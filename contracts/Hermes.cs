@@ -1,7 +1,7 @@
 namespace FenveTra.Contracts;
 
 /// <summary>A variable that a catalogue MCP connector needs before it is installed.</summary>
-public record HermesCatalogEnvironmentVariable(string Name, string Prompt, bool Required, bool Secret);
+public sealed record HermesCatalogEnvironmentVariable(string Name, string Prompt, bool Required, bool Secret);
 
 /// <summary><paramref name="Env"/> and <paramref name="Args"/> apply to a stdio server, <paramref name="Url"/> to an HTTP one.</summary>
 public sealed record McpServerCreateRequest(

@@ -247,9 +247,8 @@ public sealed partial class DashboardForm : Form
                         StyleSpeechToolbar(streamed.Card);
                         streamedBubbles[streamKey] = streamed;
                     }
-                    // Once any chunk arrives, the placeholder text is blanked. The pending card
-                    // stays in the panel until the final response decides what to do with it.
-                    if (pendingBubble is not null) SetSpeechBubbleText(pendingBubble, pendingBubble.Controls.OfType<Label>().FirstOrDefault(), string.Empty);
+                    // Once any chunk arrives, the placeholder is removed: the streamed cards replace it.
+                    if (!pendingBubble.IsDisposed) { _messages!.Controls.Remove(pendingBubble); pendingBubble.Dispose(); }
                     streamed.Content.Append(chunk);
                     SetSpeechBubbleText(streamed.Card, streamed.BodyLabel, name, streamed.Content.ToString());
                     _messages!.ScrollControlIntoView(_messages.Controls[^1]);

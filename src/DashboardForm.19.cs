@@ -169,7 +169,7 @@ public sealed partial class DashboardForm : Form
         TextBox search = Input();
         search.Width = 360; search.PlaceholderText = "ID corrélation, action, catégorie, détail";
         ComboBox actorFilter = Combo(["Tous les auteurs"]);
-        actorFilter.Items.Add(new AuditActorOption(Guid.Empty, "Tous les auteurs"));
+        foreach (var employee in Employees) actorFilter.Items.Add(new AuditActorOption(employee.Id, employee.DisplayName));
         actorFilter.SelectedIndex = 0;
         actorFilter.Width = 240;
         Button apply = Primary("Appliquer", this);
@@ -267,6 +267,7 @@ public sealed partial class DashboardForm : Form
             filters.Width = width;
             tableCard.Width = width;
         };
+        _ = load();
 
         return Column(Page("Journal d'audit", "Recherchez les événements par période et utilisateur, puis exportez les résultats CSV filtrés."),
             Row(card.Card, Grow(tableCard)));

@@ -76,8 +76,8 @@ public sealed partial class DashboardForm : Form
         layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 12));
         layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 22));
-        var name = new Label { Text = project.Name, Dock = DockStyle.Fill, Font = new Font("Segoe UI", 10, FontStyle.Bold), ForeColor = Ink, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft };
-        var description = new Label { Text = string.IsNullOrWhiteSpace(project.Description) ? "Aucune description" : project.Description!, Dock = DockStyle.Fill, Font = new Font("Segoe UI", 8.5f), ForeColor = Muted, AutoEllipsis = true, TextAlign = ContentAlignment.TopLeft };
+        var name = new Label { Text = project.Name, Dock = DockStyle.Fill, Font = new Font("Segoe UI", 10, FontStyle.Bold), ForeColor = Ink, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, UseMnemonic = false };
+        var description = new Label { Text = string.IsNullOrWhiteSpace(project.Description) ? "Aucune description" : project.Description!, Dock = DockStyle.Fill, Font = new Font("Segoe UI", 8.5f), ForeColor = Muted, AutoEllipsis = true, TextAlign = ContentAlignment.TopLeft, UseMnemonic = false };
         // ProgressBar throws ArgumentOutOfRangeException for a Value outside Minimum..Maximum, so
         // the reported percentage is clamped to 0..100 before assignment.
         var bar = new ProgressBar { Dock = DockStyle.Fill, Minimum = 0, Maximum = 100, Value = Math.Clamp(project.ProgressPercent, 0, 100), Style = ProgressBarStyle.Continuous };

@@ -96,9 +96,9 @@ public sealed partial class DashboardForm : Form
                     $"{item.User.FirstName} {item.User.LastName} {item.User.Email} {item.User.OrganizationName} {item.User.PhoneNumber}".Contains(keyword, StringComparison.CurrentCultureIgnoreCase)));
                 card.Visible = match;
                 // FlowLayoutPanel derives from Panel, so the button row also passes the check
-                // above. Rows are excluded here so each account counts once: two matching accounts
-                // give 2, not 4.
-                if (card is not FlowLayoutPanel) visible += match ? 1 : 0;
+                // above. Only the account cards are counted, so each account counts once: two
+                // matching accounts give 2, not 4.
+                if (card is CardPanel) visible += match ? 1 : 0;
             }
             accountSearchStatus.Text = keywords.Length == 0 ? "Saisissez un nom, une entreprise, un e-mail ou un téléphone pour afficher les comptes correspondants." : (visible == 0 ? "Aucun client ne correspond à cette recherche." : $"{visible} client(s) correspondant(s).");
         }

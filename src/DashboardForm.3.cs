@@ -176,7 +176,7 @@ public sealed partial class DashboardForm : Form
             await _api.DownloadProtectedFileAsync(route, dialog.FileName);
             // UseShellExecute is required so Windows opens the file with its associated viewer.
             // With it false, Process.Start would try to run the document as an executable.
-            Process.Start(new ProcessStartInfo(dialog.FileName) { UseShellExecute = true });
+            DesktopShell.Open(dialog.FileName);
         }
         catch (Exception exception)
         {

@@ -34,7 +34,7 @@ public sealed partial class DashboardForm : Form
         planBox.Items.AddRange(new object[] { "Standard", "Business", "Professional" });
         // A plan name not in the list, or null, falls back to "Standard" so the drop-down list
         // always has a selection.
-        planBox.SelectedItem = planBox.Items.Contains(user.BillingPlan) ? user.BillingPlan : "Standard";
+        planBox.SelectedItem = planBox.Items.Contains(user.BillingPlan ?? "") ? user.BillingPlan : "Standard";
         // The stored amount is clamped before assignment, because a Value outside Minimum..Maximum
         // makes NumericUpDown throw.
         var amount = new NumericUpDown { Minimum = 0m, Maximum = 1_000_000m, DecimalPlaces = 2, Increment = 1m, Value = Math.Clamp(user.MonthlyAmount, 0m, 1_000_000m), Dock = DockStyle.Fill };
@@ -128,11 +128,11 @@ public sealed partial class DashboardForm : Form
             new DateTimeOffset(DateTime.SpecifyKind(value.Date, DateTimeKind.Utc)).AddDays(1).AddTicks(-1);
     }
 
-    private async Task CreateManagedAgentAsync(UserDto user, int agentsCreated)
+    private async Task CreateManagedAgentAsync(UserDto user, int agentsCreated, bool own = false)
     {
         // The quota and role are checked before the dialog opens, using the count passed in by the
         // caller.
-        if (!DesktopManagedAgentPolicy.CanCreateAgentFor(_api.User, user, agentsCreated))
+        if (own ? user.IsSuspended || agentsCreated >= user.MaxAgents : !DesktopManagedAgentPolicy.CanCreateAgentFor(_api.User, user, agentsCreated))
         {
             MessageBox.Show(this, "Ce compte est suspendu, son quota est atteint ou votre rôle ne permet pas cette action.", "Création de profil refusée", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
@@ -140,7 +140,7 @@ public sealed partial class DashboardForm : Form
 
         using var dialog = new Form
         {
-            Text = "Créer un agent · " + user.FirstName + " " + user.LastName,
+            Text = own ? "Créer mon agent" : "Créer un agent · " + user.FirstName + " " + user.LastName,
             StartPosition = FormStartPosition.CenterParent,
             FormBorderStyle = FormBorderStyle.FixedDialog,
             ClientSize = new Size(620, 640),
@@ -172,9 +172,9 @@ public sealed partial class DashboardForm : Form
         layout.Controls.Add(FieldLabel("Icône (emoji)"), 0, 7);
         var icon = new TextBox { Dock = DockStyle.Fill, Text = "🤖", MaxLength = 8 };
         layout.Controls.Add(icon, 0, 8);
-        layout.Controls.Add(new Label { Text = "Le profil sera créé et attribué à cet utilisateur. N’inclus aucun mot de passe, clé ou secret dans ses instructions.", Dock = DockStyle.Fill, ForeColor = Muted, Font = new Font("Segoe UI", 8.5F), TextAlign = ContentAlignment.MiddleLeft }, 0, 9);
+        layout.Controls.Add(new Label { Text = (own ? "Le profil sera enregistré dans ton compte." : "Le profil sera créé et attribué à cet utilisateur.") + " N’inclus aucun mot de passe, clé ou secret dans ses instructions.", Dock = DockStyle.Fill, ForeColor = Muted, Font = new Font("Segoe UI", 8.5F), TextAlign = ContentAlignment.MiddleLeft }, 0, 9);
         var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, BackColor = Color.White };
-        var save = MakeActionButton("Créer et attribuer");
+        var save = MakeActionButton(own ? "Créer mon agent" : "Créer et attribuer");
         save.Width = 180;
         var cancel = new Button { Text = "Annuler", Width = 100, Height = 42, DialogResult = DialogResult.Cancel };
         // The save button has no DialogResult of its own, so an incomplete form keeps the dialog
@@ -203,13 +203,14 @@ public sealed partial class DashboardForm : Form
         try
         {
             var created = await _api.PostJsonAsync<CreateAgentRequest, AgentDto>(
-                    $"api/admin/users/{user.Id:D}/agents",
+                    own ? "api/agents" : $"api/admin/users/{user.Id:D}/agents",
                     new CreateAgentRequest(name.Text.Trim(), description.Text.Trim(), instructions.Text.Trim(), icon.Text.Trim()))
                 ?? throw new InvalidOperationException("L’API n’a pas confirmé la création du profil.");
             // The user list is reloaded so the agent count and quota shown reflect the new
             // profile.
-            await NavigateAsync("Utilisateurs");
-            MessageBox.Show(this, $"Le profil « {created.Name} » a été créé et attribué à {user.FirstName} {user.LastName}.", "Agent créé", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            // One's own profile reloads the page on screen (Mes Agents or Chat IA) instead.
+            await (own ? RefreshPageAsync() : NavigateAsync("Utilisateurs"));
+            MessageBox.Show(this, own ? $"Le profil « {created.Name} » a été créé dans ton compte." : $"Le profil « {created.Name} » a été créé et attribué à {user.FirstName} {user.LastName}.", "Agent créé", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
         catch (Exception exception)
         {

@@ -259,7 +259,7 @@ public sealed partial class DashboardForm : Form
                 state.SelectedIndex = task.Status switch { "in_progress" => 1, "blocked" => 2, "done" => 3, _ => 0 };
                 // The index maps back to a status key, so this array, the combo items and the
                 // switch above must keep the same order.
-                state.SelectedIndexChanged += async (sender, _) => await CommitKanbanTaskStateAsync(task, new[] { "todo", "in_progress", "blocked", "done" }[((ComboBox)sender!).SelectedIndex], state);
+                state.SelectedIndexChanged += async (sender, _) => { state.Enabled = false; await CommitKanbanTaskStateAsync(task, new[] { "todo", "in_progress", "blocked", "done" }[((ComboBox)sender!).SelectedIndex], state); };
                 var delete = MakeActionButton("Supprimer");
                 delete.Width = 90;
                 delete.BackColor = Color.FromArgb(160, 56, 56);

@@ -584,8 +584,7 @@ public sealed partial class DashboardForm : Form
                                 // UseShellExecute = true is required on .NET 8 so that a URL opens
                                 // in the default browser instead of being treated as an executable
                                 // path.
-                                Process.Start(new ProcessStartInfo(authorizationUrl.AbsoluteUri)
-                                { UseShellExecute = true });
+                                DesktopShell.Open(authorizationUrl.AbsoluteUri);
                                 ShowToast(
                                     "Connexion MCP",
                                     "Le navigateur s’ouvre pour l’autorisation du connecteur.");
@@ -916,6 +915,7 @@ public sealed partial class DashboardForm : Form
                             // After an unknown outcome the button stays disabled. The finally
                             // block sets its final state from install.Tag.
                             install.Enabled = !postRequestOutcomeUnknown;
+                            if (postRequestOutcomeUnknown) install.Tag = pendingInstallationBeforeRequest;
                             ShowToast(
                                 "Installation MCP",
                                 postRequestOutcomeUnknown
@@ -931,7 +931,7 @@ public sealed partial class DashboardForm : Form
                         Cursor = Cursors.Default;
                         // This runs on every path, including an early return after a cancelled
                         // dialog. The button is enabled again unless its Tag holds a pending
-                        // installation. The Tag is not set anywhere in this method.
+                        // installation, which the catch sets after an unknown outcome.
                         install.Enabled = !(install.Tag is PendingMcpInstallation);
                     }
                 };

@@ -354,8 +354,8 @@ public sealed partial class DashboardForm
         details.Margin = new Padding(0, 4, 6, 0);
         actions.Controls.Add(chat);
         actions.Controls.Add(details);
-        // Only profiles created in an account can be deleted; the shared catalogue stays.
-        if (agent.IsCustom)
+        // A user deletes only the profiles created in an account; an administrator any profile.
+        if (agent.IsCustom || _api.User?.Role is UserRole.Admin or UserRole.SuperAdmin)
         {
             var delete = MakeActionButton("Supprimer", async (_, _) => await DeleteAgentAsync(agent));
             delete.Width = 96;
@@ -373,91 +373,13 @@ public sealed partial class DashboardForm
     }
 
     /// <summary>
-    /// The dialog of CreateManagedAgentAsync for one's own profile: the quota is checked first,
-    /// the four fields are required, then POST api/agents and the page on screen is reloaded.
+    /// The dialog of CreateManagedAgentAsync for one's own profile, counted among the profiles the
+    /// account created: POST api/agents, then the page on screen is reloaded.
     /// </summary>
     private async Task CreateAgentAsync()
     {
-        var me = _api.User;
-        var mine = _knownAgents.Count(agent => agent.IsCustom && agent.CreatedByUserId == me?.Id);
-        if (me is null || me.IsSuspended || mine >= me.MaxAgents)
-        {
-            MessageBox.Show(this, "Ton compte est suspendu ou ton quota de profils est atteint. Demande à ton administrateur d’augmenter la limite.", "Création de profil refusée", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            return;
-        }
-
-        using var dialog = new Form
-        {
-            Text = "Créer mon agent",
-            StartPosition = FormStartPosition.CenterParent,
-            FormBorderStyle = FormBorderStyle.FixedDialog,
-            ClientSize = new Size(620, 640),
-            MaximizeBox = false,
-            MinimizeBox = false,
-            ShowInTaskbar = false,
-            BackColor = Color.White
-        };
-        var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(20), ColumnCount = 1, RowCount = 11, BackColor = Color.White };
-        foreach (var height in new[] { 56, 24, 38, 24, 60, 24, 180, 24, 38, 48, 50 }) layout.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
-        layout.Controls.Add(new Label
-        {
-            Text = $"{me.FirstName} {me.LastName} · {me.Email}\r\nProfil privé · {mine}/{me.MaxAgents} agent(s) utilisé(s)",
-            Dock = DockStyle.Fill,
-            Font = new Font("Segoe UI", 10F, FontStyle.Bold),
-            ForeColor = LightInk,
-            TextAlign = ContentAlignment.MiddleLeft
-        }, 0, 0);
-        layout.Controls.Add(FieldLabel("Nom du profil"), 0, 1);
-        var name = new TextBox { Dock = DockStyle.Fill, MaxLength = 60, PlaceholderText = "Ex. Agent tarification" };
-        layout.Controls.Add(name, 0, 2);
-        layout.Controls.Add(FieldLabel("Description"), 0, 3);
-        var description = new TextBox { Dock = DockStyle.Fill, Multiline = true, MaxLength = 500, PlaceholderText = "Mission et domaine de compétence" };
-        layout.Controls.Add(description, 0, 4);
-        layout.Controls.Add(FieldLabel("Instructions du rôle"), 0, 5);
-        var instructions = new TextBox { Dock = DockStyle.Fill, Multiline = true, MaxLength = 6000, ScrollBars = ScrollBars.Vertical, PlaceholderText = "Rôle, objectifs, contraintes et format de réponse" };
-        layout.Controls.Add(instructions, 0, 6);
-        layout.Controls.Add(FieldLabel("Icône (emoji)"), 0, 7);
-        var icon = new TextBox { Dock = DockStyle.Fill, Text = "🤖", MaxLength = 8 };
-        layout.Controls.Add(icon, 0, 8);
-        layout.Controls.Add(new Label { Text = "Le profil sera enregistré dans ton compte. N’inclus aucun mot de passe, clé ou secret dans ses instructions.", Dock = DockStyle.Fill, ForeColor = LightMuted, Font = new Font("Segoe UI", 8.5F), TextAlign = ContentAlignment.MiddleLeft }, 0, 9);
-        var actions = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, BackColor = Color.White };
-        var save = MakeActionButton("Créer mon agent");
-        save.Width = 180;
-        var cancel = new Button { Text = "Annuler", Width = 100, Height = 42, DialogResult = DialogResult.Cancel };
-        // Only this handler closes with OK, once the four fields are filled.
-        save.Click += (_, _) =>
-        {
-            if (string.IsNullOrWhiteSpace(name.Text) || string.IsNullOrWhiteSpace(description.Text) || string.IsNullOrWhiteSpace(instructions.Text) || string.IsNullOrWhiteSpace(icon.Text))
-            {
-                MessageBox.Show(dialog, "Renseigne le nom, la description, les instructions et une icône.", "Informations requises", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return;
-            }
-            dialog.DialogResult = DialogResult.OK;
-            dialog.Close();
-        };
-        actions.Controls.Add(save);
-        actions.Controls.Add(cancel);
-        layout.Controls.Add(actions, 0, 10);
-        dialog.Controls.Add(layout);
-        dialog.AcceptButton = save;
-        dialog.CancelButton = cancel;
-        if (dialog.ShowDialog(this) != DialogResult.OK) return;
-
-        try
-        {
-            var created = await _api.PostJsonAsync<CreateAgentRequest, AgentDto>(
-                    "api/agents",
-                    new CreateAgentRequest(name.Text.Trim(), description.Text.Trim(), instructions.Text.Trim(), icon.Text.Trim()))
-                ?? throw new InvalidOperationException("L’API n’a pas confirmé la création du profil.");
-            // The page on screen (Mes Agents or Chat IA) is reloaded so its lists show the profile.
-            await RefreshPageAsync();
-            MessageBox.Show(this, $"Le profil « {created.Name} » a été créé dans ton compte.", "Agent créé", MessageBoxButtons.OK, MessageBoxIcon.Information);
-        }
-        catch (Exception exception)
-        {
-            _logger.Error(exception, "Création de son propre profil impossible");
-            MessageBox.Show(this, PublicErrorMessage(exception, "Le profil n’a pas pu être créé. Vérifie ton quota et réessaie."), "Création de l’agent impossible", MessageBoxButtons.OK, MessageBoxIcon.Error);
-        }
+        if (_api.User is not { } me) return;
+        await CreateManagedAgentAsync(me, _knownAgents.Count(agent => agent.IsCustom && agent.CreatedByUserId == me.Id), own: true);
     }
 
     // --- Équipes d’agents ---------------------------------------------------------------------

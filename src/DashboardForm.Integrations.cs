@@ -177,7 +177,7 @@ internal static class HermesCatalogFormatter
         add("Source : ", "source");
         if (server.ValueKind == JsonValueKind.Object && server.TryGetProperty("tools", out var tools) && tools.ValueKind == JsonValueKind.Array)
             parts.Add($"{tools.GetArrayLength()} outil(s)");
-        else if (server.ValueKind == JsonValueKind.Object && server.TryGetProperty("toolCount", out var count) && count.TryGetInt32(out var toolCount) && toolCount is >= 0 and <= MaximumToolCount)
+        else if (server.ValueKind == JsonValueKind.Object && server.TryGetProperty("toolCount", out var count) && count.ValueKind == JsonValueKind.Number && count.TryGetInt32(out var toolCount) && toolCount is >= 0 and <= MaximumToolCount)
             parts.Add($"{toolCount} outil(s)");
         add("Dernière erreur : ", "error");
         return string.Join(" · ", parts);

@@ -36,19 +36,7 @@ public static class DesktopUserSearch
     {
         var words = (query ?? "").Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return true;
-        var text = string.Join(" ", user.FirstName, user.LastName, user.DisplayName, user.Email, user.OrganizationName, user.PhoneNumber, RoleName(user.Role));
+        var text = string.Join(" ", user.FirstName, user.LastName, user.DisplayName, user.Email, user.OrganizationName, user.PhoneNumber, user.Role.ToString());
         return words.All(word => text.IndexOf(word, StringComparison.CurrentCultureIgnoreCase) >= 0);
     }
-
-    // The role's main name: the enum gives several names to one value, and ToString may print
-    // any of them.
-    private static string RoleName(UserRole role) => role switch
-    {
-        UserRole.User => "User",
-        UserRole.Collaborator => "Collaborator",
-        UserRole.GroupAdmin => "GroupAdmin",
-        UserRole.Admin => "Admin",
-        UserRole.SuperAdmin => "SuperAdmin",
-        _ => ""
-    };
 }

@@ -21,7 +21,7 @@ public sealed partial class DashboardForm : Form
     private Label? _dictationStatus;
 
     private readonly Panel _pageHost = new() { Dock = DockStyle.Fill, Padding = new Padding(32, 18, 32, 28), BackColor = Paper, AutoScroll = true };
-    private readonly Label _pageTitle = new() { AutoSize = true, Font = new Font("Segoe UI", 21F, FontStyle.Bold), ForeColor = Ink };
+    private readonly Label _pageTitle = new() { AutoSize = true, Font = new Font("Segoe UI", 21F, FontStyle.Bold), ForeColor = Ink, UseMnemonic = false };
     private readonly Label _pageSubtitle = new() { AutoSize = true, Font = new Font("Segoe UI", 9.5F), ForeColor = Muted };
     private readonly List<Button> _navigation = [];
     private readonly DesktopNavigationLoadGate _navigationLoads = new();

@@ -304,7 +304,7 @@ public sealed class LoginForm : Form
                 var url = new Uri(new Uri(_apiUrl.TrimEnd('/') + "/"), "password-reset.html");
                 // UseShellExecute must be true in .NET for a URL to open in the default browser;
                 // without it Process.Start treats the URL as an executable and throws.
-                Process.Start(new ProcessStartInfo(url.AbsoluteUri) { UseShellExecute = true });
+                DesktopShell.Open(url.AbsoluteUri);
             }
             catch (Exception ex)
             {

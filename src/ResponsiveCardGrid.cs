@@ -23,6 +23,23 @@ internal sealed class ResponsiveCardGrid: FlowLayoutPanel
         ResizeRedraw = true;
     }
 
+    /// <summary>
+    /// Mono measures a wrapping FlowLayoutPanel as one unwrapped row, so the page around it kept
+    /// that one row's height and cut the other rows off: the rows of cards at the panel's own width
+    /// give its height instead.
+    /// </summary>
+    public override Size GetPreferredSize(Size proposedSize)
+    {
+        var client = Width - Padding.Horizontal;
+        if (client <= 0 || Controls.Count == 0) return base.GetPreferredSize(proposedSize);
+        var columns = DesktopLayoutMetrics.GridColumnCount(client, _minimumCardWidth, _maximumColumns, Gap);
+        var cards = Controls.Cast<Control>().ToList();
+        var height = 0;
+        for (var row = 0; row < cards.Count; row += columns)
+            height += cards.Skip(row).Take(columns).Max(card => card.Height + card.Margin.Vertical);
+        return new Size(Width, height + Padding.Vertical);
+    }
+
     protected override void OnSizeChanged(EventArgs e)
     {
         base.OnSizeChanged(e);

@@ -108,7 +108,11 @@ public sealed class FormsHarness : IDisposable
 
     private static IEnumerable<Form> OpenForms() => Application.OpenForms.Cast<Form>().ToList();
 
-    private static IEnumerable<string> Texts(Control root) => Controls(root).Select(c => c.Text).Prepend(root.Text);
+    private static IEnumerable<string> Texts(Control root) => Controls(root).Select(c => c.Text).Prepend(root.Text).Prepend(MessageText(root));
+
+    /// <summary>The text of a message box: Mono's message box form draws it and holds no label.</summary>
+    private static string MessageText(Control root) =>
+        root.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(root) as string ?? "";
 
     private static IEnumerable<Control> Controls(Control root)
     {

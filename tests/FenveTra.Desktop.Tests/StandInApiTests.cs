@@ -65,12 +65,14 @@ public sealed class StandInApiTests(StandInApiFixture api)
     [Fact]
     public async Task Expired_licence_refuses_an_admin_with_402()
     {
+        // Its own stand-in: other tests renew the shared one's licence.
+        using var own = new StandInApiFixture();
         using var http = new HttpClient();
         var refused = await Assert.ThrowsAsync<UnauthorizedAccessException>(
-            () => new ApiClient(http).LoginAsync(api.BaseUrl, "admin@fenvetra.test", "Boreal-Gestion-4821", Device));
+            () => new ApiClient(http).LoginAsync(own.BaseUrl, "admin@fenvetra.test", "Boreal-Gestion-4821", Device));
         Assert.Equal(LicenseMessage, refused.Message);
 
-        var (status, body) = await PostAsync("api/auth/login", Login("admin@fenvetra.test", "Boreal-Gestion-4821"));
+        var (status, body) = await PostAsync("api/auth/login", Login("admin@fenvetra.test", "Boreal-Gestion-4821"), baseUrl: own.BaseUrl);
         Assert.Equal(HttpStatusCode.PaymentRequired, status);
         Assert.Contains("\"code\":\"license_expired\"", body);
     }
@@ -137,9 +139,9 @@ public sealed class StandInApiTests(StandInApiFixture api)
     private static LoginRequest Login(string email, string password) =>
         new(email, password, true, Device, "FenveTra · Tests");
 
-    private async Task<(HttpStatusCode Status, string Body)> PostAsync(string path, object? body, string? token = null)
+    private async Task<(HttpStatusCode Status, string Body)> PostAsync(string path, object? body, string? token = null, string? baseUrl = null)
     {
-        using var http = new HttpClient { BaseAddress = new Uri(api.BaseUrl + "/") };
+        using var http = new HttpClient { BaseAddress = new Uri((baseUrl ?? api.BaseUrl) + "/") };
         using var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = body is null ? null : JsonContent.Create(body) };
         if (token is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var response = await http.SendAsync(request);

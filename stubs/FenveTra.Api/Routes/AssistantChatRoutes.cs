@@ -276,7 +276,9 @@ public static partial class AssistantChatRoutes
             AgentReplies = agentReplies.Count == 0 ? null : agentReplies,
             KnowledgeSources = knowledge.Select(h => new ChatKnowledgeSource(h.Document.Name, h.Passage)).ToList(),
             Usage = new ChatUsage(totalTokens),
-            ToolEvents = [],
+            // The stand-in's only tools: the knowledge search and the reading of the attachments.
+            ToolEvents = [.. request.UseKnowledgeBase ? [new ChatToolEvent("recherche_base_connaissances")] : Array.Empty<ChatToolEvent>(),
+                .. attachments.Count > 0 ? [new ChatToolEvent("lecture_pieces_jointes")] : Array.Empty<ChatToolEvent>()],
         };
         try
         {

@@ -1,8 +1,8 @@
 // Stand-in for the FenveTra API (not the product's server): the MCP part of the "Toolsets &
 // Skills" page, for accounts with the MCP grant — the simulated Hermes engine's MCP servers (add,
 // test, enable/disable, remove, OAuth authorisation through the stand-in's own /oauth/authorize
-// page) and the MCP catalogue (install-request → confirmation token → background install whose
-// state GET api/mcp/catalog/install/{action} reports). Payloads are the snake_case JSON that
+// page) and the MCP catalogue (install-request → confirmation token → install, done within the
+// install call so that the reloaded page shows the server). Payloads are the snake_case JSON that
 // DashboardForm.8.cs reads; the add request is the contracts' McpServerCreateRequest.
 using System.Text.Encodings.Web;
 using System.Text.RegularExpressions;
@@ -44,7 +44,6 @@ public static class IntegrationsMcpRoutes
         mcp.MapGet("/catalog", Catalog);
         mcp.MapPost("/catalog/install-request", RequestCatalogInstall);
         mcp.MapPost("/catalog/install", InstallFromCatalog);
-        mcp.MapGet("/catalog/install/{action}", CatalogInstallStatus);
 
         // Opened in the browser by "Connecter OAuth": no bearer, the flow id is the secret.
         app.MapGet("/oauth/authorize", AuthorizePage);
@@ -317,9 +316,6 @@ public static class IntegrationsMcpRoutes
             return ApiErrors.NotFound($"Le connecteur « {name} » n’est pas publié dans le catalogue.");
         if (state.IsMcpCatalogEntryInstalled(found))
             return ApiErrors.Error(StatusCodes.Status409Conflict, $"Le connecteur « {found.Name} » est déjà installé.", "mcp_already_installed");
-        if (state.RunningMcpInstall(found) is not null)
-            return ApiErrors.Error(StatusCodes.Status409Conflict,
-                $"Une installation du connecteur « {found.Name} » est déjà en cours.", "mcp_install_in_progress");
         var read = ApiState.ReadCatalogVariables(found, out var problem);
         if (read is null)
             return ApiErrors.Error(StatusCodes.Status409Conflict,
@@ -377,7 +373,7 @@ public static class IntegrationsMcpRoutes
     }
 
     /// <summary>
-    /// Starts the background install. The body is either a confirmation token from
+    /// Installs the connector. The body is either a confirmation token from
     /// install-request (with the values approved with it), or the entry, its source and the
     /// variables entered in the client's configuration dialog.
     /// </summary>
@@ -415,20 +411,11 @@ public static class IntegrationsMcpRoutes
 
             if (CheckInstallable(state, name, source, out var entry, out var variables) is { } refusal) return refusal;
             if (CheckEnvironment(variables, values ?? new(), out var environment) is { } invalid) return invalid;
-            var job = state.StartMcpInstall(entry, caller.Account, environment, now);
-            state.AddAudit(Category, "Installation MCP lancée", caller.Account, null, entry.Name,
-                $"Tâche {job.Action}" + (environment.Count > 0 ? $" · variables : {string.Join(", ", environment.Keys.Order(StringComparer.Ordinal))}" : ""), http);
-            return Results.Json(new { background = true, action = job.Action }, statusCode: StatusCodes.Status202Accepted);
-        }
-    }
-
-    private static IResult CatalogInstallStatus(string action, Caller caller, ApiState state)
-    {
-        lock (state.Sync)
-        {
-            var job = state.FindMcpInstallJob(action);
-            if (job is null || job.AccountId != caller.Account.Id) return ApiErrors.NotFound("Installation inconnue.");
-            return Results.Json(new { status = job.Status, message = job.Message });
+            var failure = state.InstallMcpCatalogEntry(entry, caller.Account, environment);
+            state.AddAudit(Category, failure is null ? "Installation MCP terminée" : "Installation MCP échouée", caller.Account, null, entry.Name,
+                failure ?? $"{entry.Tools.Count} outil(s)" + (environment.Count > 0 ? $" · variables : {string.Join(", ", environment.Keys.Order(StringComparer.Ordinal))}" : ""), http);
+            if (failure is not null) return ApiErrors.BadRequest(failure, "mcp_install_failed");
+            return Results.Json(ServerView(state.FindMcpServer(entry.Name)!));
         }
     }
 }

@@ -8,8 +8,8 @@ using FenveTra.Api.State;
 
 namespace FenveTra.Api.Routes;
 
-/// <summary>The body the plugin actions post: <c>{name}</c>, and <c>acceptCapabilities</c> for an update.</summary>
-public sealed record PluginActionRequest(string? Name, bool? AcceptCapabilities);
+/// <summary>The body the plugin actions post: <c>{name}</c>.</summary>
+public sealed record PluginActionRequest(string? Name);
 
 public static class IntegrationsRoutes
 {
@@ -170,19 +170,8 @@ public static class IntegrationsRoutes
                 return ApiErrors.Error(StatusCodes.Status409Conflict,
                     $"Le plugin « {plugin.Name} » est déjà à jour (version {plugin.InstalledVersion}).", "plugin_up_to_date");
 
+            // The page's confirmation of the update is the consent to the capabilities it adds.
             var added = ApiState.AddedCapabilities(plugin);
-            if (added.Count > 0 && request.AcceptCapabilities != true)
-            {
-                state.AddAudit(Category, "Mise à jour de plugin en attente", caller.Account, null, plugin.CatalogName,
-                    $"Version {plugin.CatalogVersion} : {added.Count} nouvelle(s) capacité(s) à accepter", http);
-                return Results.Json(new
-                {
-                    message = $"La version {plugin.CatalogVersion} du plugin « {plugin.Name} » demande {added.Count} capacité(s) de plus. Acceptez-les pour poursuivre la mise à jour.",
-                    code = "plugin_update_consent_required",
-                    capabilityChanges = added.Select(c => "+ " + c).ToList(),
-                }, statusCode: StatusCodes.Status409Conflict);
-            }
-
             var previous = plugin.InstalledVersion;
             state.UpdatePlugin(plugin);
             state.AddAudit(Category, "Plugin mis à jour", caller.Account, null, plugin.CatalogName,

@@ -422,9 +422,7 @@ public static partial class UserAdminRoutes
             var device = state.Devices.FirstOrDefault(d => d.AccountId == target.Id && d.Id == deviceId);
             if (device is null) return ApiErrors.NotFound("Appareil introuvable pour ce compte.");
             if (!device.IsActive) return Results.NoContent();
-            var now = DateTimeOffset.UtcNow;
-            device.RevokedAt = now;
-            var revoked = state.RevokeDeviceSessions(target.Id, device.Id, now);
+            var revoked = state.RevokeDeviceAndSessions(device, DateTimeOffset.UtcNow);
             state.AddAudit(Category, "Appareil révoqué", caller.Account, null, target.Email,
                 $"Appareil « {device.Name} » · {revoked} session(s) révoquée(s)", http);
             return Results.NoContent();

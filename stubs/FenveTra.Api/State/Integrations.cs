@@ -1,8 +1,8 @@
 // Stand-in for the FenveTra API (not the product's server): the "Toolsets & Skills" part of the
 // in-memory state — toolsets, skills and a simulated Hermes engine (plugins, MCP servers, MCP
-// catalogue, background catalogue installs, OAuth authorisations). Plugins bring their toolset and
-// MCP server with them while installed; a catalogue install runs a few seconds in the background,
-// then adds its server. Who may manage MCP or plugins follows the desktop client's own policy.
+// catalogue, catalogue installs, OAuth authorisations). Plugins bring their toolset and MCP server
+// with them while installed; a catalogue install adds its server. Who may manage MCP or plugins
+// follows the desktop client's own policy.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -22,7 +22,6 @@ public sealed partial class ApiState
     public List<HermesPlugin> Plugins { get; private set; } = [];
     public List<McpServer> McpServers { get; private set; } = [];
     public List<McpCatalogEntry> McpCatalog { get; private set; } = [];
-    public List<McpInstallJob> McpInstallJobs { get; } = [];
     public List<McpOAuthFlow> McpOAuthFlows { get; } = [];
     private readonly Dictionary<string, McpInstallConfirmation> _mcpInstallConfirmations = new(StringComparer.Ordinal);
 
@@ -231,12 +230,6 @@ public sealed partial class ApiState
 
     public bool IsMcpCatalogEntryInstalled(McpCatalogEntry entry) => FindMcpServer(entry.Name) is not null;
 
-    public McpInstallJob? RunningMcpInstall(McpCatalogEntry entry)
-    {
-        lock (Sync)
-            return McpInstallJobs.FirstOrDefault(j => j.Status == "running" && string.Equals(j.EntryName, entry.Name, StringComparison.OrdinalIgnoreCase));
-    }
-
     /// <summary>A catalogue variable as the server reads the published schema.</summary>
     public sealed record CatalogVariable(string Name, bool Required, bool Secret);
 
@@ -318,56 +311,18 @@ public sealed partial class ApiState
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("\n",
             environment.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + "=" + p.Value)))));
 
-    public McpInstallJob? FindMcpInstallJob(string? action)
-    {
-        if (string.IsNullOrWhiteSpace(action)) return null;
-        lock (Sync) return McpInstallJobs.FirstOrDefault(j => string.Equals(j.Action, action, StringComparison.Ordinal));
-    }
-
     /// <summary>
-    /// Starts the background install of a catalogue entry: after the entry's install time, Hermes
-    /// checks the values (a *_URL variable must be an https address) and that no server took the
-    /// name meanwhile, then adds the server with the catalogue's tools.
+    /// Installs a catalogue entry: Hermes checks the values (a *_URL variable must be an https
+    /// address), then adds the server with the catalogue's tools. Returns the failure, or null.
     /// </summary>
-    public McpInstallJob StartMcpInstall(McpCatalogEntry entry, Account account, Dictionary<string, string> environment, DateTimeOffset now)
+    public string? InstallMcpCatalogEntry(McpCatalogEntry entry, Account account, Dictionary<string, string> environment)
     {
-        var job = new McpInstallJob
-        {
-            Action = "mcp-install-" + Guid.NewGuid().ToString("N"),
-            EntryName = entry.Name,
-            AccountId = account.Id,
-            StartedAt = now,
-        };
-        lock (Sync) McpInstallJobs.Add(job);
-        _ = Task.Run(async () =>
-        {
-            await Task.Delay(TimeSpan.FromSeconds(Math.Clamp(entry.InstallSeconds, 1, 60)));
-            FinishMcpInstall(job, entry, account, environment);
-        });
-        return job;
-    }
-
-    private void FinishMcpInstall(McpInstallJob job, McpCatalogEntry entry, Account account, Dictionary<string, string> environment)
-    {
-        var now = DateTimeOffset.UtcNow;
         lock (Sync)
         {
-            string? failure = null;
             var badUrl = environment.FirstOrDefault(p => p.Key.EndsWith("_URL", StringComparison.Ordinal)
                 && !(Uri.TryCreate(p.Value, UriKind.Absolute, out var url) && url.Scheme == Uri.UriSchemeHttps));
             if (badUrl.Key is not null)
-                failure = $"Hermes n’a pas pu joindre le service : {badUrl.Key} doit être une adresse https complète.";
-            else if (FindMcpServer(entry.Name) is not null)
-                failure = $"Un serveur MCP nommé « {entry.Name} » existe déjà dans Hermes.";
-
-            job.FinishedAt = now;
-            if (failure is not null)
-            {
-                job.Status = "failed";
-                job.Message = failure;
-                AddAudit(IntegrationsAuditCategory, "Installation MCP échouée", account, null, entry.Name, failure, null);
-                return;
-            }
+                return $"Hermes n’a pas pu joindre le service : {badUrl.Key} doit être une adresse https complète.";
 
             McpServers.Add(new McpServer
             {
@@ -383,10 +338,7 @@ public sealed partial class ApiState
                 Tools = [.. entry.Tools],
                 CreatedByUserId = account.Id,
             });
-            job.Status = "completed";
-            job.Message = $"Le connecteur « {entry.Name} » est installé et actif.";
-            AddAudit(IntegrationsAuditCategory, "Installation MCP terminée", account, null, entry.Name,
-                $"{entry.Tools.Count} outil(s)" + (environment.Count > 0 ? $" · variables : {string.Join(", ", environment.Keys.Order(StringComparer.Ordinal))}" : ""), null);
+            return null;
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the FenveTra API (not the product's server): the records of the "Toolsets & Skills"
 // area — toolsets, skills, and the simulated Hermes engine's plugins, MCP servers, MCP catalogue,
-// background catalogue installs and OAuth authorisations. The seed fills the first five through
+// install confirmations and OAuth authorisations. The seed fills the first five through
 // the "integrations" key of seed.json (IntegrationsSeed).
 using System.Text.Json;
 
@@ -121,8 +121,6 @@ public sealed class McpCatalogEntry
     /// </summary>
     public JsonElement? RequiredEnvironment { get; set; }
     public List<string> Tools { get; set; } = [];
-    /// <summary>How long the simulated background install runs.</summary>
-    public int InstallSeconds { get; set; } = 4;
 }
 
 /// <summary>A catalogue install approved by install-request, waiting for the install call.</summary>
@@ -135,19 +133,6 @@ public sealed class McpInstallConfirmation
     public string? EnvironmentHash { get; set; }
     public Dictionary<string, string>? Environment { get; set; }
     public DateTimeOffset ExpiresAt { get; set; }
-}
-
-/// <summary>A background catalogue install.</summary>
-public sealed class McpInstallJob
-{
-    public string Action { get; set; } = "";
-    public string EntryName { get; set; } = "";
-    public Guid AccountId { get; set; }
-    /// <summary>running, completed or failed.</summary>
-    public string Status { get; set; } = "running";
-    public string? Message { get; set; }
-    public DateTimeOffset StartedAt { get; set; }
-    public DateTimeOffset? FinishedAt { get; set; }
 }
 
 /// <summary>An OAuth authorisation of an MCP server, completed by the stand-in's own authorisation page.</summary>
