@@ -35,7 +35,7 @@ public sealed class UserAdminTests(StandInApiFixture api)
     }
 
     [Fact]
-    public async Task SuperAdmin_acts_on_an_admin_but_gets_no_agent_creation_and_no_invitation()
+    public async Task SuperAdmin_acts_on_an_admin_gets_no_agent_creation_and_sends_an_invitation()
     {
         var superAdmin = await api.SignInAsync(StandInApiFixture.SuperAdminEmail, StandInApiFixture.SuperAdminPassword);
         var adminId = (await superAdmin.GetAsync<List<AdminUserStatsDto>>("api/admin/users"))!.Single(u => u.User.Email == "admin@fenvetra.test").User.Id;
@@ -45,12 +45,10 @@ public sealed class UserAdminTests(StandInApiFixture api)
         Assert.True(CardButton(ui, adminId, "Suspendre l’accès").Enabled);
         Assert.DoesNotContain(ui.All<Button>(), b => b.Tag is Guid id && id == adminId && b.Text == "Créer agent");
         Assert.False(CardButton(ui, target.Id, "Créer agent").Enabled);
-        Assert.False(CardButton(ui, target.Id, "Envoyer invitation e-mail").Enabled);
-        Assert.True(ui.Shows("Désactivées : le serveur ne confirme pas une configuration SMTP valide."));
-        // The public config (seed: passwordRecoveryEnabled false) refuses the invitation on the server too.
-        using var refused = await superAdmin.Http.PostAsync($"api/admin/users/{target.Id:D}/invitation", null);
-        Assert.Equal(HttpStatusCode.Conflict, refused.StatusCode);
-        Assert.Contains("invitations_disabled", await refused.Content.ReadAsStringAsync());
+        Assert.True(ui.Shows("SMTP est configuré."));
+        ui.Click(CardButton(ui, target.Id, "Envoyer invitation e-mail"));
+        ui.Answer("Confirmer l’invitation", "Yes", "Oui");
+        ui.Answer($"Invitation mise en file pour {target.Email}.", "OK");
     }
 
     [Fact]
