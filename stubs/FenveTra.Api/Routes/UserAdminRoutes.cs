@@ -452,18 +452,7 @@ public static partial class UserAdminRoutes
             }
             state.AddAudit(Category, "Profil agent créé pour un utilisateur", caller.Account, null, target.Email,
                 $"{agent.Icon} {agent.Name} ({agent.Id}) · {state.CountAgentsCreatedBy(target.Id)}/{target.MaxAgents} profil(s)", http);
-            return Results.Json(new AgentDto
-            {
-                Id = agent.Id,
-                Name = agent.Name,
-                Icon = agent.Icon,
-                Description = agent.Description,
-                Status = agent.Status,
-                Model = agent.Model,
-                SkillCount = agent.SkillCount,
-                IsCustom = true,
-                CreatedByUserId = agent.CreatedByUserId,
-            }, statusCode: StatusCodes.Status201Created);
+            return Results.Json(agent.ToAgentDto(), statusCode: StatusCodes.Status201Created);
         }
     }
 }

@@ -44,26 +44,11 @@ public static class WorkspaceRoutes
                     .Take(RecentProjectCount)
                     .Select(p => p.ToDto())
                     .ToList(),
-                Agents = agents.Select(ToDashboardAgent).ToList(),
+                Agents = agents.Select(a => a.ToAgentDto()).ToList(),
             };
             return Results.Json(dashboard);
         }
     }
-
-    private static AgentDto ToDashboardAgent(Agent agent) => new()
-    {
-        Id = agent.Id,
-        Name = agent.Name,
-        Icon = agent.Icon,
-        Description = agent.Description,
-        Status = agent.Status,
-        Model = agent.Model,
-        SkillCount = agent.SkillCount,
-        ActiveTasks = agent.ActiveTasks,
-        LastActivity = agent.LastActivity,
-        IsCustom = agent.IsCustom,
-        CreatedByUserId = agent.CreatedByUserId,
-    };
 
     /// <summary>The people of the organisation who can be given Kanban tasks.</summary>
     private static IResult Members(ApiState state)
