@@ -54,7 +54,7 @@ public sealed partial class DashboardForm : Form
                 _preferences.SpeechVoiceName = voice.Name;
                 SaveSpeechPreferences();
             };
-            var voiceLine = new FlowLayoutPanel { AutoSize = true, WrapContents = true, FlowDirection = FlowDirection.LeftToRight, BackColor = Color.White, Margin = new Padding(0, 0, 0, 7) };
+            var voiceLine = new FlowLayoutPanel { AutoSize = true, WrapContents = false, FlowDirection = FlowDirection.LeftToRight, BackColor = Color.White, Margin = new Padding(0, 0, 0, 7) };
             voiceLine.Controls.Add(new Label { Text = "Voix", AutoSize = true, Padding = new Padding(0, 7, 10, 0), ForeColor = Ink });
             voiceLine.Controls.Add(voices);
             content.Controls.Add(voiceLine);
