@@ -246,19 +246,7 @@ public sealed partial class DashboardForm : Form
         page.Controls.Add(stateFilter);
         page.Controls.Add(searchBox);
         var searchableCards = new List<(Panel Card, string Text, bool? Active)>();
-        void applySearch()
-        {
-            var query = searchBox.Text.Trim();
-            foreach (var item in searchableCards)
-            {
-                // Only the first newline separates title from subtitle; later newlines stay in the
-                // subtitle, and text with no newline is treated as a title with an empty subtitle.
-                var newline = item.Text.IndexOf('\n');
-                var title = newline < 0 ? item.Text : item.Text[..newline];
-                var subtitle = newline < 0 ? "" : item.Text[(newline + 1)..];
-                item.Card.Visible = DesktopCatalogFilter.Matches(query, stateFilter.SelectedIndex, title, subtitle, item.Active);
-            }
-        }
+        void applySearch() => ApplyCatalogSearch(searchableCards, searchBox.Text.Trim(), stateFilter.SelectedIndex);
         searchBox.TextChanged += (_, _) => applySearch();
         stateFilter.SelectedIndexChanged += (_, _) => applySearch();
 
@@ -266,25 +254,46 @@ public sealed partial class DashboardForm : Form
         foreach (var item in items)
         {
             var card = JsonItemCard(item);
-            var titleText = HermesCatalogFormatter.GetDisplayTitle(item, "");
-            var name = ReadProperty(item, "name") ?? ReadProperty(item, "id") ?? "";
-            // The display title and the name are both searchable but appear only once when they
-            // differ just by letter case, for example "Agent" and "agent" give "Agent".
-            var detail = string.Join(" ", new[] { titleText, name }.Where(value => !string.IsNullOrWhiteSpace(value)).Distinct(StringComparer.OrdinalIgnoreCase));
-            var description = ReadProperty(item, "description") ?? "";
-            // A card gets a state (true or false) only when the item is a JSON object whose
-            // "enabled" property is a boolean; anything else leaves it null, so the state filter
-            // can tell unknown items apart from inactive ones.
-            var active = item.ValueKind == JsonValueKind.Object && item.TryGetProperty("enabled", out var enabled) &&
-                (enabled.ValueKind is JsonValueKind.True or JsonValueKind.False) ? enabled.GetBoolean() : (bool?)null;
-            // Title text and description are joined with a newline that applySearch splits on, so
-            // a newline inside the title part would move the rest into the subtitle.
-            searchableCards.Add((card, detail + "\n" + description, active));
+            var (text, active) = CatalogSearchEntry(item);
+            searchableCards.Add((card, text, active));
             rows.Controls.Add(card);
         }
         page.Controls.Add(rows);
         // Runs once after all cards are added so the initial filter state ("Tous les états", empty
         // query) is applied before the user types.
         applySearch();
+    }
+
+    /// <summary>The searchable text of a catalogue item (title part, a newline, its description) and its state.</summary>
+    private static (string Text, bool? Active) CatalogSearchEntry(JsonElement item)
+    {
+        var titleText = HermesCatalogFormatter.GetDisplayTitle(item, "");
+        var name = ReadProperty(item, "name") ?? ReadProperty(item, "id") ?? "";
+        // The display title and the name are both searchable but appear only once when they
+        // differ just by letter case, for example "Agent" and "agent" give "Agent".
+        var detail = string.Join(" ", new[] { titleText, name }.Where(value => !string.IsNullOrWhiteSpace(value)).Distinct(StringComparer.OrdinalIgnoreCase));
+        var description = ReadProperty(item, "description") ?? "";
+        // A card gets a state (true or false) only when the item is a JSON object whose
+        // "enabled" property is a boolean; anything else leaves it null, so the state filter
+        // can tell unknown items apart from inactive ones.
+        var active = item.ValueKind == JsonValueKind.Object && item.TryGetProperty("enabled", out var enabled) &&
+            (enabled.ValueKind is JsonValueKind.True or JsonValueKind.False) ? enabled.GetBoolean() : (bool?)null;
+        // Title text and description are joined with a newline that ApplyCatalogSearch splits on,
+        // so a newline inside the title part would move the rest into the subtitle.
+        return (detail + "\n" + description, active);
+    }
+
+    /// <summary>Shows only the cards whose text and state match the query and the state filter.</summary>
+    private static void ApplyCatalogSearch(IEnumerable<(Panel Card, string Text, bool? Active)> cards, string query, int state)
+    {
+        foreach (var item in cards)
+        {
+            // Only the first newline separates title from subtitle; later newlines stay in the
+            // subtitle, and text with no newline is treated as a title with an empty subtitle.
+            var newline = item.Text.IndexOf('\n');
+            var title = newline < 0 ? item.Text : item.Text[..newline];
+            var subtitle = newline < 0 ? "" : item.Text[(newline + 1)..];
+            item.Card.Visible = DesktopCatalogFilter.Matches(query, state, title, subtitle, item.Active);
+        }
     }
 }

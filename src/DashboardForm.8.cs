@@ -170,20 +170,7 @@ public sealed partial class DashboardForm : Form
 
         // Shows only the listed cards whose text and state match the search box and the state
         // filter, with the catalogue page's rule (DesktopCatalogFilter).
-        void ApplyIntegrationFilters()
-        {
-            var query = search.Text.Trim();
-            foreach (var (card, text, active) in searchableCards)
-            {
-                // The first newline separates the title part from the description.
-                var newline = text.IndexOf('\n');
-                card.Visible = DesktopCatalogFilter.Matches(
-                    query, stateFilter.SelectedIndex,
-                    newline < 0 ? text : text.Substring(0, newline),
-                    newline < 0 ? "" : text.Substring(newline + 1),
-                    active);
-            }
-        }
+        void ApplyIntegrationFilters() => ApplyCatalogSearch(searchableCards, search.Text.Trim(), stateFilter.SelectedIndex);
 
         // One heading card per list, then its items as cards in a responsive grid, each entered in
         // the filterable list with its title, name, description and enabled state.
@@ -202,14 +189,8 @@ public sealed partial class DashboardForm : Form
             foreach (var item in items)
             {
                 var card = JsonItemCard(item);
-                var titleText = HermesCatalogFormatter.GetDisplayTitle(item, "");
-                var name = ReadProperty(item, "name") ?? ReadProperty(item, "id") ?? "";
-                var detail = string.Join(" ", new[] { titleText, name }.Where(value => !string.IsNullOrWhiteSpace(value)).Distinct(StringComparer.OrdinalIgnoreCase));
-                var description = ReadProperty(item, "description") ?? "";
-                var active = item.ValueKind == JsonValueKind.Object && item.TryGetProperty("enabled", out var enabledValue)
-                    && enabledValue.ValueKind is JsonValueKind.True or JsonValueKind.False
-                    ? enabledValue.GetBoolean() : (bool?)null;
-                searchableCards.Add((card, detail + "\n" + description, active));
+                var (text, active) = CatalogSearchEntry(item);
+                searchableCards.Add((card, text, active));
                 rows.Controls.Add(card);
             }
             page.Controls.Add(rows);
