@@ -230,6 +230,10 @@ public sealed partial class DashboardForm : Form
         // WrapContents is off, so the four columns stay on one row and the board scrolls
         // horizontally when narrower than the columns.
         var board = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 475, AutoScroll = true, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, BackColor = Paper, Padding = new Padding(2) };
+        // Mono sets scrollbars only in a layout made once the panel has a window, and the page is
+        // laid out before it is shown: the board and each lane lay out again then, so that they
+        // scroll to their last columns and cards.
+        board.HandleCreated += (_, _) => board.PerformLayout();
         var columns = new[]
         {
             ("todo", "À FAIRE"),
@@ -240,10 +244,8 @@ public sealed partial class DashboardForm : Form
         foreach (var column in columns)
         {
             var columnPanel = new Panel { Width = 275, Height = 440, Margin = new Padding(0, 0, 12, 0), Padding = new Padding(10), BackColor = Color.FromArgb(233, 239, 235) };
-            // The header count uses the same exact status match as the cards. A task whose status
-            // is none of the four keys is counted and shown in no column.
-            columnPanel.Controls.Add(new Label { Text = $"{column.Item2}  ·  {tasks.Count(task => task.Status == column.Item1)}", Dock = DockStyle.Top, Height = 32, Font = new Font("Segoe UI", 9, FontStyle.Bold), ForeColor = Ink, TextAlign = ContentAlignment.MiddleLeft });
             var lane = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, BackColor = columnPanel.BackColor, Padding = new Padding(1, 4, 6, 6) };
+            lane.HandleCreated += (_, _) => lane.PerformLayout();
             foreach (var task in tasks.Where(task => task.Status == column.Item1))
             {
                 var owner = members.FirstOrDefault(member => member.Id == task.AssigneeId)?.Name ?? "Non attribuée";
@@ -271,7 +273,12 @@ public sealed partial class DashboardForm : Form
             }
             // A lane with no matching task gets a placeholder instead of staying blank.
             if (!tasks.Any(task => task.Status == column.Item1)) lane.Controls.Add(EmptyLabel("Aucune tâche"));
+            // Docking is resolved in reverse order of addition: the Fill lane goes first, so the
+            // header sits above it instead of over its first card.
             columnPanel.Controls.Add(lane);
+            // The header count uses the same exact status match as the cards. A task whose status
+            // is none of the four keys is counted and shown in no column.
+            columnPanel.Controls.Add(new Label { Text = $"{column.Item2}  ·  {tasks.Count(task => task.Status == column.Item1)}", Dock = DockStyle.Top, Height = 32, Font = new Font("Segoe UI", 9, FontStyle.Bold), ForeColor = Ink, TextAlign = ContentAlignment.MiddleLeft });
             board.Controls.Add(columnPanel);
         }
         stack.Controls.Add(board);

@@ -325,7 +325,8 @@ public sealed partial class DashboardForm
         page.Controls.Add(header);
 
         var profiles = WhiteCard("Profils", "");
-        var grid = new ResponsiveCardGrid(280, 3) { Dock = DockStyle.Top, Margin = new Padding(0, 8, 0, 0), BackColor = Color.Transparent };
+        // A column is never narrower than a card's three buttons, its padding and border need.
+        var grid = new ResponsiveCardGrid(324, 3) { Dock = DockStyle.Top, Margin = new Padding(0, 8, 0, 0), BackColor = Color.Transparent };
         RenderAgentCards(grid, search);
         search.TextChanged += (_, _) => RenderAgentCards(grid, search);
         profiles.Controls.Add(grid);
@@ -401,7 +402,11 @@ public sealed partial class DashboardForm
         {
             var card = WhiteCard(group.Name, $"{group.AgentIds.Count} agent(s)");
             var members = group.AgentIds.Select(id => FindKnownAgent(id) is { } agent ? $"{agent.Icon}  {agent.Name}" : $"Profil non accessible ({id})").ToArray();
-            card.Controls.Add(new Label { Text = members.Length == 0 ? "Aucun agent dans cette équipe." : string.Join(Environment.NewLine, members), AutoSize = true, ForeColor = Ink, Font = new Font("Segoe UI", 9.5f), Margin = new Padding(0, 4, 0, 4), UseMnemonic = false });
+            // One line per agent, each as high as the agent name labels: under Mono a line whose
+            // icon the font lacks is drawn taller than measured, and a label drops a line that does
+            // not fit.
+            foreach (var member in members.DefaultIfEmpty("Aucun agent dans cette équipe."))
+                card.Controls.Add(new Label { Text = member, AutoSize = true, MinimumSize = new Size(0, 26), ForeColor = Ink, Font = new Font("Segoe UI", 9.5f), Margin = new Padding(0, 2, 0, 0), UseMnemonic = false });
             var delete = MakeActionButton("Supprimer l’équipe");
             delete.Width = 180;
             delete.Click += async (_, _) => await DeleteGroupAsync(group, delete);

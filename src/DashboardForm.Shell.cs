@@ -247,6 +247,10 @@ public sealed partial class DashboardForm : Form
     {
         protected override void OnLayout(LayoutEventArgs levent)
         {
+            // Windows stretches a docked child across the column, the card's inner width; Mono
+            // leaves it at its own width, so a card grid is given that width here.
+            foreach (var grid in Controls.OfType<ResponsiveCardGrid>())
+                grid.Width = ClientSize.Width - Padding.Horizontal - grid.Margin.Horizontal;
             base.OnLayout(levent);
             // The lowest laid-out child sets the height. Before the card is shown every child
             // reads as hidden, so then all of them count.

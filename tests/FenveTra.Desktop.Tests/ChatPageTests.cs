@@ -214,6 +214,7 @@ public sealed class ChatPageTests(StandInApiFixture api)
         using var ui = new FormsHarness();
         ui.OpenDashboard(client);
         ui.Navigate("Mes Agents");
+        ui.WaitUntil(() => ui.All<Button>().Where(b => b.Text == "Supprimer").ToList() is { Count: > 0 } buttons && buttons.All(b => b.Right <= b.Parent!.ClientSize.Width), "every delete button inside its card");
         ui.Click(ui.Find<Button>(b => b.Text == "Supprimer" && b.Parent!.Parent!.AccessibleName == "Rédacteur", "delete Rédacteur"));
         ui.Answer("Confirmer", "Yes", "Oui");
         ui.Answer("Agents", "OK");
@@ -222,7 +223,9 @@ public sealed class ChatPageTests(StandInApiFixture api)
         ui.WaitUntil(() => Field<string>(ui, "_currentPageKey") == "Utilisateurs", "Utilisateurs page");
 
         ui.Navigate("Équipes d’agents");
-        ui.FindText<Label>("✍  Rédacteur" + Environment.NewLine + "📊  Analyste");
+        // One line per agent, with room for the icon that the font lacks (Mono draws it taller than measured).
+        foreach (var member in new[] { "✍  Rédacteur", "📊  Analyste" })
+            ui.Find<Label>(l => l.Text == member && l.Parent!.AccessibleName == "Cellule rédaction" && l.Height >= 26, member);
         var before = (await client.GetAsync<List<AgentGroupDto>>("api/groups"))!.Count;
         ui.Click(ui.Find<Button>(b => b.Text == "Supprimer l’équipe" && b.Parent!.Controls.OfType<Control>().Any(c => c.Text.Contains("Veille clients")), "delete Veille clients"));
         ui.Answer("Confirmer la suppression", "Yes", "Oui");

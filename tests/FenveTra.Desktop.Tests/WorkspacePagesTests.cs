@@ -26,6 +26,9 @@ public sealed class WorkspacePagesTests(StandInApiFixture api)
         Metric(ui, "Automatisations", jobs.ToString());
         Assert.True(ui.Shows(projects.OrderByDescending(p => p.UpdatedAt).First().Name));
         Assert.Equal(Math.Min(8, agents.Count), ui.All<Button>().Count(b => b.Text.StartsWith("Discuter avec cet agent")));
+        // The project cards fill the card's inner width in columns of at least 320 px, as the grid asks.
+        ui.WaitUntil(() => ui.All<Panel>().Single(p => p.AccessibleName == "Progression des projets").Controls.OfType<FlowLayoutPanel>().Single() is var grid
+            && grid.Width == grid.Parent!.ClientSize.Width - 40 && grid.Controls.Cast<Control>().All(card => card.Width >= 320), "project cards in columns of 320 px or more");
 
         ui.Click(ui.FindText<Button>("Voir les projets"));
         ui.FindText<Label>("Projets et avancement");
@@ -132,7 +135,11 @@ public sealed class WorkspacePagesTests(StandInApiFixture api)
         using var ui = new FormsHarness();
         ui.OpenDashboard(admin);
         ui.Navigate("Kanban");
-        foreach (var lane in new[] { "À FAIRE  ·  ", "EN COURS  ·  ", "BLOQUÉ  ·  ", "TERMINÉ  ·  " }) ui.FindText<Label>(lane);
+        var headers = new[] { "À FAIRE  ·  ", "EN COURS  ·  ", "BLOQUÉ  ·  ", "TERMINÉ  ·  " }.Select(lane => ui.FindText<Label>(lane)).ToList();
+        // Each header sits above its lane, a lane taller than its column scrolls, and so does the board.
+        ui.WaitUntil(() => headers.Select(header => (header, lane: header.Parent!.Controls.OfType<FlowLayoutPanel>().Single()))
+            .All(l => l.lane.Top >= l.header.Bottom && l.lane.VerticalScroll.Visible == l.lane.DisplayRectangle.Height > l.lane.ClientSize.Height), "lanes under their headers, scrolling when full");
+        ui.WaitUntil(() => ui.All<FlowLayoutPanel>().Single(p => p.AutoScroll && p.FlowDirection == FlowDirection.LeftToRight).HorizontalScroll.Visible, "the board scrolls to its last lane");
         ui.Click(ui.FindText<Button>("＋  Ajouter une tâche"));
         ui.Run(() =>
         {
