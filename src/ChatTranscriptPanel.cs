@@ -95,9 +95,10 @@ internal sealed class ChatTranscriptPanel : Panel
                 }
                 bubble.Height = Math.Max(56, nextTop + bubble.Padding.Bottom);
                 // User bubbles line up with the right edge of the content area; everything else
-                // starts at the left padding.
+                // starts at the left padding. A location is taken from the visible top, so the
+                // scroll offset is subtracted from the stacked height.
                 var left = isUser ? Padding.Left + contentWidth - bubbleWidth : Padding.Left;
-                bubble.Location = new Point(left, top);
+                bubble.Location = new Point(left, top - VerticalScroll.Value);
                 top += bubble.Height + BubbleGap;
             }
             // Sets the scroll extent to the stacked height, since bubbles are placed by hand and

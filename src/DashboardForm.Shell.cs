@@ -330,7 +330,7 @@ public sealed partial class DashboardForm : Form
         => new() { Text = text, AutoSize = true, MaximumSize = new Size(640, 0), Font = new Font("Segoe UI", 9.5F, FontStyle.Italic), ForeColor = Muted, Padding = new Padding(4, 10, 4, 10), UseMnemonic = false };
 
     private Label FieldLabel(string text)
-        => new() { Text = text, Dock = DockStyle.Fill, AutoSize = false, TextAlign = ContentAlignment.BottomLeft, Font = new Font("Segoe UI", 9F, FontStyle.Bold), ForeColor = Ink, Margin = new Padding(3, 6, 3, 2), UseMnemonic = false };
+        => new() { Text = text, Dock = DockStyle.Fill, AutoSize = false, TextAlign = ContentAlignment.BottomLeft, Font = new Font("Segoe UI", 9F, FontStyle.Bold), ForeColor = Ink, Margin = new Padding(3, 2, 3, 2), UseMnemonic = false };
 
     private TextBox InputBox()
         => new() { Dock = DockStyle.Fill, BorderStyle = BorderStyle.FixedSingle, Font = new Font("Segoe UI", 9.5F) };

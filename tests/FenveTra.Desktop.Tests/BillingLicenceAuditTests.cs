@@ -187,7 +187,8 @@ public sealed class BillingLicenceAuditTests(StandInApiFixture api)
 
         var julien = await own.SignInAsync("admin@fenvetra.test", "Boreal-Gestion-4821");
         var invoice = (await julien.GetAsync<BillingOverviewDto>("api/billing"))!.Invoices.Single();
-        Assert.Equal((120m, "Standard", "issued"), (invoice.Amount, invoice.Plan, invoice.Status));
+        // The seeded plan is one the dialog offers, so saving without touching it keeps it.
+        Assert.Equal((120m, "Business", "issued"), (invoice.Amount, invoice.Plan, invoice.Status));
         await julien.UploadBillingProofAsync(invoice.Id, Png());
         ui.Navigate("Paiements à valider");
         ui.Click(ButtonAfter(ui, invoice.InvoiceNumber + " · À vérifier", "Refuser"));

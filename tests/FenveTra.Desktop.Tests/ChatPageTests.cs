@@ -146,8 +146,13 @@ public sealed class ChatPageTests(StandInApiFixture api)
         WaitIdle(ui);
         var first = ui.Run(() => ui.FindText<Label>("Résume la pièce jointe.").Text);
 
+        // From a transcript scrolled to its end, the next conversation is drawn from the top.
+        var transcript = Field<Panel>(ui, "_messages");
+        ui.Run(() => { input.FindForm()!.Height = 600; transcript.AutoScrollPosition = new Point(0, 10_000); });
+        ui.WaitUntil(() => transcript.VerticalScroll.Value > 0, "transcript scrolled");
         ui.Click(ui.FindText<Button>("Nouveau chat"));
         ui.WaitUntil(() => !ui.Shows("Résume la pièce jointe.") && ui.Shows("Les réponses sont générées par FenveTra"), "empty conversation");
+        Assert.Equal(transcript.Padding.Top, ui.Run(() => ui.FindText<Label>("Les réponses sont générées par FenveTra").Parent!.Top));
         ui.FindText<Button>("＋ Joindre un document");
         var list = ui.Find<ListBox>(l => l.ItemHeight == 58, "conversation list");
         var current = Field<string>(ui, "_conversationId");

@@ -141,6 +141,9 @@ public sealed class WorkspacePagesTests(StandInApiFixture api)
             .All(l => l.lane.Top >= l.header.Bottom && l.lane.VerticalScroll.Visible == l.lane.DisplayRectangle.Height > l.lane.ClientSize.Height), "lanes under their headers, scrolling when full");
         ui.WaitUntil(() => ui.All<FlowLayoutPanel>().Single(p => p.AutoScroll && p.FlowDirection == FlowDirection.LeftToRight).HorizontalScroll.Visible, "the board scrolls to its last lane");
         ui.Click(ui.FindText<Button>("＋  Ajouter une tâche"));
+        // Each field label is as high as its text: Mono draws no line that does not fit.
+        Assert.All(ui.Run(() => InDialog<Label>(ui, "Nouvelle tâche Kanban").Select(l => (l.Text, l.Height, Needed: TextRenderer.MeasureText(l.Text, l.Font).Height)).ToList()),
+            label => Assert.True(label.Height >= label.Needed, label.Text));
         ui.Run(() =>
         {
             InDialog<TextBox>(ui, "Nouvelle tâche Kanban").First(t => !t.Multiline).Text = title;
