@@ -106,7 +106,10 @@ public sealed class ChatPageTests(StandInApiFixture api)
     [Fact]
     public async Task Stop_interrupts_on_the_server_and_a_time_out_says_so()
     {
-        var client = await api.SignInPaidAsync(User, UserPassword);
+        // A stand-in of its own: the local time-out leaves the long reply running on the server,
+        // which would refuse the next message of another test in the same conversation (409).
+        using var own = new StandInApiFixture();
+        var client = await own.SignInPaidAsync(User, UserPassword);
         var (ui, input) = OpenChat(client);
         using var _ = ui;
         Choose(ui, Picker(ui, "Agent ou groupe pour la réponse"), "Cellule rédaction");
