@@ -51,15 +51,19 @@ public sealed class ApiClient(HttpClient http)
         using var timeout = CreateTimeout(ct, TimeSpan.FromSeconds(20));
         // BaseAddress is set on the shared HttpClient, so every later relative path resolves
         // against this URL. The trailing "/" is needed so that "api/..." is appended rather than
-        // replacing the last path segment.
-        http.BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
+        // replacing the last path segment. The client refuses a new value once it has sent a
+        // request, so an unchanged address is left as it is.
+        var baseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
+        if (http.BaseAddress != baseAddress) http.BaseAddress = baseAddress;
         using var response = await http.PostAsJsonAsync("api/auth/login", new LoginRequest(email, password, true, deviceId, "FenveTra · Windows"), timeout.Token);
         // A 401 means bad credentials and returns false without throwing. 403 and 402 throw with
         // the server message when there is one, and otherwise with a fallback chosen by status.
         if (response.StatusCode == HttpStatusCode.Unauthorized) return false;
         if (response.StatusCode is HttpStatusCode.Forbidden or HttpStatusCode.PaymentRequired)
         {
-            var error = response.Content.Headers.ContentLength is 0 ? null : await response.Content.ReadFromJsonAsync<ApiError>(timeout.Token);
+            ApiError? error = null;
+            try { error = response.Content.Headers.ContentLength is 0 ? null : await response.Content.ReadFromJsonAsync<ApiError>(timeout.Token); }
+            catch (JsonException) { }
             throw new UnauthorizedAccessException(
                 error?.Message
                 ?? (response.StatusCode == HttpStatusCode.PaymentRequired
@@ -101,7 +105,8 @@ public sealed class ApiClient(HttpClient http)
     /// </summary>
     public async Task<bool> CheckHealthAsync(string baseUrl, CancellationToken ct = default)
     {
-        http.BaseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
+        var baseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
+        if (http.BaseAddress != baseAddress) http.BaseAddress = baseAddress;
         using var response = await http.GetAsync("health", ct);
         if (!response.IsSuccessStatusCode) return false;
 

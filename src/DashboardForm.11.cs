@@ -418,8 +418,9 @@ public sealed partial class DashboardForm : Form
         var health = LoadAsync(() => _api.LlmHealthAsync());
         var user = LoadAsync(() => _api.AccessAsync());
         // Both requests run at the same time. The card content depends on which one succeeded, not
-        // on the order they finish.
-        await Task.WhenAll(health, user);
+        // on the order they finish, so a failure is read from its task below and not rethrown.
+        try { await Task.WhenAll(health, user); }
+        catch (Exception) { }
         // If the page does not exist, the cards are built into a detached panel and never shown.
         var content = GetPage("Paramètres") ?? new FlowLayoutPanel();
         // The minimum height follows the current client height minus 28, so the panel keeps

@@ -247,7 +247,8 @@ public sealed partial class DashboardForm : Form
             }
             searchButton.Enabled = false;
             // Earlier results are cleared before each request, so a failure or an empty result set
-            // never appears next to rows from a previous search.
+            // never appears next to rows from a previous search. They are disposed, not only removed.
+            foreach (var previous in resultRows.Controls.Cast<Control>().ToArray()) previous.Dispose();
             resultRows.Controls.Clear();
             try
             {

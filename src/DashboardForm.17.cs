@@ -15,8 +15,9 @@ public sealed partial class DashboardForm : Form
         async Task loadAsync()
         {
             // Layout is suspended before clearing so the rebuilt list is laid out once; the
-            // finally block resumes it even after a load failure.
+            // finally block resumes it even after a load failure. The old rows are disposed.
             rows.SuspendLayout();
+            foreach (var previous in rows.Controls.Cast<Control>().ToArray()) previous.Dispose();
             rows.Controls.Clear();
             try
             {

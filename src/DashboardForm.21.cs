@@ -47,8 +47,10 @@ public sealed partial class DashboardForm : Form
 
     private void RenderAgentCards(ResponsiveCardGrid grid, TextBox search)
     {
-        // Layout is suspended so that rebuilding all the cards triggers a single layout pass.
+        // Layout is suspended so that rebuilding all the cards triggers a single layout pass. The
+        // previous cards are disposed, so their handles are released.
         grid.SuspendLayout();
+        foreach (var card in grid.Controls.Cast<Control>().ToArray()) card.Dispose();
         grid.Controls.Clear();
         var query = search.Text.Trim();
         var agents = _knownAgents.Where(agent => AgentMatchesQuery(agent, query)).ToArray();

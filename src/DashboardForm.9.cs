@@ -372,9 +372,9 @@ public sealed partial class DashboardForm : Form
             var start = await _api.PostJsonAsync<Dictionary<string, string>, JsonElement>("api/mcp/servers/" + Uri.EscapeDataString(serverName) + "/auth", new Dictionary<string, string>());
             var flowId = ReadProperty(start, "flow_id");
             var authorizationUrl = ReadProperty(start, "authorization_url");
-            // Only absolute https URLs, or loopback addresses with any scheme, are handed to the
+            // Only absolute https URLs, or http addresses on the loopback host, are handed to the
             // shell. Anything else stops the flow before a browser is launched.
-            if (string.IsNullOrWhiteSpace(flowId) || !Uri.TryCreate(authorizationUrl, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttps && !uri.IsLoopback)) throw new InvalidOperationException("Hermes n’a pas retourné une URL d’autorisation valide.");
+            if (string.IsNullOrWhiteSpace(flowId) || !Uri.TryCreate(authorizationUrl, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttps && !(uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback))) throw new InvalidOperationException("Hermes n’a pas retourné une URL d’autorisation valide.");
             Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
             // 150 polls two seconds apart give about five minutes. Any status other than approved
             // or error keeps polling.

@@ -46,6 +46,16 @@ public sealed class ApiClientErrorTests
     }
 
     [Fact]
+    public async Task Login_after_a_health_check_on_the_same_client_signs_in()
+    {
+        var http = new HttpClient(new FakeHttpHandler(request => request.RequestUri!.AbsolutePath == "/health"
+            ? Json(HttpStatusCode.OK, """{"service":"fenvetra-api"}""")
+            : Json(HttpStatusCode.OK, """{"accessToken":"token-1","user":{"email":"ada@example.test"}}""")));
+        Assert.True(await new ApiClient(http).CheckHealthAsync("http://fenvetra.test"));
+        Assert.True(await new ApiClient(http).LoginAsync("http://fenvetra.test", "ada@example.test", "secret", Guid.NewGuid()));
+    }
+
+    [Fact]
     public async Task Expired_billing_throws_its_own_exception()
     {
         var error = await GetFailureAsync(Json(HttpStatusCode.PaymentRequired, """{"message":"Abonnement expiré.","code":"billing_expired"}"""));

@@ -192,8 +192,10 @@ public sealed class ChatPageTests(StandInApiFixture api)
         ui.Navigate("Mes Agents");
         ui.FindText<Label>("Rédacteur");
         var search = ui.Find<TextBox>(t => t.AccessibleName == "Rechercher un agent", "search box");
+        var writerCard = ui.Find<Control>(c => c.AccessibleName == "Rédacteur", "Rédacteur card");
         ui.Run(() => search.Text = "chiffres");
         ui.WaitUntil(() => !ui.Shows("✍  Rédacteur") && ui.Shows("📊  Analyste"), "filtered cards");
+        Assert.True(ui.Run(() => writerCard.IsDisposed)); // a card the search removes is released
         ui.Click(ui.FindText<Button>("Détails"));
         ui.Answer("Détails de l’agent", "OK");
 
