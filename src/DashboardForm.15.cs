@@ -28,13 +28,13 @@ public sealed partial class DashboardForm : Form
         var cron = new CheckBox { Text = "Session Cron", Dock = DockStyle.Fill, ForeColor = Ink, Checked = user.CanManageAutomations };
         var mcp = new CheckBox { Text = "MCP", Dock = DockStyle.Fill, ForeColor = Ink, Checked = user.CanManageMcp };
         var plugins = new CheckBox { Text = "Plugins", Dock = DockStyle.Fill, ForeColor = Ink, Checked = user.CanManagePlugins };
-        Row("Téléphone", phone, 1); Row("Jetons illimités", unlimited, 2); Row("Limite de jetons", tokenLimit, 3, 56);
-        Row("Cron", cron, 4); Row("MCP", mcp, 5); Row("Plugins", plugins, 6);
+        Row("Téléphone", phone, 0); Row("Jetons illimités", unlimited, 1); Row("Limite de jetons", tokenLimit, 2, 56);
+        Row("Cron", cron, 3); Row("MCP", mcp, 4); Row("Plugins", plugins, 5);
         var save = new Button { Text = "Enregistrer", Width = 140, Height = 42, BackColor = Ink, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Anchor = AnchorStyles.Right };
         save.FlatAppearance.BorderSize = 0;
-        // Placed in row 7 with a span of 2 so the button sits under both columns, right-anchored
+        // Placed in row 6 with a span of 2 so the button sits under both columns, right-anchored
         // under the inputs.
-        layout.SetColumnSpan(save, 2); layout.Controls.Add(save, 0, 7);
+        layout.SetColumnSpan(save, 2); layout.Controls.Add(save, 0, 6);
         dialog.Content.Controls.Add(layout);
         save.Click += async (_, _) =>
         {

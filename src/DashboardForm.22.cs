@@ -106,11 +106,11 @@ public sealed partial class DashboardForm : Form
         }
 
         BindAgentGrid();
-        // The error text is shown only when both requests fail. If one succeeds the error is
-        // cleared, and a failed half just leaves its list empty.
-        _agentError = agentResult.Success || groupResult.Success
+        // The error text is shown when the agents request fails, with the groups' error too when
+        // both fail. A failed groups request alone just leaves its list empty.
+        _agentError = agentResult.Success
             ? string.Empty
-            : agentResult.Error + "\n" + groupResult.Error;
+            : agentResult.Error + (groupResult.Success ? "" : "\n" + groupResult.Error);
         var agentEmpty = _agents.Count == 0;
         if (agentsDataGrid is not null)
         {

@@ -403,8 +403,8 @@ public sealed partial class DashboardForm : Form
             ? "Ouvre le formulaire pour enregistrer un profil dans votre compte. Une réponse du chat ne crée pas un agent."
             : "Ouvre la liste des utilisateurs pour choisir le compte auquel attribuer le profil.";
         // A new menu is built on every click, so the import entries reflect the state at that
-        // moment; it opens just below the button.
-        uploadBtn.Click += (_, _) => { var menu = new ContextMenuStrip(); PopulateFileImportMenu(menu); menu.Show(uploadBtn, new Point(0, uploadBtn.Height)); };
+        // moment; it opens just below the button and is disposed once closed and its click handled.
+        uploadBtn.Click += (_, _) => { var menu = new ContextMenuStrip(); PopulateFileImportMenu(menu); menu.Closed += (_, _) => BeginInvoke(new Action(menu.Dispose)); menu.Show(uploadBtn, new Point(0, uploadBtn.Height)); };
         attachmentBar.Controls.Add(uploadBtn);
 
         // Input is capped at 20,000 characters.

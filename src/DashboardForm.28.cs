@@ -116,7 +116,8 @@ namespace FenveTra.Desktop
                                 // A body that is not JSON, has no "success" property, or holds a
                                 // non-boolean there throws, and the catch turns that into a
                                 // failure message.
-                                ok = JsonDocument.Parse(result.Text).RootElement.TryGetProperty("success", out var success) && success.GetBoolean();
+                                using var document = JsonDocument.Parse(result.Text);
+                                ok = document.RootElement.TryGetProperty("success", out var success) && success.GetBoolean();
                             }
                             catch
                             {

@@ -594,7 +594,7 @@ public sealed partial class DashboardForm : Form
                             // messages written in their catch blocks.
                             result.EnsureSuccessStatusCode();
                             using var overallStream = await result.Content.ReadAsStreamAsync();
-                            var testDocument = await JsonDocument.ParseAsync(overallStream);
+                            using var testDocument = await JsonDocument.ParseAsync(overallStream);
                             var testSuccess = testDocument.RootElement.TryGetProperty(
                                 "success", out var testSuccessValue)
                                 && testSuccessValue.ValueKind == JsonValueKind.True;
