@@ -51,10 +51,8 @@ public sealed class ApiClient(HttpClient http)
         using var timeout = CreateTimeout(ct, TimeSpan.FromSeconds(20));
         // BaseAddress is set on the shared HttpClient, so every later relative path resolves
         // against this URL. The trailing "/" is needed so that "api/..." is appended rather than
-        // replacing the last path segment. The client refuses a new value once it has sent a
-        // request, so an unchanged address is left as it is.
-        var baseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
-        if (http.BaseAddress != baseAddress) http.BaseAddress = baseAddress;
+        // replacing the last path segment.
+        BindBaseAddress(baseUrl);
         using var response = await http.PostAsJsonAsync("api/auth/login", new LoginRequest(email, password, true, deviceId, "FenveTra · Windows"), timeout.Token);
         // A 401 means bad credentials and returns false without throwing. 403 and 402 throw with
         // the server message when there is one, and otherwise with a fallback chosen by status.
@@ -99,14 +97,23 @@ public sealed class ApiClient(HttpClient http)
     }
 
     /// <summary>
+    /// The client refuses a new BaseAddress once it has sent a request, so an unchanged address is
+    /// left as it is.
+    /// </summary>
+    private void BindBaseAddress(string baseUrl)
+    {
+        var baseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
+        if (http.BaseAddress != baseAddress) http.BaseAddress = baseAddress;
+    }
+
+    /// <summary>
     /// Unlike the other calls, this one sets no timeout of its own and sends no bearer token. It
     /// also rebinds BaseAddress before login, so it accepts only a server whose "service" field
     /// matches exactly.
     /// </summary>
     public async Task<bool> CheckHealthAsync(string baseUrl, CancellationToken ct = default)
     {
-        var baseAddress = new Uri(baseUrl.TrimEnd('/') + "/");
-        if (http.BaseAddress != baseAddress) http.BaseAddress = baseAddress;
+        BindBaseAddress(baseUrl);
         using var response = await http.GetAsync("health", ct);
         if (!response.IsSuccessStatusCode) return false;
 
