@@ -10,13 +10,13 @@ namespace FenveTra.Desktop;
 
 public sealed partial class DashboardForm
 {
-    /// <summary>Closure class of the "Toolsets & Skills" row handlers (18.cs): alt is the form.</summary>
+    /// <summary>Closure class of the "Toolsets & Skills" row handlers (DashboardForm.IntegrationRowHandlers.cs): alt is the form.</summary>
     private sealed class cy
     {
         public DashboardForm alt = null!;
     }
 
-    // Cached workspace snapshot of the user dialog (17.cs); a successful save drops it.
+    // Cached workspace snapshot of the user dialog (ShowAdminUserDialogAsync); a successful save drops it.
     private object? _workspace;
 
     // An MCP catalogue install whose outcome is unknown. Kept in memory only, for this session, so

@@ -81,7 +81,7 @@ public sealed partial class DashboardForm : Form
         }
     }
 
-    // Choices of the Kanban task dialog (10.cs): a null Id is the "no owner" / "no project" entry.
+    // Choices of the Kanban task dialog (DashboardForm.ProjectAndTaskDialogs.cs): a null Id is the "no owner" / "no project" entry.
     private sealed record MemberChoice(Guid? Id, string Name);
 
     private sealed record ProjectChoice(string? Id, string Name);

@@ -1,4 +1,4 @@
-// Documents, Base de connaissances and Paramètres as a user runs them (issue 8): upload through the
+// Documents, Base de connaissances and Paramètres as a user runs them: upload through the
 // file dialog, download, delete, indexing under the limits, search, devices, password change (in
 // the settings and forced at sign-in), theme and voice settings.
 using System.Net;

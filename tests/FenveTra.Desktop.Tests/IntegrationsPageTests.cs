@@ -1,4 +1,4 @@
-// The "Toolsets & Skills" page as LoadIntegrationsPageAsync (DashboardForm.8.cs) builds it, tried
+// The "Toolsets & Skills" page as LoadIntegrationsPageAsync (DashboardForm.IntegrationsPage.cs) builds it, tried
 // through the sidebar against the stand-in API: figures, cards and filter, plugin actions, MCP
 // servers, MCP catalogue, the accounts without grants; then the rules the page reads payloads with.
 using System.Net;

@@ -3,7 +3,7 @@
 // test, enable/disable, remove, OAuth authorisation through the stand-in's own /oauth/authorize
 // page) and the MCP catalogue (install-request → confirmation token → install, done within the
 // install call so that the reloaded page shows the server). Payloads are the snake_case JSON that
-// DashboardForm.8.cs reads; the add request is the contracts' McpServerCreateRequest.
+// DashboardForm.IntegrationsPage.cs reads; the add request is the contracts' McpServerCreateRequest.
 using System.Text.Encodings.Web;
 using System.Text.RegularExpressions;
 using System.Text.Unicode;

@@ -2,7 +2,7 @@
 // toolsets and skills for every account, the verified plugin catalogue of the simulated Hermes
 // engine for accounts with the Plugins grant (this file), MCP servers and the MCP catalogue for
 // accounts with the MCP grant (IntegrationsMcpRoutes.cs). The plugin and MCP payloads are the
-// snake_case JSON that DashboardForm.8.cs reads with JsonElement.
+// snake_case JSON that DashboardForm.IntegrationsPage.cs reads with JsonElement.
 using FenveTra.Api.Infrastructure;
 using FenveTra.Api.State;
 
