@@ -87,7 +87,7 @@ public sealed partial class DashboardForm : Form
         // Kept in a field, presumably so FitChatPanels can resize the split later.
         _chatSplit = layout;
         // The handlers of this page live on its closure object, which holds the form and the controls.
-        var chat = new ef { owner = this, layout = layout };
+        var chat = new ChatPageContext { owner = this, layout = layout };
         layout.Panel1.BackColor = ChatSurface;
         layout.Panel1.Padding = new Padding(0, 0, 10, 0);
         layout.Panel2.BackColor = ChatCanvas;

@@ -15,7 +15,7 @@ public sealed partial class DashboardForm : Form
         public bool enabled;
         public string installedName;
         public string installedDirectory;
-        public cy owner;
+        public IntegrationsPageContext page;
     }
 
     private sealed class PluginInstallHandler
@@ -29,7 +29,7 @@ public sealed partial class DashboardForm : Form
         /// </summary>
         internal async void OnInstallClick(object? sender, EventArgs e)
         {
-            if (MessageBox.Show(row.owner.alt, "Installer « " + row.pluginName + " » depuis le catalogue vérifié sur le moteur partagé ?", "Installer un plugin Hermes", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+            if (MessageBox.Show(row.page.owner, "Installer « " + row.pluginName + " » depuis le catalogue vérifié sur le moteur partagé ?", "Installer un plugin Hermes", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
             {
                 return;
             }
@@ -38,7 +38,7 @@ public sealed partial class DashboardForm : Form
             install.Enabled = false;
             try
             {
-                var jsonElement = await row.owner.alt._api.PostJsonAsync<JsonElement, JsonElement>("api/hermes/plugins/install", JsonSerializer.SerializeToElement(new { name = row.pluginName }));
+                var jsonElement = await row.page.owner._api.PostJsonAsync<JsonElement, JsonElement>("api/hermes/plugins/install", JsonSerializer.SerializeToElement(new { name = row.pluginName }));
                 string[] missingEnvironment;
                 // Only string, non-blank entries of an array-valued "missingEnvironment" count;
                 // any other response shape is treated as nothing to configure.
@@ -52,20 +52,20 @@ public sealed partial class DashboardForm : Form
                 // notices are never shown for the same install.
                 if (missingEnvironment.Length != 0)
                 {
-                    MessageBox.Show(row.owner.alt, "Plugin installé et activé. Variables à configurer côté serveur : " + string.Join(", ", missingEnvironment) + ".", "Configuration du plugin", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show(row.page.owner, "Plugin installé et activé. Variables à configurer côté serveur : " + string.Join(", ", missingEnvironment) + ".", "Configuration du plugin", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 else
                 {
-                    row.owner.alt.ShowPluginRestartNotice(jsonElement, "Plugin installé et activé.");
+                    row.page.owner.ShowPluginRestartNotice(jsonElement, "Plugin installé et activé.");
                 }
                 // Navigation runs after the notice is dismissed, so the refreshed list reflects
                 // the install; a failure here is caught and reported as a refused install.
-                await row.owner.alt.NavigateAsync("Toolsets & Skills");
+                await row.page.owner.NavigateAsync("Toolsets & Skills");
             }
             catch (Exception ex)
             {
-                row.owner.alt._logger.Error(ex, "Installation d’un plugin Hermes impossible");
-                MessageBox.Show(row.owner.alt, "Hermes a refusé l’installation du plugin. Vérifie le compte de service et le journal d’administration.", "Installation refusée", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                row.page.owner._logger.Error(ex, "Installation d’un plugin Hermes impossible");
+                MessageBox.Show(row.page.owner, "Hermes a refusé l’installation du plugin. Vérifie le compte de service et le journal d’administration.", "Installation refusée", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 install.Enabled = true;
             }
         }
@@ -81,7 +81,7 @@ public sealed partial class DashboardForm : Form
             // The prompt wording and the value sent both come from the enabled state captured when
             // the row was built, so the request always asks for the opposite of what was
             // displayed.
-            if (MessageBox.Show(row.owner.alt, (row.enabled ? "Désactiver" : "Activer") + " « " + row.pluginName + " » sur le moteur partagé ?", "Plugin Hermes", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+            if (MessageBox.Show(row.page.owner, (row.enabled ? "Désactiver" : "Activer") + " « " + row.pluginName + " » sur le moteur partagé ?", "Plugin Hermes", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
             {
                 return;
             }
@@ -90,14 +90,14 @@ public sealed partial class DashboardForm : Form
             {
                 // The route uses the installed name, while removal uses the installed directory;
                 // the two identifiers are not interchangeable.
-                var jsonElement = await row.owner.alt._api.PutJsonAsync<McpEnabledRequest, JsonElement>("api/hermes/plugins/" + Uri.EscapeDataString(row.installedName) + "/enabled", new McpEnabledRequest(!row.enabled));
-                row.owner.alt.ShowPluginRestartNotice(jsonElement, "Le changement d’état est enregistré.");
-                await row.owner.alt.NavigateAsync("Toolsets & Skills");
+                var jsonElement = await row.page.owner._api.PutJsonAsync<McpEnabledRequest, JsonElement>("api/hermes/plugins/" + Uri.EscapeDataString(row.installedName) + "/enabled", new McpEnabledRequest(!row.enabled));
+                row.page.owner.ShowPluginRestartNotice(jsonElement, "Le changement d’état est enregistré.");
+                await row.page.owner.NavigateAsync("Toolsets & Skills");
             }
             catch (Exception ex)
             {
-                row.owner.alt._logger.Error(ex, "Activation/désactivation du plugin Hermes impossible");
-                MessageBox.Show(row.owner.alt, "Hermes a refusé le changement d’état. Vérifie la configuration serveur.", "Plugin non modifié", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                row.page.owner._logger.Error(ex, "Activation/désactivation du plugin Hermes impossible");
+                MessageBox.Show(row.page.owner, "Hermes a refusé le changement d’état. Vérifie la configuration serveur.", "Plugin non modifié", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 toggle.Enabled = true;
             }
         }
@@ -112,7 +112,7 @@ public sealed partial class DashboardForm : Form
         {
             // Confirmation, button state and error handling are left entirely to the called
             // method.
-            await parent.row.owner.alt.UpdateHermesPluginFromDesktopAsync(parent.row.pluginName, parent.row.installedDirectory, update);
+            await parent.row.page.owner.UpdateHermesPluginFromDesktopAsync(parent.row.pluginName, parent.row.installedDirectory, update);
         }
     }
 
@@ -123,7 +123,7 @@ public sealed partial class DashboardForm : Form
 
         internal async void OnRemoveClick(object? sender, EventArgs e)
         {
-            if (MessageBox.Show(parent.row.owner.alt, "Retirer « " + parent.row.pluginName + " » et sa configuration du moteur partagé ?", "Retirer le plugin Hermes", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+            if (MessageBox.Show(parent.row.page.owner, "Retirer « " + parent.row.pluginName + " » et sa configuration du moteur partagé ?", "Retirer le plugin Hermes", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
             {
                 return;
             }
@@ -131,13 +131,13 @@ public sealed partial class DashboardForm : Form
             try
             {
                 // Deletion targets the installed directory, not the catalog or installed name.
-                await parent.row.owner.alt._api.DeleteAsync("api/hermes/plugins/" + Uri.EscapeDataString(parent.row.installedDirectory));
-                await parent.row.owner.alt.NavigateAsync("Toolsets & Skills");
+                await parent.row.page.owner._api.DeleteAsync("api/hermes/plugins/" + Uri.EscapeDataString(parent.row.installedDirectory));
+                await parent.row.page.owner.NavigateAsync("Toolsets & Skills");
             }
             catch (Exception ex)
             {
-                parent.row.owner.alt._logger.Error(ex, "Retrait d’un plugin Hermes impossible");
-                MessageBox.Show(parent.row.owner.alt, "Hermes a refusé le retrait du plugin.", "Plugin conservé", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                parent.row.page.owner._logger.Error(ex, "Retrait d’un plugin Hermes impossible");
+                MessageBox.Show(parent.row.page.owner, "Hermes a refusé le retrait du plugin.", "Plugin conservé", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 remove.Enabled = true;
             }
         }
@@ -147,11 +147,11 @@ public sealed partial class DashboardForm : Form
     {
         public string name;
         public bool enabled;
-        public cy owner;
+        public IntegrationsPageContext page;
 
         internal async void OnAuthorizeClick(object? sender, EventArgs e)
         {
-            await owner.alt.StartMcpOAuthAsync(name);
+            await page.owner.StartMcpOAuthAsync(name);
         }
         /// <summary>
         /// Unlike the other actions, the test neither disables a button nor refreshes the view,
@@ -161,20 +161,20 @@ public sealed partial class DashboardForm : Form
         {
             try
             {
-                var result = await owner.alt._api.PostJsonAsync<Dictionary<string, string>, JsonElement>(
+                var result = await page.owner._api.PostJsonAsync<Dictionary<string, string>, JsonElement>(
                     "api/mcp/servers/" + Uri.EscapeDataString(name) + "/test",
                     new Dictionary<string, string>());
                 // Success requires a JSON object whose "ok" is literally true; a missing field,
                 // false, or "true" as a string all count as failure.
                 var ok = result.ValueKind == JsonValueKind.Object &&
                          result.TryGetProperty("ok", out var okElement) && okElement.ValueKind == JsonValueKind.True;
-                MessageBox.Show(owner.alt, ok ? "Connexion MCP réussie." : "Le serveur a répondu, mais le test n’a pas réussi.",
+                MessageBox.Show(page.owner, ok ? "Connexion MCP réussie." : "Le serveur a répondu, mais le test n’a pas réussi.",
                     "Test MCP", MessageBoxButtons.OK, ok ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
             }
             catch (Exception ex)
             {
-                owner.alt._logger.Error(ex, "Test MCP impossible");
-                MessageBox.Show(owner.alt, "Hermes n’a pas pu tester ce serveur.", "Test MCP", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                page.owner._logger.Error(ex, "Test MCP impossible");
+                MessageBox.Show(page.owner, "Hermes n’a pas pu tester ce serveur.", "Test MCP", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
         /// <summary>
@@ -185,13 +185,13 @@ public sealed partial class DashboardForm : Form
         {
             try
             {
-                await owner.alt._api.PutJsonAsync<McpEnabledRequest, JsonElement>("api/mcp/servers/" + Uri.EscapeDataString(name) + "/enabled", new McpEnabledRequest(!enabled));
-                await owner.alt.NavigateAsync("Toolsets & Skills");
+                await page.owner._api.PutJsonAsync<McpEnabledRequest, JsonElement>("api/mcp/servers/" + Uri.EscapeDataString(name) + "/enabled", new McpEnabledRequest(!enabled));
+                await page.owner.NavigateAsync("Toolsets & Skills");
             }
             catch (Exception ex)
             {
-                owner.alt._logger.Error(ex, "Modification MCP impossible");
-                MessageBox.Show(owner.alt, "L’état du serveur MCP n’a pas changé.", "MCP", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                page.owner._logger.Error(ex, "Modification MCP impossible");
+                MessageBox.Show(page.owner, "L’état du serveur MCP n’a pas changé.", "MCP", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
         /// <summary>
@@ -199,24 +199,24 @@ public sealed partial class DashboardForm : Form
         /// </summary>
         internal async void OnRemoveClick(object? sender, EventArgs e)
         {
-            if (MessageBox.Show(owner.alt, "Retirer « " + name + " » du workspace Hermes ?", "Confirmer", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
+            if (MessageBox.Show(page.owner, "Retirer « " + name + " » du workspace Hermes ?", "Confirmer", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
             {
                 return;
             }
             try
             {
-                await owner.alt._api.DeleteAsync("api/mcp/servers/" + Uri.EscapeDataString(name));
-                await owner.alt.NavigateAsync("Toolsets & Skills");
+                await page.owner._api.DeleteAsync("api/mcp/servers/" + Uri.EscapeDataString(name));
+                await page.owner.NavigateAsync("Toolsets & Skills");
             }
             catch (Exception ex)
             {
-                owner.alt._logger.Error(ex, "Suppression MCP impossible");
-                MessageBox.Show(owner.alt, "Hermes a refusé la suppression.", "MCP", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                page.owner._logger.Error(ex, "Suppression MCP impossible");
+                MessageBox.Show(page.owner, "Hermes a refusé la suppression.", "MCP", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
     }
 
-    private sealed partial class CatalogInstallContext
+    private sealed class CatalogInstallContext
     {
         public string pendingAction;
         public string entryName;
@@ -226,7 +226,7 @@ public sealed partial class DashboardForm : Form
         /// Marks that an install may have completed even though its result was not confirmed.
         /// </summary>
         public bool installationOutcomeUnknown;
-        public cy owner;
+        public IntegrationsPageContext page;
         public Action<int> reportProgress;
 
         internal void ReportInstallProgress(int attempt)

@@ -10,10 +10,10 @@ namespace FenveTra.Desktop;
 
 public sealed partial class DashboardForm
 {
-    /// <summary>Closure class of the "Toolsets & Skills" row handlers (DashboardForm.IntegrationRowHandlers.cs): alt is the form.</summary>
-    private sealed class cy
+    /// <summary>Closure class of the "Toolsets & Skills" row handlers (DashboardForm.IntegrationRowHandlers.cs): owner is the form.</summary>
+    private sealed class IntegrationsPageContext
     {
-        public DashboardForm alt = null!;
+        public DashboardForm owner = null!;
     }
 
     // Cached workspace snapshot of the user dialog (ShowAdminUserDialogAsync); a successful save drops it.

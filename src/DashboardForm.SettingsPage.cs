@@ -243,7 +243,7 @@ namespace FenveTra.Desktop
         }
 
         /// <summary>
-        /// Opens the password dialog (dy). After a change the page is rebuilt, because the server
+        /// Opens the password dialog (PasswordDialogContext). After a change the page is rebuilt, because the server
         /// has revoked the sessions of the other devices.
         /// </summary>
         async void ChangePassword(object? sender, EventArgs e)
@@ -253,11 +253,11 @@ namespace FenveTra.Desktop
         }
 
         /// <summary>
-        /// Applies a theme picked on the settings page through the picker's closure (dx): saves
+        /// Applies a theme picked on the settings page through the picker's closure (ThemeButtonContext): saves
         /// the preference, repaints the window and moves the accent border to the chosen preview.
         /// </summary>
         void SelectTheme(string themeName, FlowLayoutPanel themeGrid) =>
-            new dx { parent = new du { aoe = this, themeGrid = themeGrid }, themeName = themeName }.ThemeButton_Click(null, EventArgs.Empty);
+            new ThemeButtonContext { page = new SettingsPageContext { owner = this, themeGrid = themeGrid }, themeName = themeName }.ThemeButton_Click(null, EventArgs.Empty);
 
         /// <summary>
         /// The message of an error body ({"message": …}), or the fallback when the body carries none
@@ -277,9 +277,9 @@ namespace FenveTra.Desktop
         }
 
         /// <summary>Closure of the settings page's theme picker: the form and the picker grid.</summary>
-        private sealed class du
+        private sealed class SettingsPageContext
         {
-            public DashboardForm aoe;
+            public DashboardForm owner;
             public FlowLayoutPanel themeGrid;
         }
     }

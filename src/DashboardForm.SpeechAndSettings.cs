@@ -491,7 +491,7 @@ public sealed partial class DashboardForm : Form
         var current = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true, PlaceholderText = "Mot de passe actuel" };
         var next = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true, PlaceholderText = "12 à 128 caractères" };
         var confirmation = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true, PlaceholderText = "Répéter le nouveau mot de passe" };
-        var fields = new dy { layout = layout };
+        var fields = new PasswordDialogContext { layout = layout };
         fields.AddField("Mot de passe actuel", current, 1);
         fields.AddField("Nouveau mot de passe", next, 3);
         fields.AddField("Confirmation", confirmation, 5);
