@@ -21,10 +21,10 @@ public static class ChatMentionTextComposer
             return false;
         }
 
-        var suggestion = source[(start + 1)..caret];
+        var typedQuery = source[(start + 1)..caret];
         // Another @ or a line break between the @ and the caret ends the mention, so the query
         // never spans lines or two mentions.
-        if (suggestion.IndexOfAny(['@', '\r', '\n']) >= 0)
+        if (typedQuery.IndexOfAny(['@', '\r', '\n']) >= 0)
         {
             mentionStart = -1;
             query = string.Empty;
@@ -32,7 +32,7 @@ public static class ChatMentionTextComposer
         }
 
         mentionStart = start;
-        query = suggestion;
+        query = typedQuery;
         return true;
     }
 
@@ -73,8 +73,8 @@ public static class ChatMentionTextComposer
         var prefix = before.Length > 0 && !char.IsWhiteSpace(before[^1]) ? " " : string.Empty;
         var suffix = after.Length == 0 || !char.IsWhiteSpace(after[0]) ? " " : string.Empty;
         var mention = prefix + "@" + agentName + suffix;
-        var text_ = before + mention + after;
-        return (text_, before.Length + mention.Length);
+        var composed = before + mention + after;
+        return (composed, before.Length + mention.Length);
     }
 
     public static (string Text, int CaretPosition) Insert(string? text, int selectionStart, int selectionLength, string agentName)

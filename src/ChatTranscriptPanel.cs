@@ -58,9 +58,8 @@ internal sealed class ChatTranscriptPanel : Panel
                 // the full width.
                 var isUser = string.Equals(bubble.Name, "UserMessageBubble", StringComparison.Ordinal);
                 var isNotice = string.Equals(bubble.Name, "NoticeMessageBubble", StringComparison.Ordinal);
-                var labels = bubble.Controls.OfType<Label>().Where(label => label.Name == "ChatMessageText").ToArray();
-                var contentLabel = labels.FirstOrDefault();
-                var controlsMenu = bubble.Controls.OfType<Button>().FirstOrDefault();
+                var contentLabel = bubble.Controls.OfType<Label>().FirstOrDefault(label => label.Name == "ChatMessageText");
+                var listenButton = bubble.Controls.OfType<Button>().FirstOrDefault();
                 var maxBubbleWidth = isNotice ? contentWidth : DesktopLayoutMetrics.ChatBubbleWidth(contentWidth, isUser);
                 var maximumTextWidth = Math.Max(120, maxBubbleWidth - bubble.Padding.Horizontal);
                 // Measures at a very wide limit to find the natural single-line width of the text.
@@ -71,7 +70,7 @@ internal sealed class ChatTranscriptPanel : Panel
                 var minimumWidth = Math.Min(maxBubbleWidth, isNotice ? maxBubbleWidth : 228);
                 // Notices always fill the width; other bubbles fit their text, plus 8 pixels when
                 // a button is present, between 228 and the maximum.
-                var bubbleWidth = isNotice ? maxBubbleWidth : Math.Clamp(ideal + bubble.Padding.Horizontal + (controlsMenu is null ? 0 : 8),
+                var bubbleWidth = isNotice ? maxBubbleWidth : Math.Clamp(ideal + bubble.Padding.Horizontal + (listenButton is null ? 0 : 8),
                     minimumWidth, maxBubbleWidth);
                 bubble.Width = bubbleWidth;
                 var innerWidth = Math.Max(120, bubbleWidth - bubble.Padding.Horizontal);
@@ -86,12 +85,12 @@ internal sealed class ChatTranscriptPanel : Panel
                     contentLabel.SetBounds(bubble.Padding.Left, bubble.Padding.Top, innerWidth, labelHeight);
                 }
                 var nextTop = bubble.Padding.Top + labelHeight;
-                if (controlsMenu is not null)
+                if (listenButton is not null)
                 {
                     var y = nextTop + 8;
                     var controlWidth = Math.Min(132, innerWidth);
-                    controlsMenu.SetBounds(bubble.Padding.Left, y, controlWidth, 34);
-                    nextTop = controlsMenu.Bottom;
+                    listenButton.SetBounds(bubble.Padding.Left, y, controlWidth, 34);
+                    nextTop = listenButton.Bottom;
                 }
                 bubble.Height = Math.Max(56, nextTop + bubble.Padding.Bottom);
                 // User bubbles line up with the right edge of the content area; everything else

@@ -234,7 +234,7 @@ public sealed partial class DashboardForm : Form
         // laid out before it is shown: the board and each lane lay out again then, so that they
         // scroll to their last columns and cards.
         board.HandleCreated += (_, _) => board.PerformLayout();
-        var columns = new[]
+        var columns = new (string Status, string Title)[]
         {
             ("todo", "À FAIRE"),
             ("in_progress", "EN COURS"),
@@ -246,7 +246,7 @@ public sealed partial class DashboardForm : Form
             var columnPanel = new Panel { Width = 275, Height = 440, Margin = new Padding(0, 0, 12, 0), Padding = new Padding(10), BackColor = Color.FromArgb(233, 239, 235) };
             var lane = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, BackColor = columnPanel.BackColor, Padding = new Padding(1, 4, 6, 6) };
             lane.HandleCreated += (_, _) => lane.PerformLayout();
-            foreach (var task in tasks.Where(task => task.Status == column.Item1))
+            foreach (var task in tasks.Where(task => task.Status == column.Status))
             {
                 var owner = members.FirstOrDefault(member => member.Id == task.AssigneeId)?.Name ?? "Non attribuée";
                 var project = projects.FirstOrDefault(candidate => candidate.Id == task.ProjectId)?.Name ?? "Sans projet";
@@ -272,13 +272,13 @@ public sealed partial class DashboardForm : Form
                 lane.Controls.Add(card);
             }
             // A lane with no matching task gets a placeholder instead of staying blank.
-            if (!tasks.Any(task => task.Status == column.Item1)) lane.Controls.Add(EmptyLabel("Aucune tâche"));
+            if (!tasks.Any(task => task.Status == column.Status)) lane.Controls.Add(EmptyLabel("Aucune tâche"));
             // Docking is resolved in reverse order of addition: the Fill lane goes first, so the
             // header sits above it instead of over its first card.
             columnPanel.Controls.Add(lane);
             // The header count uses the same exact status match as the cards. A task whose status
             // is none of the four keys is counted and shown in no column.
-            columnPanel.Controls.Add(new Label { Text = $"{column.Item2}  ·  {tasks.Count(task => task.Status == column.Item1)}", Dock = DockStyle.Top, Height = 32, Font = new Font("Segoe UI", 9, FontStyle.Bold), ForeColor = Ink, TextAlign = ContentAlignment.MiddleLeft });
+            columnPanel.Controls.Add(new Label { Text = $"{column.Title}  ·  {tasks.Count(task => task.Status == column.Status)}", Dock = DockStyle.Top, Height = 32, Font = new Font("Segoe UI", 9, FontStyle.Bold), ForeColor = Ink, TextAlign = ContentAlignment.MiddleLeft });
             board.Controls.Add(columnPanel);
         }
         stack.Controls.Add(board);

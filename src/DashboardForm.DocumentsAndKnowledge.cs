@@ -125,14 +125,14 @@ public sealed partial class DashboardForm : Form
         // already indexed when the index holds "guide.txt". ToDictionary throws on duplicate keys,
         // so two indexed entries whose Stored values differ only by case would make this page fail
         // to build.
-        var indexedById = indexed.ToDictionary(item => item.Stored, StringComparer.OrdinalIgnoreCase);
+        var indexedByStoredName = indexed.ToDictionary(item => item.Stored, StringComparer.OrdinalIgnoreCase);
         // A file is offered for indexing only when it is non-empty, within the size limit for its
         // own type, of a supported type, and not already indexed. Zero-byte files are always
         // excluded.
         var candidates = files.Where(file => file.Size > 0
             && file.Size <= ChatAttachmentLimits.MaxBytesFor(file.Stored)
             && ChatAttachmentLimits.IsSupported(file.Stored)
-            && !indexedById.ContainsKey(file.Stored))
+            && !indexedByStoredName.ContainsKey(file.Stored))
             .ToArray();
 
         var intro = WhiteCard("Base de connaissances", $"Retrouve les documents de ton espace, indexe explicitement les sources utiles et recherche leurs passages depuis le chat.");
@@ -165,16 +165,16 @@ public sealed partial class DashboardForm : Form
         foreach (var file in candidates)
         {
             var name = Path.GetFileName(file.Stored);
-            var index = MakeActionButton("Indexer ce document");
+            var indexButton = MakeActionButton("Indexer ce document");
             // The enabled state is fixed when the page is built. Indexing reloads the page through
             // NavigateAsync, which recomputes the count and the button states.
-            index.Enabled = indexed.Count < 25;
-            if (!index.Enabled) index.Text = "Limite atteinte";
-            index.Click += async (_, _) =>
+            indexButton.Enabled = indexed.Count < 25;
+            if (!indexButton.Enabled) indexButton.Text = "Limite atteinte";
+            indexButton.Click += async (_, _) =>
             {
                 // Disabled during the request so one document is not indexed twice. It is turned
                 // back on only if the request fails, because success reloads the page.
-                index.Enabled = false;
+                indexButton.Enabled = false;
                 try
                 {
                     await _api.PostJsonAsync<IndexKnowledgeDocumentRequest, KnowledgeDocumentDto>(
@@ -186,10 +186,10 @@ public sealed partial class DashboardForm : Form
                 {
                     _logger.Error(exception, "Indexation de document impossible");
                     MessageBox.Show(this, "Document non indexé. Vérifie qu’il est en UTF-8, compatible et inférieur à 128 Ko.", "Connaissances", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    index.Enabled = true;
+                    indexButton.Enabled = true;
                 }
             };
-            candidateGrid.Controls.Add(KnowledgeDocumentCard(name, $"{file.Size / 1024d:N0} Ko · ajouté le {file.UploadedAt.ToLocalTime():d}", "SOURCE DISPONIBLE", index));
+            candidateGrid.Controls.Add(KnowledgeDocumentCard(name, $"{file.Size / 1024d:N0} Ko · ajouté le {file.UploadedAt.ToLocalTime():d}", "SOURCE DISPONIBLE", indexButton));
         }
         if (candidates.Length == 0)
             candidateGrid.Controls.Add(EmptyLabel("Aucun document compatible en attente. Ajoute un fichier depuis Documents."));

@@ -38,13 +38,13 @@ public sealed partial class DashboardForm : Form
             install.Enabled = false;
             try
             {
-                var jsonElement = await row.page.owner._api.PostJsonAsync<JsonElement, JsonElement>("api/hermes/plugins/install", JsonSerializer.SerializeToElement(new { name = row.pluginName }));
+                var result = await row.page.owner._api.PostJsonAsync<JsonElement, JsonElement>("api/hermes/plugins/install", JsonSerializer.SerializeToElement(new { name = row.pluginName }));
                 string[] missingEnvironment;
                 // Only string, non-blank entries of an array-valued "missingEnvironment" count;
                 // any other response shape is treated as nothing to configure.
-                if (jsonElement.ValueKind == JsonValueKind.Object && jsonElement.TryGetProperty("missingEnvironment", out var value) && value.ValueKind == JsonValueKind.Array)
-                    missingEnvironment = value.EnumerateArray().Where((JsonElement item) => item.ValueKind == JsonValueKind.String).Select((JsonElement item) => item.GetString()!)
-                                                  .Where((string item) => !string.IsNullOrWhiteSpace(item))
+                if (result.ValueKind == JsonValueKind.Object && result.TryGetProperty("missingEnvironment", out var value) && value.ValueKind == JsonValueKind.Array)
+                    missingEnvironment = value.EnumerateArray().Where(item => item.ValueKind == JsonValueKind.String).Select(item => item.GetString()!)
+                                                  .Where(item => !string.IsNullOrWhiteSpace(item))
                                                   .ToArray();
                 else
                     missingEnvironment = Array.Empty<string>();
@@ -56,7 +56,7 @@ public sealed partial class DashboardForm : Form
                 }
                 else
                 {
-                    row.page.owner.ShowPluginRestartNotice(jsonElement, "Plugin installé et activé.");
+                    row.page.owner.ShowPluginRestartNotice(result, "Plugin installé et activé.");
                 }
                 // Navigation runs after the notice is dismissed, so the refreshed list reflects
                 // the install; a failure here is caught and reported as a refused install.
@@ -90,8 +90,8 @@ public sealed partial class DashboardForm : Form
             {
                 // The route uses the installed name, while removal uses the installed directory;
                 // the two identifiers are not interchangeable.
-                var jsonElement = await row.page.owner._api.PutJsonAsync<McpEnabledRequest, JsonElement>("api/hermes/plugins/" + Uri.EscapeDataString(row.installedName) + "/enabled", new McpEnabledRequest(!row.enabled));
-                row.page.owner.ShowPluginRestartNotice(jsonElement, "Le changement d’état est enregistré.");
+                var result = await row.page.owner._api.PutJsonAsync<McpEnabledRequest, JsonElement>("api/hermes/plugins/" + Uri.EscapeDataString(row.installedName) + "/enabled", new McpEnabledRequest(!row.enabled));
+                row.page.owner.ShowPluginRestartNotice(result, "Le changement d’état est enregistré.");
                 await row.page.owner.NavigateAsync("Toolsets & Skills");
             }
             catch (Exception ex)

@@ -160,7 +160,7 @@ public sealed partial class DashboardForm : Form
         page.Controls.Add(filters);
         // Collects cards with their search text and an optional active state, where null means no
         // state is known. The two filter handlers below read this list on every change.
-        var searchableCards = new List<(Panel, string, bool?)>();
+        var searchableCards = new List<(Panel Card, string Text, bool? Active)>();
         search.TextChanged += (_, _) => ApplyIntegrationFilters();
         stateFilter.SelectedIndexChanged += (_, _) => ApplyIntegrationFilters();
         // Toolsets and skills go into the filterable list. Plugin and MCP cards added later on
@@ -593,8 +593,8 @@ public sealed partial class DashboardForm : Form
                             // instead of EnsureApiSuccessAsync, so failures show the fixed
                             // messages written in their catch blocks.
                             result.EnsureSuccessStatusCode();
-                            using var overallStream = await result.Content.ReadAsStreamAsync();
-                            using var testDocument = await JsonDocument.ParseAsync(overallStream);
+                            using var testStream = await result.Content.ReadAsStreamAsync();
+                            using var testDocument = await JsonDocument.ParseAsync(testStream);
                             var testSuccess = testDocument.RootElement.TryGetProperty(
                                 "success", out var testSuccessValue)
                                 && testSuccessValue.ValueKind == JsonValueKind.True;
@@ -630,7 +630,7 @@ public sealed partial class DashboardForm : Form
             page.Controls.Add(WhiteCard("Catalogue Hermes", $"{catalog.GetArrayLength()} connecteur(s) disponibles. Les variables requises sont demandées dans une fenêtre masquée et ne sont pas enregistrées dans les préférences Desktop."));
             // Only entries whose "installed" value is literally false are listed. Entries with no
             // flag are skipped as well.
-            foreach (var entry in catalog.EnumerateArray().Where(item => item.TryGetProperty("installed", out var infos) && infos.ValueKind == JsonValueKind.False))
+            foreach (var entry in catalog.EnumerateArray().Where(item => item.TryGetProperty("installed", out var installedFlag) && installedFlag.ValueKind == JsonValueKind.False))
             {
                 var entryName = ReadProperty(entry, "name") ?? "";
                 // Entries without a name are skipped, because the name identifies the install
@@ -784,7 +784,7 @@ public sealed partial class DashboardForm : Form
                             // contain the token.
                             if (environmentValues is null)
                             {
-                                var requestPendingResponse = await _api.Http.PostAsJsonAsync(
+                                var installRequestResponse = await _api.Http.PostAsJsonAsync(
                                     "api/mcp/catalog/install-request",
                                     new
                                     {
@@ -794,18 +794,18 @@ public sealed partial class DashboardForm : Form
                                     },
                                     DesktopJsonSerializerOptions.Default);
                                 await EnsureApiSuccessAsync(
-                                    requestPendingResponse,
+                                    installRequestResponse,
                                     "La demande d’installation MCP n’a pas pu être préparée.");
-                                using var validatedStream = await requestPendingResponse.Content.ReadAsStreamAsync();
-                                using var responseDocument = await JsonDocument.ParseAsync(validatedStream);
+                                using var installRequestStream = await installRequestResponse.Content.ReadAsStreamAsync();
+                                using var responseDocument = await JsonDocument.ParseAsync(installRequestStream);
                                 // A missing status is read as "", which goes to the token branch.
                                 // A non-string status makes GetString throw, and the error path
                                 // below handles it.
-                                var statusCode = responseDocument.RootElement.TryGetProperty(
+                                var installStatus = responseDocument.RootElement.TryGetProperty(
                                     "status", out var statusElement)
                                     ? statusElement.GetString()
                                     : "";
-                                if (string.Equals(statusCode, "needs_configuration", StringComparison.OrdinalIgnoreCase))
+                                if (string.Equals(installStatus, "needs_configuration", StringComparison.OrdinalIgnoreCase))
                                 {
                                     var setup = PromptForMcpCatalogEnvironment(entryName, requiredEnvironment);
                                     if (setup is null)

@@ -74,24 +74,24 @@ public sealed partial class DashboardForm : Form
                 // Rows past the current assignment count start empty. With two saved models, row 2
                 // shows "not assigned".
                 var current = row < currentAssignments.Count ? currentAssignments[row] : null;
-                var selectedModel = 0;
+                var selectedModelIndex = 0;
                 if (current is not null)
                 {
                     // The search starts at 1 to skip the "not assigned" entry, so FirstOrDefault
                     // returning 0 means no catalog match. Ids compare case-insensitively, as in
                     // catalogIds.
-                    selectedModel = Enumerable.Range(1, model.Items.Count - 1).FirstOrDefault(index =>
+                    selectedModelIndex = Enumerable.Range(1, model.Items.Count - 1).FirstOrDefault(index =>
                         string.Equals(((ModelOption)model.Items[index]).Id, current.ModelId, StringComparison.OrdinalIgnoreCase));
-                    if (selectedModel == 0)
+                    if (selectedModelIndex == 0)
                     {
                         // A saved model missing from the catalog is still shown as its own entry
                         // so the admin sees it. The save handler rejects it, so it must be
                         // replaced or cleared before saving.
                         model.Items.Add(new ModelOption(current.ModelId, current.ModelId + " · indisponible, à remplacer"));
-                        selectedModel = model.Items.Count - 1;
+                        selectedModelIndex = model.Items.Count - 1;
                     }
                 }
-                model.SelectedIndex = selectedModel;
+                model.SelectedIndex = selectedModelIndex;
                 modelPickers.Add(model);
 
                 var effort = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill, Font = new Font("Segoe UI", 9.5f) };

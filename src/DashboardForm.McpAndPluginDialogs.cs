@@ -61,7 +61,7 @@ public sealed partial class DashboardForm : Form
             ForeColor = Muted
         });
 
-        var form = new FlowLayoutPanel
+        var fieldList = new FlowLayoutPanel
         {
             Dock = DockStyle.Fill,
             AutoScroll = true,
@@ -92,7 +92,7 @@ public sealed partial class DashboardForm : Form
             // first and the bottom-docked box fills the remaining space under it.
             row.Controls.Add(input);
             row.Controls.Add(label);
-            form.Controls.Add(row);
+            fieldList.Controls.Add(row);
             inputs.Add((variable, input));
         }
         var reveal = new CheckBox
@@ -125,7 +125,7 @@ public sealed partial class DashboardForm : Form
         actions.Controls.Add(connect);
         actions.Controls.Add(cancel);
         layout.Controls.Add(helpPanel, 0, 0);
-        layout.Controls.Add(form, 0, 1);
+        layout.Controls.Add(fieldList, 0, 1);
         layout.Controls.Add(actions, 0, 2);
         dialog.Controls.Add(layout);
         dialog.AcceptButton = connect;
@@ -381,15 +381,15 @@ public sealed partial class DashboardForm : Form
             for (var attempt = 0; attempt < 150; attempt++)
             {
                 await Task.Delay(TimeSpan.FromSeconds(2));
-                var status = await _api.GetAsync<JsonElement>("api/mcp/oauth/flows/" + Uri.EscapeDataString(flowId));
-                var value = ReadProperty(status, "status");
-                if (value == "approved")
+                var flow = await _api.GetAsync<JsonElement>("api/mcp/oauth/flows/" + Uri.EscapeDataString(flowId));
+                var flowStatus = ReadProperty(flow, "status");
+                if (flowStatus == "approved")
                 {
                     MessageBox.Show(this, "Connexion OAuth réussie.", "MCP", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     await NavigateAsync("Toolsets & Skills");
                     return;
                 }
-                if (value == "error") throw new InvalidOperationException(ReadProperty(status, "error") ?? "Le fournisseur OAuth a refusé la connexion.");
+                if (flowStatus == "error") throw new InvalidOperationException(ReadProperty(flow, "error") ?? "Le fournisseur OAuth a refusé la connexion.");
             }
             // On timeout the pending flow is deleted on the server. An error status skips this
             // delete because it leaves through the exception path.

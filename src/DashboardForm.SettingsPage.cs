@@ -18,7 +18,7 @@ namespace FenveTra.Desktop
             // the WhenAll below still waits on four tasks and the later checks keep one shape.
             var hermesTask = _api.User?.Role != UserRole.Owner
                 ? FetchPageEndpointAsync<JsonElement>("api/hermes/status", "état du moteur Hermes", cancellation)
-                : System.Threading.Tasks.Task.FromResult(new PageEndpointResult<JsonElement>(default, IsAvailable: false));
+                : System.Threading.Tasks.Task.FromResult(new PageEndpointResult<JsonElement>(default, Available: false));
             var hermesCapabilitiesTask = FetchPageEndpointAsync<JsonElement>("api/hermes/capabilities", "capacités Hermes", cancellation);
             // All four requests run in parallel. Each fetch hands back an availability flag
             // instead of throwing, so one failed endpoint degrades only its own card.

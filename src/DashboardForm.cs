@@ -231,18 +231,18 @@ public sealed partial class DashboardForm : Form
         }
         // Added after the nav panel, so it is docked to the bottom first and the nav list scrolls
         // above it.
-        var helpPanel = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 116, BackColor = SidebarSurface, Padding = new Padding(10, 8, 10, 8), ColumnCount = 1, RowCount = 2 };
-        helpPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
-        helpPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
-        helpPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, 38F));
-        helpPanel.Controls.Add(new Label { Text = $"{_api.User?.FirstName} {_api.User?.LastName}\r\n{_api.User?.Role} · {_api.User?.Email}", Dock = DockStyle.Fill, Font = new Font("Segoe UI", 8.5F, FontStyle.Bold), ForeColor = SidebarText, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true }, 0, 0);
+        var accountPanel = new TableLayoutPanel { Dock = DockStyle.Bottom, Height = 116, BackColor = SidebarSurface, Padding = new Padding(10, 8, 10, 8), ColumnCount = 1, RowCount = 2 };
+        accountPanel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
+        accountPanel.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+        accountPanel.RowStyles.Add(new RowStyle(SizeType.Absolute, 38F));
+        accountPanel.Controls.Add(new Label { Text = $"{_api.User?.FirstName} {_api.User?.LastName}\r\n{_api.User?.Role} · {_api.User?.Email}", Dock = DockStyle.Fill, Font = new Font("Segoe UI", 8.5F, FontStyle.Bold), ForeColor = SidebarText, TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true }, 0, 0);
         var signOut = new Button { Text = "↪  Se déconnecter", Dock = DockStyle.Fill, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(31, 65, 54), ForeColor = Color.White, Font = new Font("Segoe UI", 8.5F, FontStyle.Bold), Cursor = Cursors.Hand, AccessibleName = "Se déconnecter de FenveTra" };
         signOut.FlatAppearance.BorderColor = Color.FromArgb(66, 102, 88);
         signOut.FlatAppearance.BorderSize = 1;
         signOut.FlatAppearance.MouseOverBackColor = Color.FromArgb(122, 50, 54);
         signOut.Click += async (_, _) => await SignOutAsync(signOut);
-        helpPanel.Controls.Add(signOut, 0, 1);
-        sidebar.Controls.Add(helpPanel);
+        accountPanel.Controls.Add(signOut, 0, 1);
+        sidebar.Controls.Add(accountPanel);
         return sidebar;
     }
 
@@ -257,8 +257,8 @@ public sealed partial class DashboardForm : Form
         // A running chat is stopped on the server first, with its own 5-second limit. The local
         // token is then cancelled whether or not the server call succeeded, so the stream ends
         // either way.
-        var generation = _chatCancellation;
-        if (generation is not null && !generation.IsCancellationRequested)
+        var chatCancellation = _chatCancellation;
+        if (chatCancellation is not null && !chatCancellation.IsCancellationRequested)
         {
             // Set before cancelling so the chat code can tell a requested stop apart from a
             // failure.
@@ -266,7 +266,7 @@ public sealed partial class DashboardForm : Form
             using var stopTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             try { await _api.StopChatAsync(_conversationId, stopTimeout.Token); }
             catch (Exception exception) { _logger.Error(exception, "Arrêt du chat pendant la déconnexion impossible"); }
-            try { generation.Cancel(); } catch (ObjectDisposedException) { }
+            try { chatCancellation.Cancel(); } catch (ObjectDisposedException) { }
         }
         try
         {
