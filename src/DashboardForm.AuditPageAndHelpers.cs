@@ -184,14 +184,14 @@ public sealed partial class DashboardForm : Form
         int offset = 0, total = 0;
         var memberNames = Employees.ToDictionary(employee => employee.Id, employee => employee.DisplayName);
         // Authors not found among employees are shown as the first 8 hex digits of their user id.
-        AuditGridRow AuditRow(AuditEventDto item) => new((item.Timestamp).ToLocalTime().ToString("g"), item.Category, item.Action,
+        AuditGridRow AuditRow(AuditEventDto item) => new(item.Timestamp.ToLocalTime().ToString("g"), item.Category, item.Action,
             memberNames.TryGetValue(item.UserId, out var author) ? author : item.UserId.ToString("N")[..8], item.CorrelationId, item.Detail ?? "");
         Func<Task> load = async () =>
         {
             // All paging buttons are disabled during a load to stop overlapping requests. Previous
             // and next come back only after a successful load.
             apply.Enabled = false; previous.Enabled = false; next.Enabled = false;
-            var query = new List<string> { $"limit={100}", $"offset={offset}" };
+            var query = new List<string> { "limit=100", $"offset={offset}" };
             var value = search.Text.Trim();
             if (value.Length > 0) query.Add("q=" + Uri.EscapeDataString(value));
             if (actorFilter.SelectedItem is AuditActorOption actor) query.Add("userId=" + Uri.EscapeDataString(actor.UserId.ToString("D")));

@@ -108,7 +108,7 @@ public sealed partial class DashboardForm : Form
                     owner._logger.Error(exception, "Changement du mot de passe impossible");
                     // A 400 response means the server refused the current password or the new
                     // fields; any other failure is reported as a connection problem.
-                    feedback.Text = ((exception is HttpRequestException ex && ex.StatusCode == HttpStatusCode.BadRequest) ? "Le mot de passe actuel est incorrect ou les nouveaux champs ont été refusés." : "Le changement a échoué. Vérifiez la connexion et réessayez.");
+                    feedback.Text = exception is HttpRequestException ex && ex.StatusCode == HttpStatusCode.BadRequest ? "Le mot de passe actuel est incorrect ou les nouveaux champs ont été refusés." : "Le changement a échoué. Vérifiez la connexion et réessayez.";
                     save.Enabled = true;
                     cancel.Enabled = true;
                 }

@@ -281,8 +281,7 @@ public sealed partial class DashboardForm : Form
             {
                 // Nothing streamed, so the placeholder itself becomes the answer. Single() expects
                 // the bubble to hold exactly one Label.
-                var card = pendingBubble;
-                SetSpeechBubbleText(card, card.Controls.OfType<Label>().Single(), "FENVETRA",
+                SetSpeechBubbleText(pendingBubble, pendingBubble.Controls.OfType<Label>().Single(), "FENVETRA",
                     response?.Message ?? "Le moteur IA a terminé sans renvoyer de texte.");
             }
 

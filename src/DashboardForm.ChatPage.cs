@@ -338,8 +338,6 @@ public sealed partial class DashboardForm : Form
             SelectionMode = SelectionMode.One
         };
         _chatMentionSuggestions = mentionSuggestions;
-        // Declared for the mention handlers but not read anywhere in this method.
-        bool suppressMentionRefresh = false;
         foreach (var agent in _knownAgents)
         {
             var item = new ToolStripMenuItem($"{agent.Icon}  {agent.Name}");

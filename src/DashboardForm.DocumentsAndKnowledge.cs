@@ -135,7 +135,7 @@ public sealed partial class DashboardForm : Form
             && !indexedByStoredName.ContainsKey(file.Stored))
             .ToArray();
 
-        var intro = WhiteCard("Base de connaissances", $"Retrouve les documents de ton espace, indexe explicitement les sources utiles et recherche leurs passages depuis le chat.");
+        var intro = WhiteCard("Base de connaissances", "Retrouve les documents de ton espace, indexe explicitement les sources utiles et recherche leurs passages depuis le chat.");
         page.Controls.Add(intro);
         var actions = new FlowLayoutPanel
         {

@@ -355,7 +355,7 @@ public sealed partial class DashboardForm : Form
                                 ShowToast(
                                     "Opération impossible",
                                     PublicErrorMessage(error,
-                                        $"Impossible d’interagir avec ce plugin."),
+                                        "Impossible d’interagir avec ce plugin."),
                                     true);
                             }
                         };
@@ -661,16 +661,12 @@ public sealed partial class DashboardForm : Form
                         ? "Installer dans Hermes"
                         : "Configurer et installer");
                 install.Dock = DockStyle.Top;
-                // pendingAction and installationOutcomeUnknown are assigned nowhere in this
-                // method. The retry state is read from install.Tag instead.
-                PendingMcpInstallation? pendingAction = null;
-                var installationOutcomeUnknown = false;
                 install.Click += async (_, _) =>
                 {
                     // A PendingMcpInstallation in the button's Tag means an earlier install ended
                     // with an unknown outcome. A click then replays that same request, with its
                     // saved values, instead of asking for new ones. No is the default button.
-                    if (install.Tag is PendingMcpInstallation { Id: var pendingId } pendingInstallation)
+                    if (install.Tag is PendingMcpInstallation pendingInstallation)
                     {
                         if (MessageBox.Show(
                             $"Une demande d’installation du serveur MCP « {entryName} » a déjà été interrompue.\n\nRéejouer la même demande ? Elle modifiera le moteur Hermes partagé uniquement s’il est confirmé hors ligne.",
@@ -715,7 +711,7 @@ public sealed partial class DashboardForm : Form
                                 "La demande d’installation MCP est toujours en cours");
                             ShowToast(
                                 "Installation encore protégée",
-                                $"Une opération est toujours en cours ou son statut n’a pas encore été confirmé. Aucun secret n’a été conservé ; patientez 15 minutes avant de saisir à nouveau les valeurs requises.",
+                                "Une opération est toujours en cours ou son statut n’a pas encore été confirmé. Aucun secret n’a été conservé ; patientez 15 minutes avant de saisir à nouveau les valeurs requises.",
                                 true);
                         }
                         catch (Exception error)

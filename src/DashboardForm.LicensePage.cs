@@ -2,7 +2,6 @@ using FenveTra.Contracts;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Drawing = System.Drawing;
 
 namespace FenveTra.Desktop;
 public sealed partial class DashboardForm : Form
@@ -26,15 +25,15 @@ public sealed partial class DashboardForm : Form
                 : "Les quotas s’appliquent côté serveur. Un plafond ne peut pas être abaissé sous l’utilisation déjà enregistrée."));
 
         var metricsHost = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 124, WrapContents = true, AutoSize = false, BackColor = Paper, Margin = new Padding(0, 8, 0, 18) };
-        metricsHost.Controls.Add(MetricCard("Plan", license.Plan, $"Expire le {license.ExpiresAt.ToLocalTime():d}", Drawing.Color.FromArgb(225, 243, 232)));
-        metricsHost.Controls.Add(MetricCard("Utilisateurs", $"{status.UsersInUse} / {license.MaxUsers}", "Comptes du tenant", Drawing.Color.FromArgb(231, 239, 252)));
-        metricsHost.Controls.Add(MetricCard("Appareils", status.ActiveDevices.ToString("N0"), $"Pic par compte : {status.PeakDevicesPerUser} / {license.MaxDevices}", Drawing.Color.FromArgb(250, 241, 222)));
+        metricsHost.Controls.Add(MetricCard("Plan", license.Plan, $"Expire le {license.ExpiresAt.ToLocalTime():d}", Color.FromArgb(225, 243, 232)));
+        metricsHost.Controls.Add(MetricCard("Utilisateurs", $"{status.UsersInUse} / {license.MaxUsers}", "Comptes du tenant", Color.FromArgb(231, 239, 252)));
+        metricsHost.Controls.Add(MetricCard("Appareils", status.ActiveDevices.ToString("N0"), $"Pic par compte : {status.PeakDevicesPerUser} / {license.MaxDevices}", Color.FromArgb(250, 241, 222)));
         page.Controls.Add(metricsHost);
 
-        var editor = new Panel { Dock = DockStyle.Top, Width = Math.Max(700, _pageHost.ClientSize.Width - 28), Height = 350, BackColor = Drawing.Color.White, Padding = new Padding(18), Margin = new Padding(0, 0, 0, 14) };
-        var title = new Label { Text = "Modifier les paramètres", Dock = DockStyle.Top, Height = 28, Font = new Drawing.Font("Segoe UI", 11f, Drawing.FontStyle.Bold), ForeColor = Ink };
-        var note = new Label { Text = "La licence contrôle les accès et quotas ; les paiements se gèrent depuis Facturation.", Dock = DockStyle.Top, Height = 35, Font = new Drawing.Font("Segoe UI", 9f), ForeColor = Muted, TextAlign = Drawing.ContentAlignment.MiddleLeft };
-        var grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 4, BackColor = Drawing.Color.White, Padding = new Padding(0, 8, 0, 8) };
+        var editor = new Panel { Dock = DockStyle.Top, Width = Math.Max(700, _pageHost.ClientSize.Width - 28), Height = 350, BackColor = Color.White, Padding = new Padding(18), Margin = new Padding(0, 0, 0, 14) };
+        var title = new Label { Text = "Modifier les paramètres", Dock = DockStyle.Top, Height = 28, Font = new Font("Segoe UI", 11f, FontStyle.Bold), ForeColor = Ink };
+        var note = new Label { Text = "La licence contrôle les accès et quotas ; les paiements se gèrent depuis Facturation.", Dock = DockStyle.Top, Height = 35, Font = new Font("Segoe UI", 9f), ForeColor = Muted, TextAlign = ContentAlignment.MiddleLeft };
+        var grid = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 4, BackColor = Color.White, Padding = new Padding(0, 8, 0, 8) };
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 255));
         grid.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         for (var index = 0; index < 4; index++) grid.RowStyles.Add(new RowStyle(SizeType.Absolute, 44));
@@ -53,7 +52,7 @@ public sealed partial class DashboardForm : Form
         grid.Controls.Add(FieldLabel("Date d’expiration (heure UTC : fin de journée)"), 0, 3); grid.Controls.Add(expiry, 1, 3);
         var save = MakeActionButton("Enregistrer et appliquer"); save.Width = 220;
         save.Click += async (_, _) => await SaveAsync(plan, expiry, maxUsers, maxDevices, save);
-        var actions = new Panel { Dock = DockStyle.Bottom, Height = 48, BackColor = Drawing.Color.White };
+        var actions = new Panel { Dock = DockStyle.Bottom, Height = 48, BackColor = Color.White };
         save.Dock = DockStyle.Left; actions.Controls.Add(save);
         // Docked controls are laid out in reverse order of addition: the title and note stack at
         // the top, actions at the bottom, and the grid fills what remains.

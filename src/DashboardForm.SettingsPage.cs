@@ -9,22 +9,22 @@ namespace FenveTra.Desktop
     public sealed partial class DashboardForm
     {
         void ShowProfile() => _ = ShowProfileAsync();
-        async System.Threading.Tasks.Task ShowProfileAsync()
+        async Task ShowProfileAsync()
         {
-            var cancellation = _navigationCancellation?.Token ?? System.Threading.CancellationToken.None;
+            var cancellation = _navigationCancellation?.Token ?? CancellationToken.None;
             var devicesTask = FetchPageEndpointAsync<DeviceDto[]>("api/devices", "appareils de confiance", cancellation);
             var usageTask = FetchPageEndpointAsync<JsonElement>("api/usage", "activité du compte", cancellation);
             // Owners never query the engine status. A completed unavailable result stands in, so
             // the WhenAll below still waits on four tasks and the later checks keep one shape.
             var hermesTask = _api.User?.Role != UserRole.Owner
                 ? FetchPageEndpointAsync<JsonElement>("api/hermes/status", "état du moteur Hermes", cancellation)
-                : System.Threading.Tasks.Task.FromResult(new PageEndpointResult<JsonElement>(default, Available: false));
+                : Task.FromResult(new PageEndpointResult<JsonElement>(default, Available: false));
             var hermesCapabilitiesTask = FetchPageEndpointAsync<JsonElement>("api/hermes/capabilities", "capacités Hermes", cancellation);
             // All four requests run in parallel. Each fetch hands back an availability flag
             // instead of throwing, so one failed endpoint degrades only its own card.
-            await System.Threading.Tasks.Task.WhenAll(devicesTask, usageTask, hermesTask, hermesCapabilitiesTask);
+            await Task.WhenAll(devicesTask, usageTask, hermesTask, hermesCapabilitiesTask);
             // The account may change while /api/devices is in flight; discard that page.
-            if (!_navigationLoads.IsCurrent(_navigationContext!.Value))
+            if (!_navigationLoads.IsCurrent(_navigationContext.Value))
                 return;
             // The tasks have already completed, so these awaits only unwrap their results.
             var devicesResult = await devicesTask;
@@ -267,7 +267,7 @@ namespace FenveTra.Desktop
         {
             try
             {
-                var message = JsonSerializer.Deserialize<FenveTra.Contracts.ApiError>(result.Text, new JsonSerializerOptions(JsonSerializerDefaults.Web))?.Message;
+                var message = JsonSerializer.Deserialize<ApiError>(result.Text, new JsonSerializerOptions(JsonSerializerDefaults.Web))?.Message;
                 return string.IsNullOrWhiteSpace(message) ? fallback : message!;
             }
             catch (JsonException)

@@ -425,7 +425,7 @@ public sealed partial class DashboardForm : Form
         var content = GetPage("Paramètres") ?? new FlowLayoutPanel();
         // The minimum height follows the current client height minus 28, so the panel keeps
         // filling the page after Clear.
-        content.MinimumSize = new Size(0, Math.Max(0, ((Control)content).ClientSize.Height - 28));
+        content.MinimumSize = new Size(0, Math.Max(0, content.ClientSize.Height - 28));
         content.Controls.Clear();
         content.AutoScroll = true;
         if (_api.User is not null)

@@ -85,9 +85,9 @@ public sealed partial class DashboardForm : Form
         dialog.Controls.Add(buttons);
         dialog.AcceptButton = save;
         dialog.CancelButton = cancel;
-        save!.Click += async (_, _) =>
+        save.Click += async (_, _) =>
         {
-            string phoneText = phone!.Text.Trim();
+            string phoneText = phone.Text.Trim();
             // The trimmed text must be 10 to 15 characters, all digits. An empty value, spaces
             // inside the number or a leading '+' all fail.
             if (phoneText.Length is < 10 or > 15 || !phoneText.All(char.IsDigit))
