@@ -121,9 +121,9 @@ public sealed partial class DashboardForm : Form
                 AddUserActions(user, limits);
                 // The models label and description assume a limit of three assignments per user,
                 // the same count shown in the card summary.
-                var models = MakeActionButton($"Modèles IA · {assignments.Count}/3");
+                var models = MakeActionButton($"Modèles IA · {assignments.Count}/{DesktopModelAssignmentPolicy.MaximumModels}");
                 models.Width = 200;
-                models.AccessibleDescription = $"Configurer jusqu’à {3} modèles Hermes distincts et leur niveau de raisonnement pour {user.FirstName} {user.LastName}.";
+                models.AccessibleDescription = $"Configurer jusqu’à {DesktopModelAssignmentPolicy.MaximumModels} modèles Hermes distincts et leur niveau de raisonnement pour {user.FirstName} {user.LastName}.";
                 models.Click += async (_, _) => await ConfigureUserModelAsync(user);
                 AddUserActions(user, models);
                 var devices = MakeActionButton("Appareils de confiance"); devices.Width = 205; devices.Click += async (_, _) => await ShowAdminDevicesDialogAsync(user); AddUserActions(user, devices);

@@ -259,11 +259,11 @@ public sealed partial class DashboardForm : Form
         Panel tableCard = Dock(result, Pad(table, 12));
         // Cards never shrink below 720 pixels. The resize handler below applies the same rule to
         // the filters and the table.
-        tableCard.Width = Math.Max(720, _pageHost.ClientSize.Width - 70);
+        tableCard.Width = Math.Max(_layout.MinimumWidth, _pageHost.ClientSize.Width - _layout.HostMargin);
         UseAdaptiveCard(tableCard, 420);
         _pageHost.SizeChanged += _auditLayoutResizeHandler = (_, _) =>
         {
-            int width = Math.Max(720, _pageHost.ClientSize.Width - 70);
+            int width = Math.Max(_layout.MinimumWidth, _pageHost.ClientSize.Width - _layout.HostMargin);
             filters.Width = width;
             tableCard.Width = width;
         };

@@ -37,7 +37,7 @@ public sealed partial class DashboardForm : Form
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 56));
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 44));
             layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 34)); // headers
-            for (var index = 0; index < 3; index++)
+            for (var index = 0; index < DesktopModelAssignmentPolicy.MaximumModels; index++)
             {
                 layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 62));
             }
@@ -60,7 +60,7 @@ public sealed partial class DashboardForm : Form
 
             // Exactly three rows, matching the three fixed 62-pixel row styles. The header is row
             // 0, so model rows sit at layout rows 1 to 3.
-            for (var row = 0; row < 3; row++)
+            for (var row = 0; row < DesktopModelAssignmentPolicy.MaximumModels; row++)
             {
                 var layoutRow = row + 1;
                 var model = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill, Font = new Font("Segoe UI", 9.5f) };

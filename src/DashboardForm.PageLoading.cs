@@ -329,7 +329,7 @@ public sealed partial class DashboardForm : Form
             var retryButton = _loadingRetryButton;
             // 12000 ms is 120 ticks. The retry button is shown only once, because the Visible
             // check stops the message from being rewritten on every tick after that.
-            if (_loadingElapsedMilliseconds >= 12000 && retryButton is not null && !retryButton.IsDisposed && !retryButton.Visible)
+            if (_loadingElapsedMilliseconds >= DesktopLoadingExperience.RecoveryHintAfterMilliseconds && retryButton is not null && !retryButton.IsDisposed && !retryButton.Visible)
             {
                 _loadingStatus.Text = "La synchronisation prend plus de temps que prévu. Vous pouvez patienter ou relancer.";
                 _loadingStatus.AccessibleDescription = "Le chargement dure depuis plus de douze secondes. L’action Réessayer est disponible.";

@@ -45,7 +45,7 @@ public sealed partial class DashboardForm : Form
         // If the user's current role is not among the offered items, nothing is selected and the
         // save handler rejects the form.
         role.SelectedItem = user.Role;
-        var maxAgents = new NumericUpDown { Minimum = 0, Maximum = 1000, Value = Math.Clamp(user.MaxAgents, 0, 1000) };
+        var maxAgents = new NumericUpDown { Minimum = 0, Maximum = MemberSeatPolicy.UnlimitedSeatLimit, Value = Math.Clamp(user.MaxAgents, 0, MemberSeatPolicy.UnlimitedSeatLimit) };
         AddEditorField("Rôle (sessions révoquées si modifié)", role, 0);
         AddEditorField("Limite de profils agents", maxAgents, 1);
         var assignedAgents = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true, BorderStyle = BorderStyle.FixedSingle };

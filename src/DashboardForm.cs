@@ -87,7 +87,7 @@ public sealed partial class DashboardForm : Form
         Text = "FenveTra — " + _api.User?.OrganizationName;
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath) ?? SystemIcons.Application;
         WindowState = FormWindowState.Maximized;
-        MinimumSize = new Size(900, 600);
+        MinimumSize = new Size(DesktopLayoutMetrics.MinimumDashboardWidth, DesktopLayoutMetrics.MinimumDashboardHeight);
         BackColor = Paper;
         Font = new Font("Segoe UI", 9.5F);
         AutoScaleMode = AutoScaleMode.Dpi;

@@ -36,7 +36,7 @@ public sealed class LoginForm : Form
         MaximizeBox = true;
         MinimizeBox = true;
         ClientSize = new Size(1180, 720);
-        MinimumSize = new Size(800, 660);
+        MinimumSize = new Size(DesktopLayoutMetrics.MinimumLoginWidth, DesktopLayoutMetrics.MinimumLoginHeight);
         BackColor = Color.FromArgb(243, 247, 244);
         Font = new("Segoe UI", 10);
         AutoScaleMode = AutoScaleMode.Dpi;
