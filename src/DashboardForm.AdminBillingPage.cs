@@ -1,8 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using FenveTra.Contracts;
 

@@ -1,10 +1,4 @@
 using FenveTra.Contracts;
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.Linq;
-using System.Threading.Tasks;
-using System.Windows.Forms;
 using System.Text.Json;
 
 namespace FenveTra.Desktop;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using FenveTra.Contracts;
-using System.Windows.Forms;
 using FenveTra.Desktop.Infrastructure;
 
 namespace FenveTra.Desktop;

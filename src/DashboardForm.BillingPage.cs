@@ -1,10 +1,3 @@
-using System.Diagnostics;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
-using System.Net.Http.Headers;
-using System.Text.Json;
-using System.Windows.Forms;
 using FenveTra.Contracts;
 
 namespace FenveTra.Desktop;

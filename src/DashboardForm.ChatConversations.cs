@@ -1,9 +1,5 @@
-using System.Drawing;
-using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
-using System.Speech.Recognition;
-using System.Windows.Forms;
 using FenveTra.Contracts;
 
 namespace FenveTra.Desktop;

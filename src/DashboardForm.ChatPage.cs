@@ -1,14 +1,4 @@
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Media;
-using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
-using System.Speech.Recognition;
-using System.Speech.Synthesis;
-using System.Text.Json;
-using System.Threading;
 using FenveTra.Contracts;
-using FenveTra.Desktop.Properties;
 
 namespace FenveTra.Desktop;
 

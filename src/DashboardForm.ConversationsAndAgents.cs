@@ -1,5 +1,4 @@
 using FenveTra.Contracts;
-using System.Drawing;
 using System.Text;
 
 namespace FenveTra.Desktop;

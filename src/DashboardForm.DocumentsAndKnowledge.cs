@@ -1,4 +1,3 @@
-using System.Windows.Forms;
 using FenveTra.Contracts;
 
 namespace FenveTra.Desktop;

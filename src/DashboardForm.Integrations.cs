@@ -1,10 +1,8 @@
-using System.IO;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using FenveTra.Contracts;
-using FenveTra.Contracts.Hermes;
 
 namespace FenveTra.Desktop;
 
@@ -209,9 +207,9 @@ internal static class HermesCatalogFormatter
     /// No array means none. Throws InvalidDataException for any other shape, a bad or repeated
     /// name, an overlong prompt or too many variables.
     /// </summary>
-    public static List<HermesEnvironmentVariable> ExtractRequiredEnvironment(JsonElement entry)
+    public static List<HermesCatalogEnvironmentVariable> ExtractRequiredEnvironment(JsonElement entry)
     {
-        var variables = new List<HermesEnvironmentVariable>();
+        var variables = new List<HermesCatalogEnvironmentVariable>();
         if (entry.ValueKind != JsonValueKind.Object) return variables;
         JsonElement schema = default;
         var found = false;
@@ -252,7 +250,7 @@ internal static class HermesCatalogFormatter
             // A plain name says nothing about secrecy: names that look like credentials are masked.
             if (item.ValueKind == JsonValueKind.String)
                 secret = new[] { "KEY", "TOKEN", "SECRET", "PASSWORD", "PASS" }.Any(marker => variableName.ToUpperInvariant().Contains(marker));
-            variables.Add(new HermesEnvironmentVariable(variableName, prompt, required, secret));
+            variables.Add(new HermesCatalogEnvironmentVariable(variableName, prompt, required, secret));
         }
         return variables;
     }

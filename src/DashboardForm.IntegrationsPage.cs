@@ -1,32 +1,7 @@
-using System.Diagnostics;
-using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Net.Http.Json;
-using System.Speech.Recognition;
-using System.Speech.Synthesis;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Text;
-using System.Runtime;
 using FenveTra.Contracts;
-using FenveTra.Contracts.Billing;
-using FenveTra.Contracts.Billing.Stripe;
-using FenveTra.Contracts.Hermes;
-using FenveTra.Contracts.Inventory;
-using FenveTra.Contracts.Platform;
-using FenveTra.Contracts.Products;
-using FenveTra.Contracts.Quotes;
-using FenveTra.Contracts.Users;
-using FenveTra.Contracts.Workspaces;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Threading;
-using System.Linq;
-using System.Net.Http.Headers;
-using System.Windows.Forms;
-using FenveTra.Contracts.Marketing;
-using FenveTra.Contracts.Loyalty;
-using FenveTra.Contracts.Analytics;
 
 namespace FenveTra.Desktop;
 
@@ -636,7 +611,7 @@ public sealed partial class DashboardForm : Form
                 // Entries without a name are skipped, because the name identifies the install
                 // request.
                 if (string.IsNullOrWhiteSpace(entryName)) continue;
-                List<HermesEnvironmentVariable> requiredEnvironment;
+                List<HermesCatalogEnvironmentVariable> requiredEnvironment;
                 // A manifest with an invalid variable schema still gets a card, but no install
                 // button, so the user never sees a setup form built from bad data.
                 try

@@ -1,7 +1,4 @@
 using FenveTra.Contracts;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.Text.Json;
 
 namespace FenveTra.Desktop;
 public sealed partial class DashboardForm : Form

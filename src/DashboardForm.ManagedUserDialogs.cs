@@ -1,6 +1,3 @@
-using System.Drawing;
-using System.Net.Http.Json;
-using System.Windows.Forms;
 using FenveTra.Contracts;
 
 namespace FenveTra.Desktop;

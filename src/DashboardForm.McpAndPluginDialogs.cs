@@ -1,12 +1,6 @@
 using System.Text.Json;
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http;
-using System.Drawing.Drawing2D;
-using System.Speech.Synthesis;
-using System.Text;
-using System.Windows.Forms;
-using Microsoft.Win32;
 using FenveTra.Contracts;
 #pragma warning disable CA1416
 

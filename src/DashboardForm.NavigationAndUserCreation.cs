@@ -1,10 +1,3 @@
-using System.Drawing;
-using System.Net.Http;
-using System.Text.Json;
-using System.Text.Json.Serialization.Metadata;
-using System.Speech.Synthesis;
-using System.Speech.Recognition;
-using System.Windows.Forms;
 using FenveTra.Contracts;
 
 namespace FenveTra.Desktop;

@@ -1,12 +1,3 @@
-using System.ComponentModel;
-using System.Drawing;
-using System.Net.Http.Json;
-using System.Text.Json;
-using Microsoft.Win32;
-using FenveTra.Contracts;
-using System.Speech.Recognition;
-using System.Speech.Synthesis;
-
 namespace FenveTra.Desktop;
 
 public sealed partial class DashboardForm : Form

@@ -1,28 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Runtime.InteropServices;
-using System.Speech.Recognition;
-using System.Speech.Synthesis;
-using System.Text.Json.Nodes;
-using System.Threading.Tasks;
-using System.Windows.Forms;
-using Microsoft.Win32;
 using FenveTra.Contracts;
-using Brushes = System.Drawing.Brushes;
-using Color = System.Drawing.Color;
-using Control = System.Windows.Forms.Control;
-using Font = System.Drawing.Font;
-using Label = System.Windows.Forms.Label;
-using Padding = System.Windows.Forms.Padding;
-using Pen = System.Drawing.Pen;
-using Region = System.Drawing.Region;
-using Size = System.Drawing.Size;
 
 namespace FenveTra.Desktop;
 

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using FenveTra.Contracts;
 namespace FenveTra.Desktop;
 public sealed partial class DashboardForm:Form{

@@ -1,8 +1,4 @@
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Net.Http.Json;
 using System.Text.Json;
-using System.Windows.Forms;
 using FenveTra.Contracts;
 namespace FenveTra.Desktop
 {

@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Net.Http;
-using System.Net.Http.Json;
 using FenveTra.Contracts;
 
 namespace FenveTra.Desktop;

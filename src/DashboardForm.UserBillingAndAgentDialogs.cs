@@ -1,9 +1,5 @@
-using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Text.RegularExpressions;
-using Microsoft.Win32;
 using FenveTra.Contracts;
-using WinFormsTimer = System.Windows.Forms.Timer;
 
 namespace FenveTra.Desktop;
 

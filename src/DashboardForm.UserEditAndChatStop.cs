@@ -1,10 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Drawing.Drawing2D;
-using System.Runtime.InteropServices;
-using System.Speech.Recognition;
-using System.Text.Json;
-using System.Threading.Channels;
 using FenveTra.Contracts;
 
 namespace FenveTra.Desktop;

@@ -1,5 +1,3 @@
-using System.Text.Json;
-using System.Runtime.InteropServices;
 using FenveTra.Contracts;
 
 namespace FenveTra.Desktop;

@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System.Speech.Recognition;
 using System.Speech.Synthesis;
 using System.Text.Json;

@@ -1,4 +1,3 @@
-using System.Linq;
 using FenveTra.Contracts;
 
 namespace FenveTra.Desktop;

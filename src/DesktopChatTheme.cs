@@ -1,5 +1,3 @@
-using System.Drawing;
-
 namespace FenveTra.Desktop;
 
 public static class DesktopChatTheme

@@ -1,4 +1,3 @@
-using System.Threading;
 using FenveTra.Contracts;
 
 namespace FenveTra.Desktop;

@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Diagnostics;
-
 namespace FenveTra.Desktop;
 
 public sealed class LoginForm : Form
