@@ -9,7 +9,7 @@ public sealed partial class DashboardForm : Form
     {
         // Any other role, or no signed-in user, sees only a notice, and no billing endpoint is
         // called.
-        if (_api.User?.Role is not (UserRole.PlatformAdmin or UserRole.OrganizationAdmin))
+        if (_api.User?.Role is not (UserRole.SuperAdmin or UserRole.Admin))
         {
             ShowNotReady("La validation des paiements est réservée aux administrateurs.");
             return;
@@ -55,7 +55,7 @@ public sealed partial class DashboardForm : Form
             // The button is disabled for the signed-in admin's own account and for any platform
             // admin. An organization admin may only configure plain User accounts, while a
             // platform admin may configure any remaining role.
-            configure.Enabled = user.Id != _api.User?.Id && user.Role != UserRole.PlatformAdmin && (_api.User?.Role == UserRole.PlatformAdmin || user.Role == UserRole.User);
+            configure.Enabled = user.Id != _api.User?.Id && user.Role != UserRole.SuperAdmin && (_api.User?.Role == UserRole.SuperAdmin || user.Role == UserRole.User);
             configure.AccessibleDescription = !configure.Enabled ? "Ce compte ne peut pas être configuré depuis la session administrateur actuelle." : $"Configurer le plan et émettre un document PDF pour {user.FirstName} {user.LastName}.";
             configure.Click += (_, _) => _ = ConfigureUserBillingAsync(user, true);
             row.Controls.Add(configure);

@@ -92,8 +92,8 @@ public sealed partial class DashboardForm : Form
         form.Controls.Add(fields);
         form.Controls.Add(actions);
         var role = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
-        role.Items.Add(UserRole.StandardUser);
-        role.Items.Add(UserRole.PlatformAdmin);
+        role.Items.Add(UserRole.User);
+        role.Items.Add(UserRole.SuperAdmin);
         role.SelectedItem = user.Role;
         // A stored capacity is clamped into the control's range, since assigning an out-of-range
         // Value to NumericUpDown throws; without a stored capacity the seats in use are used as

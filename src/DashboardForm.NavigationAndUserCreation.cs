@@ -91,9 +91,9 @@ public sealed partial class DashboardForm : Form
         fields.ColumnStyles.Add(new(SizeType.Percent, 100));
         var firstName = new TextBox(); var lastName = new TextBox(); var email = new TextBox();
         var password = new TextBox { UseSystemPasswordChar = true, MaxLength = 128 };
-        // Only a super admin may pick the Admin role. Agent is always the first item and is
+        // Only a super admin may pick the Admin role. User is always the first item and is
         // preselected, which makes the cast of SelectedItem below non-null.
-        var role = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }; role.Items.Add(UserRole.Agent); if (_api.User?.Role == UserRole.SuperAdmin) role.Items.Add(UserRole.Admin); role.SelectedIndex = 0;
+        var role = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList }; role.Items.Add(UserRole.User); if (_api.User?.Role == UserRole.SuperAdmin) role.Items.Add(UserRole.Admin); role.SelectedIndex = 0;
         var profileLimit = new NumericUpDown { Minimum = 0, Maximum = MemberSeatPolicy.UnlimitedSeatLimit, Value = 10 };
         AddField("Prénom", firstName, 0); AddField("Nom", lastName, 1); AddField("E-mail professionnel", email, 2); AddField("Mot de passe initial · 12 caractères minimum", password, 3); AddField("Rôle", role, 4); AddField("Limite de profils agents", profileLimit, 5);
         var agentAssignments = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true, BorderStyle = BorderStyle.FixedSingle };

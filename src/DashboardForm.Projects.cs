@@ -42,7 +42,7 @@ public sealed partial class DashboardForm : Form
 
             // The decision is a project update, so it is offered under the same rule as
             // "Modifier le projet" on the projects page.
-            if (project.IsCustom && (_api.User?.Role is UserRole.Owner or UserRole.Admin || project.CreatedByUserId == _api.User?.Id))
+            if (project.IsCustom && (_api.User?.Role is UserRole.Admin || project.CreatedByUserId == _api.User?.Id))
             {
                 var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.LeftToRight, BackColor = Color.White, Padding = new Padding(0, 10, 0, 0) };
                 var approve = MakeActionButton("✔  Approuver");

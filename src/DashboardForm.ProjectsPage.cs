@@ -13,9 +13,9 @@ public sealed partial class DashboardForm : Form
 
         var top = WhiteCard("Projets et avancement", "Les modifications sont enregistrées dans l’organisation. Le pourcentage est un suivi métier manuel : il ne prétend pas mesurer automatiquement les runs Hermes.");
 
-        // The workflow button is added only for owners and admins; with no signed-in user the
+        // The workflow button is added only for admins; with no signed-in user the
         // check fails and it stays hidden.
-        if (_api.User?.Role is UserRole.Owner or UserRole.Admin)
+        if (_api.User?.Role is UserRole.Admin)
         {
             var configureWorkflow = MakeActionButton("⚙  Configurer le workflow");
             configureWorkflow.Dock = DockStyle.Top;
@@ -47,9 +47,9 @@ public sealed partial class DashboardForm : Form
             var bar = new ProgressBar { Dock = DockStyle.Top, Height = 13, Minimum = 0, Maximum = 100, Value = Math.Clamp(project.ProgressPercent, 0, 100), Style = ProgressBarStyle.Continuous };
             card.Controls.Add(bar);
 
-            // Edit and delete buttons appear only for custom projects, and then only to owners,
+            // Edit and delete buttons appear only for custom projects, and then only to
             // admins or the user who created the project; read-only examples never get them.
-            if (project.IsCustom && (_api.User?.Role is UserRole.Owner or UserRole.Admin || project.CreatedByUserId == _api.User?.Id))
+            if (project.IsCustom && (_api.User?.Role is UserRole.Admin || project.CreatedByUserId == _api.User?.Id))
             {
                 var buttons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.LeftToRight, BackColor = Color.White, Padding = new Padding(0, 10, 0, 0) };
 

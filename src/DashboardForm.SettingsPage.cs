@@ -10,9 +10,9 @@ namespace FenveTra.Desktop
             var cancellation = _navigationCancellation?.Token ?? CancellationToken.None;
             var devicesTask = FetchPageEndpointAsync<DeviceDto[]>("api/devices", "appareils de confiance", cancellation);
             var usageTask = FetchPageEndpointAsync<JsonElement>("api/usage", "activité du compte", cancellation);
-            // Owners never query the engine status. A completed unavailable result stands in, so
+            // Admins never query the engine status. A completed unavailable result stands in, so
             // the WhenAll below still waits on four tasks and the later checks keep one shape.
-            var hermesTask = _api.User?.Role != UserRole.Owner
+            var hermesTask = _api.User?.Role != UserRole.Admin
                 ? FetchPageEndpointAsync<JsonElement>("api/hermes/status", "état du moteur Hermes", cancellation)
                 : Task.FromResult(new PageEndpointResult<JsonElement>(default, Available: false));
             var hermesCapabilitiesTask = FetchPageEndpointAsync<JsonElement>("api/hermes/capabilities", "capacités Hermes", cancellation);
@@ -42,9 +42,9 @@ namespace FenveTra.Desktop
             // The engine counts as ready only when the status is a JSON object whose chatReady is
             // literally true. A missing property, a string "true" or a null all read as not ready.
             var aiReady = hermesResult.Available && hermesResult.Value.ValueKind == JsonValueKind.Object && hermesResult.Value.TryGetProperty("chatReady", out var ready) && ready.ValueKind == JsonValueKind.True;
-            // Owners always see "Protégé" because their status was never fetched. Otherwise an
+            // Admins always see "Protégé" because their status was never fetched. Otherwise an
             // unavailable status shows a dash rather than a false "À vérifier".
-            metrics.Controls.Add(MetricCard("Moteur IA", _api.User?.Role == UserRole.Owner ? "Protégé" : !hermesResult.Available ? "—" : aiReady ? "Prêt" : "À vérifier", "État de connexion", Color.FromArgb(250, 241, 222)));
+            metrics.Controls.Add(MetricCard("Moteur IA", _api.User?.Role == UserRole.Admin ? "Protégé" : !hermesResult.Available ? "—" : aiReady ? "Prêt" : "À vérifier", "État de connexion", Color.FromArgb(250, 241, 222)));
             content.Controls.Add(metrics);
     
             var sections = new ResponsiveCardGrid(410, 2) { Dock = DockStyle.Top, Margin = new Padding(0, 0, 0, 10) };
@@ -195,8 +195,8 @@ namespace FenveTra.Desktop
             sections.Controls.Add(WhiteCard("Raccourcis clavier", "Ctrl+K : navigation rapide\r\nCtrl+1 à Ctrl+9 : sections principales\r\nCtrl+, : paramètres\r\nCtrl+Maj+U : documents\r\nEntrée : envoyer · Maj+Entrée : nouvelle ligne\r\nÉchap : demander l’arrêt du run actif"));
     
             // This card repeats the chatReady test from the metrics row. It is shown only to
-            // non-owners, the only role whose status was fetched.
-            if (_api.User?.Role != UserRole.Owner)
+            // non-admins, the only roles whose status was fetched.
+            if (_api.User?.Role != UserRole.Admin)
             {
                 var chatReady = hermesResult.Available && hermesResult.Value.ValueKind == JsonValueKind.Object && hermesResult.Value.TryGetProperty("chatReady", out var hermesReady) && hermesReady.ValueKind == JsonValueKind.True;
                 // GetString throws if "message" is present but holds a number or an object, so the

@@ -34,7 +34,7 @@ public sealed partial class DashboardForm : Form
         role.Items.Add(UserRole.User);
         // Only a super administrator may grant the Administrator role; anyone else can offer just
         // User.
-        if (_api.User?.Role == UserRole.SuperAdministrator) role.Items.Add(UserRole.Administrator);
+        if (_api.User?.Role == UserRole.SuperAdmin) role.Items.Add(UserRole.Admin);
         // If the user's current role is not among the offered items, nothing is selected and the
         // save handler rejects the form.
         role.SelectedItem = user.Role;

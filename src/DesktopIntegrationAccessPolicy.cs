@@ -10,7 +10,7 @@ public static class DesktopIntegrationAccessPolicy
     /// </summary>
     public static bool CanManageAutomations(UserDto? user)
         => user is not null && !user.IsSuspended &&
-           (user.Role is UserRole.Administrator or UserRole.Collaborator ||
+           (user.Role is UserRole.Admin or UserRole.Collaborator ||
             (user.Role == UserRole.User && user.CanManageAutomations));
 
     public static bool CanManageMcp(UserDto? user) => CanManage(user, user?.CanManageMcp == true);
@@ -22,6 +22,6 @@ public static class DesktopIntegrationAccessPolicy
     /// </summary>
     private static bool CanManage(UserDto? user, bool granted)
         => user is not null && !user.IsSuspended &&
-           (user.Role == UserRole.Administrator ||
+           (user.Role == UserRole.Admin ||
             (user.Role is UserRole.User or UserRole.Collaborator && granted));
 }
