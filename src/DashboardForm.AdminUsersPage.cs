@@ -39,7 +39,7 @@ public sealed partial class DashboardForm : Form
         page.Controls.Add(metricRow);
         page.Controls.Add(WhiteCard("Administration des accès", "Création, rôles, suspension et usage par utilisateur. Les tokens sont lus depuis Hermes ; les runs sans usage retourné sont marqués non mesurés.", null));
         page.Controls.Add(WhiteCard("Invitations e-mail", canSendInvitations ? "SMTP est configuré. Les demandes d’invitation sont mises en file ; consultez le journal d’audit pour leur résultat." : "Désactivées : le serveur ne confirme pas une configuration SMTP valide. Configurez le service e-mail côté serveur avant l’envoi.", null));
-        var create = MakeActionButton("＋  Créer un utilisateur"); create.Width = 230; create.Click += async (_, _) => await AdminCreateUser(); page.Controls.Add(create);
+        var create = MakeActionButton("＋  Créer un utilisateur"); create.Width = 230; create.Click += async (_, _) => await CreateUserAsync(); page.Controls.Add(create);
         _userSearch = new TextBox { Dock = DockStyle.Top, Height = 40, PlaceholderText = "Rechercher par nom, e-mail, organisation, téléphone ou rôle…", Font = new Font("Segoe UI", 10F), ForeColor = Ink, BackColor = Color.White, AccessibleName = "Rechercher un utilisateur" };
         _userSearchStatus = new Label { AutoSize = true, Font = new Font("Segoe UI", 8.5F, FontStyle.Bold), ForeColor = Muted, Padding = new Padding(2, 6, 0, 10) };
         page.Controls.Add(_userSearch); page.Controls.Add(_userSearchStatus);

@@ -81,7 +81,7 @@ public sealed partial class DashboardForm : Form
         finally { _navigationContext.Value = previousNavigationId; }
     }
 
-    private async Task AdminCreateUser()
+    private async Task CreateUserAsync()
     {
         // A null response gives an empty list, so the dialog still opens with no agents to assign.
         var agents = await _api.GetAsync<List<AgentDto>>("api/agents") ?? [];

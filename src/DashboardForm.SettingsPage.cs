@@ -38,7 +38,7 @@ namespace FenveTra.Desktop
             var metrics = new ResponsiveCardGrid(228, 4) { Dock = DockStyle.Top, Margin = new Padding(0, 4, 0, 18) };
             metrics.Controls.Add(MetricCard("Compte", _api.User?.Role.ToString() ?? "Utilisateur", "Espace sécurisé", Color.FromArgb(225, 243, 232)));
             metrics.Controls.Add(MetricCard("Appareils actifs", devicesResult.Available ? activeCount.ToString() : "—", "Sessions de confiance", Color.FromArgb(231, 239, 252)));
-            metrics.Controls.Add(MetricCard("Runs Hermes", JsonText(usage, "runs"), "Activité du compte", Color.FromArgb(232, 228, 250)));
+            metrics.Controls.Add(MetricCard("Runs Hermes", ReadUsageCount(usage, "runs"), "Activité du compte", Color.FromArgb(232, 228, 250)));
             // The engine counts as ready only when the status is a JSON object whose chatReady is
             // literally true. A missing property, a string "true" or a null all read as not ready.
             var aiReady = hermesResult.Available && hermesResult.Value.ValueKind == JsonValueKind.Object && hermesResult.Value.TryGetProperty("chatReady", out var ready) && ready.ValueKind == JsonValueKind.True;
@@ -146,7 +146,7 @@ namespace FenveTra.Desktop
                 // lower bounds. For example, unmeteredRuns = 2 shows "≥ 1200" rather than "1200".
                 // A value that is not an integer leaves no prefix.
                 var tokenPrefix = int.TryParse(unmeteredRuns, out var unmetered) && unmetered > 0 ? "≥ " : "";
-                sections.Controls.Add(WhiteCard("Votre activité", $"Tokens entrée / sortie / total : {JsonText(usage, "inputTokens", tokenPrefix)} / {JsonText(usage, "outputTokens", tokenPrefix)} / {JsonText(usage, "totalTokens", tokenPrefix)}\r\nRuns attribués : {runs} · sans mesure : {unmeteredRuns}\r\nProfils agents créés : {agentsCreated}/{maxAgents} · équipes créées : {groupsCreated}"));
+                sections.Controls.Add(WhiteCard("Votre activité", $"Tokens entrée / sortie / total : {ReadUsageTokens(usage, "inputTokens", tokenPrefix)} / {ReadUsageTokens(usage, "outputTokens", tokenPrefix)} / {ReadUsageTokens(usage, "totalTokens", tokenPrefix)}\r\nRuns attribués : {runs} · sans mesure : {unmeteredRuns}\r\nProfils agents créés : {agentsCreated}/{maxAgents} · équipes créées : {groupsCreated}"));
             }
             else sections.Controls.Add(WhiteCard("Votre activité", "Les mesures personnelles ne sont pas disponibles pour le moment. Réessayez dans quelques instants."));
 

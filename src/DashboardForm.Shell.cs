@@ -517,8 +517,6 @@ public sealed partial class DashboardForm : Form
         };
     }
 
-    private static string JsonText(JsonElement usage, string name, string tokenPrefix = "") => ReadUsageTokens(usage, name, tokenPrefix);
-
     private static string FormatDate(DateTimeOffset? value) => value is { } date ? date.ToLocalTime().ToString("d") : "—";
 
     /// <summary>Reloads the page on screen through the navigation, as after any other action.</summary>
