@@ -166,7 +166,7 @@ public sealed class ApiClient(HttpClient http)
             throw new InvalidOperationException("L’API n’a pas démarré le flux de réponse attendu.");
 
         using var stream = await response.Content.ReadAsStreamAsync(ct);
-        // leaveOpen is true because the stream has its own await using and is disposed there.
+        // leaveOpen is true because the stream has its own using and is disposed there.
         using var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: false, bufferSize: 1024, leaveOpen: true);
         var dataLines = new List<string>();
         string? eventName = null;

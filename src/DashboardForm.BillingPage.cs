@@ -167,8 +167,7 @@ public sealed partial class DashboardForm : Form
         try
         {
             await _api.DownloadProtectedFileAsync(route, dialog.FileName);
-            // UseShellExecute is required so Windows opens the file with its associated viewer.
-            // With it false, Process.Start would try to run the document as an executable.
+            // The system opens the file with its associated viewer; it is never run as a program.
             DesktopShell.Open(dialog.FileName);
         }
         catch (Exception exception)

@@ -61,7 +61,7 @@ public sealed partial class DashboardForm : Form
         // empty base and an unavailable endpoint both disable it.
         _knowledgeBaseAvailable = knowledgeList.Count > 0;
 
-        // --- Onglet Chat (la piste 1) : une colonne historique, des sujets groupés au-dessus du fil ---
+        // --- Onglet Chat : une colonne historique, des sujets groupés au-dessus du fil ---
         SplitContainer layout = new SplitContainer
         {
             Name = "ChatLightSurface",
@@ -74,7 +74,7 @@ public sealed partial class DashboardForm : Form
             BorderStyle = BorderStyle.None,
             BackColor = ChatCanvas
         };
-        // Kept in a field, presumably so FitChatPanels can resize the split later.
+        // The chat page's split, kept in a field.
         _chatSplit = layout;
         // The handlers of this page live on its closure object, which holds the form and the controls.
         var chat = new ChatPageContext { owner = this, layout = layout };

@@ -537,9 +537,7 @@ public sealed partial class DashboardForm : Form
                                         true);
                                     return;
                                 }
-                                // UseShellExecute = true is required on .NET 8 so that a URL opens
-                                // in the default browser instead of being treated as an executable
-                                // path.
+                                // The URL opens in the default browser, not as an executable path.
                                 DesktopShell.Open(authorizationUrl.AbsoluteUri);
                                 ShowToast(
                                     "Connexion MCP",

@@ -21,7 +21,7 @@ public sealed partial class DashboardForm : Form
         if (variables.Count == 0) return values;
 
         // Height grows 72 pixels per variable from a 205 base, clamped to 380..680. For example, 3
-        // variables give 421 and 8 variables give 681, which is clamped to 680; beyond that the
+        // variables give 421 and 8 variables give 781, which is clamped to 680; beyond that the
         // scrolling field list takes over.
         using var dialog = new Form
         {

@@ -539,7 +539,7 @@ public sealed partial class DashboardForm : Form
         return Task.FromResult(dialog.ShowDialog(this) == DialogResult.OK);
     }
 
-    // Members named only by LoadSettingsAsync, the settings page of another generation.
+    // Helpers used only by LoadSettingsAsync.
     private static Task<T?> LoadAsync<T>(Func<Task<T?>> load) => load();
 
     private static bool ToggleValue(bool value) => value;

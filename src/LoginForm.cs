@@ -299,8 +299,7 @@ public sealed class LoginForm : Form
             try
             {
                 var url = new Uri(new Uri(_apiUrl.TrimEnd('/') + "/"), "password-reset.html");
-                // UseShellExecute must be true in .NET for a URL to open in the default browser;
-                // without it Process.Start treats the URL as an executable and throws.
+                // The URL opens in the default browser, not as an executable path.
                 DesktopShell.Open(url.AbsoluteUri);
             }
             catch (Exception ex)
