@@ -150,7 +150,10 @@ public sealed partial class DashboardForm : Form
             textPalette = LightPalette;
         else if (control.BackColor.A == 255)
             textPalette = palette;
-        if (MapThemeColor(control.ForeColor, textPalette, background: false) is { } fore && fore != control.ForeColor)
+        // On the sidebar, text that could be either role (the dark theme's SidebarText is its Text)
+        // is sidebar text.
+        var onSidebar = control.BackColor.ToArgb() is var shade && (shade == palette.Sidebar.ToArgb() || shade == palette.SidebarSurface.ToArgb() || shade == palette.SidebarHover.ToArgb());
+        if (MapThemeColor(control.ForeColor, textPalette, background: false, onSidebar) is { } fore && fore != control.ForeColor)
             control.ForeColor = fore;
         if (control is ButtonBase { FlatStyle: FlatStyle.Flat } button
             && button.FlatAppearance.BorderColor != Color.Empty
@@ -162,9 +165,9 @@ public sealed partial class DashboardForm : Form
     /// <summary>
     /// Gives the colour of the same role in the target palette, or null when the colour plays no
     /// role in any palette. Backgrounds and text are looked up separately because a dark button
-    /// background must not turn into light text.
+    /// background must not turn into light text. On the sidebar, text is first looked up as SidebarText.
     /// </summary>
-    private static Color? MapThemeColor(Color color, ThemePalette target, bool background)
+    private static Color? MapThemeColor(Color color, ThemePalette target, bool background, bool onSidebar = false)
     {
         if (color.IsEmpty) return null;
         var argb = color.ToArgb();
@@ -190,6 +193,7 @@ public sealed partial class DashboardForm : Form
             }
             else
             {
+                if (onSidebar && argb == source.SidebarText.ToArgb()) return target.SidebarText;
                 if (argb == source.Text.ToArgb()) return target.Text;
                 if (argb == source.Muted.ToArgb()) return target.Muted;
                 if (argb == source.ChatText.ToArgb()) return target.ChatText;

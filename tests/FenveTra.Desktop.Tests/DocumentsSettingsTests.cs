@@ -258,6 +258,8 @@ public sealed class DocumentsSettingsTests(StandInApiFixture api)
             using var ui = new FormsHarness();
             var form = ui.OpenDashboard(client);
             var light = ui.Run(() => form.Controls[0].BackColor);
+            var title = ui.Find<Label>(l => l.Text.Contains("SMART AI"), "sidebar title");
+            var titleInk = ui.Run(() => title.ForeColor);
             ui.Navigate("Paramètres");
             ui.Click(ui.Find<Button>(b => Equals(b.Tag, "Sombre"), "theme Sombre"));
             ui.WaitUntil(() => form.Controls[0].BackColor != light, "the dark theme on the window");
@@ -269,6 +271,7 @@ public sealed class DocumentsSettingsTests(StandInApiFixture api)
             ui.Run(() => next.Dispose());
             ui.Click(ui.Find<Button>(b => Equals(b.Tag, "Clair"), "theme Clair"));
             ui.WaitUntil(() => form.Controls[0].BackColor == light, "the light theme back");
+            Assert.Equal(titleInk, ui.Run(() => title.ForeColor));
         }
         finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved); }
     }
