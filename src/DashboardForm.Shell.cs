@@ -152,7 +152,8 @@ public sealed partial class DashboardForm : Form
             textPalette = palette;
         // On the sidebar, text that could be either role (the dark theme's SidebarText is its Text)
         // is sidebar text.
-        var onSidebar = control.BackColor.ToArgb() is var shade && (shade == palette.Sidebar.ToArgb() || shade == palette.SidebarSurface.ToArgb() || shade == palette.SidebarHover.ToArgb());
+        var shade = control.BackColor.ToArgb();
+        var onSidebar = shade == palette.Sidebar.ToArgb() || shade == palette.SidebarSurface.ToArgb() || shade == palette.SidebarHover.ToArgb();
         if (MapThemeColor(control.ForeColor, textPalette, background: false, onSidebar) is { } fore && fore != control.ForeColor)
             control.ForeColor = fore;
         if (control is ButtonBase { FlatStyle: FlatStyle.Flat } button
